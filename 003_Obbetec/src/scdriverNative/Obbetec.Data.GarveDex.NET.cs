@@ -1,0 +1,1330 @@
+/*
+ * Wraps a native database driver library for managed callers and provides the ADO.NET command type
+ * built on it. CTableSynchronize allocates and constructs a native synchronizer in unmanaged
+ * memory, runs a table synchronization, and hands out CMergeConflict wrappers for the native
+ * conflict objects it reports. TypeConverter boxes and pins .NET values so native code can read
+ * them by address. ScimoreCommand runs queries either synchronously or in the background. A
+ * background query registers a static native callback; when the query finishes, that callback
+ * queues QueryDone on the thread pool, which finishes the work, reopens the connection and posts a
+ * done or error message to the caller's window.
+ */
+using System;
+using System.Globalization;
+using System.Data;
+using System.Data.Common;
+using System.Runtime.InteropServices;
+using scdriverNative;
+using Obbetec.Data.GarveDex;
+
+namespace scdriverNative 
+{
+	using System;
+
+	/// <summary>
+	/// Thin wrapper over a native merge conflict object. Every native call runs inside a fresh
+	/// _node_exception whose begin_handler and end_handler bracket the call, and that object is
+	/// disposed in finally whether or not the call throws.
+	/// </summary>
+	public  class CMergeConflict 
+	{
+	  
+		/// <summary>
+		/// The ThisCall entry points take the native object pointer as their first argument, so
+		/// every wrapper passes context first.
+		/// </summary>
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?Resolve@CMergeConflict@scdriver@@QAEXW4MERGE_TYPE@2@@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern void CMergeConflict_Resolve(  IntPtr p0,  int  p1) ;
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?ExecutePublisher@CMergeConflict@scdriver@@QAEXPBD@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern void CMergeConflict_ExecutePublisher(  IntPtr p0,  IntPtr p1) ;
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?MakeSQL@CMergeConflict@scdriver@@QAEXQADE@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern void CMergeConflict_MakeSQL(  IntPtr p0,  IntPtr p1,  byte p2) ;
+	  
+	  
+
+	  /// <summary>
+	  /// Points to a native conflict object created elsewhere; this class has no Dispose and never
+	  /// frees it.
+	  /// </summary>
+	  private IntPtr context;
+	  
+	 
+		/// <summary>
+		/// Stores the pointer without copying or validating it; ReadNextConflict only calls this
+		/// with a non-null pointer.
+		/// </summary>
+		public CMergeConflict(IntPtr _context) 
+		{
+			context = _context;
+		}
+ 
+
+		/// <summary>
+		/// Passes the integer straight through as the native merge type; no range check is done on
+		/// the managed side.
+		/// </summary>
+		public void Resolve(int type) 
+		{
+			_node_exception currentException = null;  
+			try
+			{
+				currentException = new _node_exception();
+				currentException.begin_handler();
+				CMergeConflict_Resolve((IntPtr)context, type); 
+				currentException.end_handler();
+			}
+			finally
+			{
+				if (null != currentException) 
+				{
+					currentException.Dispose();
+				}
+			}
+		}
+ 
+
+		/// <summary>
+		/// The string is copied into an ANSI buffer by AnsiString, and its pointer is valid only
+		/// until HelpVar_sql is disposed in finally, after the native call has returned.
+		/// </summary>
+		public void ExecutePublisher(string _sql) 
+		{
+			_node_exception currentException = null;  
+			AnsiString HelpVar_sql = new AnsiString(_sql);
+			try
+			{
+				currentException = new _node_exception();
+				currentException.begin_handler();
+				IntPtr __0__sql = HelpVar_sql.Value; 
+				CMergeConflict_ExecutePublisher((IntPtr)context, __0__sql); 
+				currentException.end_handler();
+			}
+			finally
+			{
+				if (null != currentException) 
+				{
+					currentException.Dispose();
+				}
+				HelpVar_sql.Dispose();
+			}
+		}
+ 
+
+		/// <summary>
+		/// Native code writes a null-terminated ANSI string into a fixed 8192-byte unmanaged
+		/// buffer, which is then read back into a managed string before the buffer is freed.
+		/// </summary>
+		public string MakeSQL(int version) 
+		{
+			_node_exception currentException = null;  
+			IntPtr RetVal_sql = System.Runtime.InteropServices.Marshal.AllocHGlobal(8192);
+			string StrRetVal_sql;
+			try
+			{
+				currentException = new _node_exception();
+				currentException.begin_handler();
+				// The version is narrowed to a byte with the usual unchecked conversion, so 300
+				// arrives as 44 and 256 arrives as 0.
+				CMergeConflict_MakeSQL((IntPtr)context, RetVal_sql, (byte)version);
+				StrRetVal_sql = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(RetVal_sql); 
+				System.Runtime.InteropServices.Marshal.FreeHGlobal(RetVal_sql);
+				currentException.end_handler();
+				return StrRetVal_sql;
+			}
+			finally
+			{
+				if (null != currentException) 
+				{
+					currentException.Dispose();
+				}
+			}
+		}
+	}
+	
+	/// <summary>
+	/// Owns a native synchronizer object held in unmanaged memory. Synchronize fills it, and
+	/// ReadNextConflict then yields one CMergeConflict per call until it returns null.
+	/// </summary>
+	internal  class CTableSynchronize: IDisposable 
+	{
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="??0CTableSynchronize@scdriver@@QAE@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern void CTableSynchronize_ctor(  IntPtr p0) ;
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="??1CTableSynchronize@scdriver@@QAE@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern void CTableSynchronize_dtor(  IntPtr p0) ;
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?get_class_size@CTableSynchronize@scdriver@@SGHXZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern int CTableSynchronize_GetClassSize() ;
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?Synchronize@CTableSynchronize@scdriver@@QAE_NPAVCConnection@2@PBD111@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		[return:System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+		private static extern bool CTableSynchronize_Synchronize(  IntPtr p0,  IntPtr p1,  IntPtr p2,  IntPtr p3,  IntPtr p4,  IntPtr p5) ;
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?ReadNextConflict@CTableSynchronize@scdriver@@QAEPAVCMergeConflict@2@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern IntPtr CTableSynchronize_ReadNextConflict(  IntPtr p0) ;
+	  
+		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?Commit@CTableSynchronize@scdriver@@QAEXXZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
+		private static extern void CTableSynchronize_Commit(  IntPtr p0) ;
+	  
+	  
+
+	  /// <summary>
+	  /// Points to unmanaged memory owned by this instance; it is allocated in the constructor and
+	  /// released only by DestroyNative.
+	  /// </summary>
+	  private IntPtr context;
+	  
+	 
+		/// <summary>
+		/// A ScdriverDLLDependency is created and disposed before any native call, then native
+		/// memory of the size the library reports is allocated and the native constructor runs in
+		/// place inside it.
+		/// </summary>
+		public CTableSynchronize()
+		{
+			ScdriverDLLDependency initSdkDependency = null; 
+			try
+			{
+				initSdkDependency = new ScdriverDLLDependency();
+			}
+			finally 
+			{
+				if (null != initSdkDependency)
+				{
+					initSdkDependency.Dispose();
+				}
+			}
+			context = System.Runtime.InteropServices.Marshal.AllocHGlobal(CTableSynchronize_GetClassSize());  
+			// The native constructor runs on the raw block, so the block must already be at least
+			// get_class_size bytes.
+			CTableSynchronize_ctor((IntPtr)context); 
+		}
+
+		/// <summary>
+		/// The destructor must run before FreeHGlobal, because it still reads the memory being
+		/// released.
+		/// </summary>
+		private void DestroyNative() 
+		{
+			CTableSynchronize_dtor((IntPtr)context); 
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(context);
+		}
+ 
+
+		/// <summary>
+		/// The native bool comes back as a single byte, which U1 marshals to a managed bool.
+		/// </summary>
+		[return:System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+		public bool Synchronize(CConnection sub_conn, string _pub_conn, string _sub_table, string _pub_table, string _filter) 
+		{
+			_node_exception currentException = null;  
+			AnsiString HelpVar_pub_conn = new AnsiString(_pub_conn);
+			AnsiString HelpVar_sub_table = new AnsiString(_sub_table);
+			AnsiString HelpVar_pub_table = new AnsiString(_pub_table);
+			AnsiString HelpVar_filter = new AnsiString(_filter);
+			try
+			{
+				currentException = new _node_exception();
+				currentException.begin_handler();
+				IntPtr __9__filter = HelpVar_filter.Value; 
+				IntPtr __6__pub_table = HelpVar_pub_table.Value; 
+				IntPtr __5__sub_table = HelpVar_sub_table.Value; 
+				IntPtr __1__pub_conn = HelpVar_pub_conn.Value; 
+				// The subscriber side is passed as the native pointer held by sub_conn, while the
+				// publisher connection, both table names and the filter go as ANSI strings that
+				// stay alive until the finally block disposes them.
+				bool RetVal = CTableSynchronize_Synchronize((IntPtr)context, sub_conn.context, __1__pub_conn, __5__sub_table, __6__pub_table, __9__filter);
+				currentException.end_handler();
+				return RetVal;
+			}
+			finally
+			{
+				if (null != currentException) 
+				{
+					currentException.Dispose();
+				}
+				HelpVar_filter.Dispose();
+				HelpVar_pub_table.Dispose();
+				HelpVar_sub_table.Dispose();
+				HelpVar_pub_conn.Dispose();
+			}
+		}
+ 
+
+		/// <summary>
+		/// Returns null when the native side reports no further conflict (a null pointer);
+		/// otherwise it returns a new wrapper around the native object, which this method does not
+		/// take ownership of.
+		/// </summary>
+		public unsafe CMergeConflict ReadNextConflict() 
+		{
+			_node_exception currentException = null;  
+			CMergeConflict _node = null;
+			try
+			{
+				currentException = new _node_exception();
+				currentException.begin_handler();
+				IntPtr Ret_node = CTableSynchronize_ReadNextConflict((IntPtr)context);
+				if (Ret_node.ToPointer() != null)
+				{
+					_node = new CMergeConflict(Ret_node);
+				}
+				currentException.end_handler();
+				return _node;
+			}
+			finally
+			{
+				if (null != currentException) 
+				{
+					currentException.Dispose();
+				}
+			}
+		}
+ 
+
+		/// <summary>
+		/// Forwards to the native commit with the same exception bracketing as the other calls.
+		/// </summary>
+		public void Commit() 
+		{
+			_node_exception currentException = null;  
+			try
+			{
+				currentException = new _node_exception();
+				currentException.begin_handler();
+				CTableSynchronize_Commit((IntPtr)context); 
+				currentException.end_handler();
+			}
+			finally
+			{
+				if (null != currentException) 
+				{
+					currentException.Dispose();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Public implementation of Dispose pattern callable by consumers. 
+		/// </summary>
+		public void Dispose()
+		{
+			// Frees the native object through Dispose(true), and SuppressFinalize skips
+			// finalization for this instance.
+			Dispose(true);
+			System.GC.SuppressFinalize(this);
+		}
+
+		/// <summary>
+		/// Protected implementation of Dispose pattern. 
+		/// </summary>
+		/// <param name="disposing"></param>
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] 
+		bool disposing)
+		{
+			// Only the disposing path frees native memory; a call with false does nothing.
+			if (disposing) 
+			{
+				// Free the native object.
+				DestroyNative();
+			} 
+		}
+	}
+}
+
+namespace Obbetec.Data.GarveDex
+{
+	/// <summary>
+	/// Stateless helpers that turn boxed .NET values into pinned GCHandles. The handle is what
+	/// keeps the pinned object alive, so the caller must call Free on it once native code is done
+	/// with the address.
+	/// </summary>
+	public class TypeConverter
+	{
+	  /// <summary>
+	  /// Returns SCIMORE defined string representation of type
+	  /// </summary>
+	  /// <param name="type"> SCIMORE type</param>
+	  public static string GetScimoreDBType(ScimoreDbType type, int prec, int scale)
+	  {
+		// A type with prec 10 and scale 2 formats as its enum name followed by (10,2). If only one
+		// of the two is nonzero, both are still printed, as in (5,0). Zero for both gives the bare
+		// enum name.
+		if (prec != 0 || scale != 0)
+		  return String.Format("{0}({1},{2})", Enum.GetName(typeof(ScimoreDbType), type), prec, scale);
+		else
+		  return Enum.GetName(typeof(ScimoreDbType), type);        
+	  }
+	  
+	  /// <summary>
+	  /// Converts .NET object to native short pointer.
+	  /// </summary>
+	  /// <param name="value"> Instance of .NET object holding Int16 or UInt16 value </param>
+	  public static GCHandle ObjectToNativeShort(object value, string parName)
+	  {
+		// The value must be non-null, since GetType on null throws NullReferenceException before
+		// any type check runs.
+		short tmp;        
+
+		// Matching uses the exact runtime type, so a boxed Int32 holding a small number is
+		// rejected instead of being narrowed.
+		if (value.GetType() == typeof(Int16))
+		  tmp = (Int16)value;
+		else if (value.GetType() == typeof(UInt16))
+		  tmp = (short)(UInt16)value;
+		else 
+		  throw new ArgumentException(String.Format("Invalid parameter:{0} type. Expected System::Int64, got {1}", 
+			parName,
+			value.GetType().FullName));
+
+		// Alloc boxes the local copy and pins that box, so native code sees a snapshot and never
+		// the caller's variable.
+		return GCHandle.Alloc(tmp, GCHandleType.Pinned);
+	  }
+	  /// <summary>
+	  /// Converts .NET object to native int pointer.
+	  /// </summary>
+	  /// <param name="value"> Instance of .NET object holding Int32 or UInt32 value </param>
+	  public static GCHandle ObjectToNativeInt(object value, string parName)
+	  {                    
+		int tmp;
+		
+		// Same exact-type rule as the short version; UInt32 4294967295 reinterprets as -1.
+		if (value.GetType() == typeof(Int32))
+		  tmp = (Int32)value;        
+		else if (value.GetType() == typeof(UInt32))
+		  tmp = (int)((UInt32)value);        
+		else 
+		  throw new ArgumentException(
+			String.Format("Invalid parameter: {0} type. Expected System::Int32, got {1}", 
+			parName,
+			value.GetType().FullName));
+
+		return GCHandle.Alloc(tmp, GCHandleType.Pinned);                   
+	  }
+
+	  /// <summary>
+	  /// Converts .NET object to native int64 pointer.
+	  /// </summary>
+	  /// <param name="value"> Instance of .NET object holding Int64 or UInt64 value </param>
+	  public static GCHandle ObjectToNativeBigInt(object value)
+	  {
+		long tmp;
+        
+		// Only Int64 or UInt64 are accepted; UInt64 values above Int64.MaxValue wrap to negative
+		// numbers with the same bits.
+		if (value.GetType() == typeof(Int64))
+		  tmp = (Int64)value;        
+		else if (value.GetType() == typeof(UInt64))
+		  tmp = (long)((UInt64)value);        
+		else 
+		  throw new ArgumentException(
+			String.Format("Invalid type. Expected System::Int64, got {0}",             
+			value.GetType().FullName));
+
+		return GCHandle.Alloc(tmp, GCHandleType.Pinned);
+	  }
+	  
+	  /// <summary>
+	  /// Converts .NET object to native double pointer.
+	  /// </summary>
+	  /// <param name="value"> Instance of .NET object holding Double or DateTime value </param>
+	  public static GCHandle ObjectToNativeDouble(object value)
+	  {
+		// Double and DateTime are both accepted because a DateTime is sent as an OLE Automation
+		// date.
+		if (value.GetType() != typeof(Double) && value.GetType() != typeof(DateTime))
+		  throw new ArgumentException(
+			String.Format("Invalid type. Expected System::Double|System::DateTime, got {0}", 
+			value.GetType().FullName));
+
+		double tmp;
+        
+		if (value.GetType() == typeof(Double))
+		  tmp = (Double)value;        
+		else
+		{
+		  DateTime dateTimeValue = (DateTime)value;
+		  // ToOADate counts days from 1899-12-30 midnight, with the time of day as the fraction,
+		  // so noon on 1899-12-31 becomes 1.5.
+		  tmp = dateTimeValue.ToOADate();        
+		}
+
+		return GCHandle.Alloc(tmp, GCHandleType.Pinned);
+	  }
+
+	  /// <summary>
+	  /// Converts .NET object to native float pointer.
+	  /// </summary>
+	  /// <param name="value"> Instance of .NET object holding Float value </param>
+	  public static GCHandle ObjectToNativeFloat(object value)
+	  {
+		if (value.GetType() != typeof(float))
+		  throw new ArgumentException(
+			String.Format("Invalid type. Expected System::Single, got {0}", 
+			value.GetType().FullName));
+
+		// Only Single is accepted; a boxed Double is rejected rather than narrowed.
+		float tmp = (float)value;
+		return GCHandle.Alloc(tmp, GCHandleType.Pinned);
+	  }
+
+	  /// <summary>
+	  /// Converts .NET object to native boolean pointer.
+	  /// </summary>
+	  /// <param name="value"> Instance of .NET object holding Boolean value </param>
+	  public static GCHandle ObjectToNativeBoolean(object value)
+	  {
+		sbyte tmp;
+        
+		if (value.GetType() == typeof(Boolean))
+		  tmp = value.Equals(true) ? (sbyte)1 : (sbyte)0;        
+		else 
+		  throw new ArgumentException(
+			String.Format("Invalid type. Expected System::Boolean, got {0}", 
+			value.GetType().FullName));
+
+		return GCHandle.Alloc(tmp, GCHandleType.Pinned);
+	  }
+
+	  /// <summary>
+	  /// Converts .NET obejct to native array(buffer) object.
+	  /// </summary>
+	  /// <param name="value">Source object. Should hold Byte[] object.</param>
+	  /// <param name="size">Returns the length of buffer in bytes.</param>
+	  /// <returns></returns>
+	  public static GCHandle ObjectToNativeArray(object value, ref int size)
+	  {
+		if (value.GetType() != typeof(byte[]))
+		  throw new ArgumentException(
+			String.Format(CultureInfo.CurrentCulture, 
+			"Convertion error. Expected System::Byte[], got {0}", 
+			value.GetType().FullName));
+
+		byte[] tmpArray = (byte[])value;                        
+		// size receives the element count, which for a byte array equals the byte count; an empty
+		// array pins with size 0.
+		size = tmpArray.GetLength(0);
+
+		// The array itself is pinned rather than a copy, so native code reads and writes the
+		// caller's bytes directly.
+		return GCHandle.Alloc(tmpArray, GCHandleType.Pinned);
+	  }
+        
+	  /// <summary>
+	  /// The private constructor leaves only the static members usable.
+	  /// </summary>
+	  private TypeConverter()
+	  {
+		// do not allow to create class instances        
+	  }
+	}
+}
+
+
+
+namespace Obbetec.Data.GarveDex
+{        
+  /// <summary>
+  /// Small wrapper class used to store a reference to a ScimoreCommand instance.
+  /// </summary>
+  internal class ConnectionWrapper
+  {    
+	/// <summary>
+	/// A normal (not pinned) handle, which keeps the command reachable until someone frees it.
+	/// </summary>
+	public GCHandle command;    
+	
+	public ConnectionWrapper(ScimoreCommand _command)
+	{
+	  GCHandle tmp = GCHandle.Alloc(_command);
+	  this.command = tmp;      
+	}
+
+  }
+
+
+  public partial class ScimoreCommand : DbCommand, ICloneable
+  {
+    /// <summary>
+    /// When calling ScimoreCommand.ExecuteAsynchronous() method, a reference to the window handle
+    /// must be provided. When the query execution is complete, the user will receive this message.   
+    /// </summary>
+    public static int WM_ASYNC_EXECUTE_DONE = 0x464;
+
+    /// <summary>
+    /// When calling ScimoreCommand.ExecuteAsynchronous() method, a reference to the window handle
+    /// must be provided. When query execution fails, the user will receive this message.
+    /// </summary>
+    public static int WM_ASYNC_EXECUTE_ERROR = 0x465;
+
+    /// <summary>
+    /// Holds a reference to reader created either by ExecuteReader or ExecuteAsynchronous method.
+    /// </summary>
+    private ScimoreDataReader activeReader;
+    /// <summary>
+    /// Refers to command builder object associated with this command.Default is null.
+    /// </summary>
+    private ScimoreCommandBuilder builder;
+    /// <summary>
+    /// This holds the text in this ScimoreCommand.
+    /// </summary>
+    private string commandText;
+    /// <summary>
+    /// Holds a reference to the connection object in this ScimoreCommand.    
+    /// </summary>
+    private ScimoreConnection connection;
+    /// <summary>
+    /// Holds a reference to the transaction object in this ScimoreCommand.
+    /// </summary>
+    private ScimoreTransaction transaction;
+    /// <summary>
+    /// This specifies how the CommandText is interpreted. The default is CommandType.Text.
+    /// </summary>
+    private CommandType commandType;    
+    /// <summary>
+    /// A collection of parameters relevant to a SQL statement or a stored procedure
+    /// </summary>
+    private ScimoreParameterCollection parameters;
+    /// <summary>
+	/// Error message received on ASYNC query execution.
+    /// </summary>
+    string asyncErrorMessage;
+    /// <summary>
+    /// Window handle where to notify the outcome of ASYNC query execution.
+    /// </summary>
+    private int windowHandle;
+
+    /// <summary>
+    /// Handle to the query done callback delegate.
+    /// </summary>
+    static private GCHandle scdriver_callback;
+    
+    /// <summary>
+    /// Used only to tell the window from ExecuteAsynchronous that a background query has finished;
+    /// wParam and lParam are always 0, so the receiver reads AsyncErrorMessage to get the details.
+    /// </summary>
+    [DllImport("user32.dll")]
+    private static extern bool PostMessage(int hWnd, int Msg, int wParam, int lParam);
+
+    /// <summary>
+    /// Static ScimoreCommand constructor.
+    /// </summary>
+    static ScimoreCommand()
+    {
+      // The static handle keeps the callback delegate reachable for as long as native code may
+      // still call through its function pointer.
+      scdriver_callback = new GCHandle();          
+      scdriver_callback = GCHandle.Alloc(new CONNECTION_STATE_CALLBACK(ScdriverQueryDoneCallback));
+    }
+
+    /// <summary>
+    /// Initializes a new instance of the ScimoreCommand class with the text of the query, a connection and transaction
+    /// </summary>
+    /// <param name="commandText">The text of the query.</param>
+    /// <param name="connection">A connection to use for this command, which must lifetime of the command.</param>
+    /// <param name="transaction">A transaction to use for this command, which must lifetime of the command.</param>
+    public ScimoreCommand(string commandText, ScimoreConnection connection, ScimoreTransaction transaction) 
+      : base() 
+    {
+      // If Init throws, the base command is disposed before the exception propagates, so a
+      // half-built command does not stay alive.
+      bool success = false;
+      try
+      {
+        Init(commandText, connection, transaction);
+        success = true;
+      }        
+      finally
+      {
+        if (false == success)
+          base.Dispose(true);
+      }
+	}
+
+	/// <summary>
+	/// Initializes a new instance of the ScimoreCommand class with the text of the query and a connection.
+	/// </summary>
+	/// <param name="commandText">The text of the query</param>
+	/// <param name="connection">A connection to use for this command which must lifetime of the command </param>
+	public ScimoreCommand(string commandText, ScimoreConnection connection) 
+      : base() 
+    {
+      bool success = false;
+      try
+      {
+        Init(commandText, connection, null);
+        success = true;
+      }        
+      finally
+      {
+        if (false == success)
+          base.Dispose(true);
+      }      
+    }
+
+    /// <summary>
+    /// Initializes a new instance of the ScimoreCommand class with the text of the query.
+    /// </summary>
+    /// <param name="commandText">The text of the query</param>
+    public ScimoreCommand(string commandText) 
+      : base()  
+    {
+      bool success = false;
+      try
+      {
+        Init(commandText, null, null);
+        success = true;
+      }        
+      finally
+      {
+        if (false == success)
+          base.Dispose(true);
+      }
+    }
+
+    /// <summary>
+    /// Initializes a new instance of the ScimoreCommand class.
+    /// </summary>
+    public ScimoreCommand() 
+      : base() 
+    {
+      bool success = false;
+      try
+      {
+        this.activeReader = null;
+        // Init runs with an empty command text, which CheckConnectionAndCommandText rejects until
+        // CommandText is set.
+        this.Init(string.Empty, null, null);
+        success = true;
+      }        
+      finally
+      {
+        if (false == success)
+          base.Dispose(true);
+      }
+	}
+
+	/// <summary>
+	/// Releases allocated resources.
+	/// </summary>
+	private void ReleaseConnection()
+	{
+	  // Undoes the AddRef made by the Connection setter, and clears the field so a later call does
+	  // nothing.
+	  if (connection != null) 
+	  {               
+		connection.Release();
+		connection = null;
+	  }
+	}
+
+	/// <summary>
+	/// Gets or sets the ScimoreConnection used by this instance of the ScimoreCommand
+	/// </summary>
+	public new ScimoreConnection Connection 
+	{
+	  get 
+	  {
+		return connection;
+	  }
+	  set 
+	  {
+		// Swapping connections releases the old one and adds a reference to the new one, so each
+		// command holds exactly one reference; assigning null only releases.
+		if(connection != null) 
+		{
+		  connection.Release();          
+		}
+
+		connection = value;          
+
+		if(connection != null) 
+		{
+		  connection.AddRef();          
+		}
+	  }
+	}
+
+	/// <summary>
+	/// Gets or sets the System.Data.DataTransactions.ScimoreTransaction within which this System.Data.DataTransactions.ScimoreCommand object executes
+	/// </summary>
+	public new ScimoreTransaction Transaction 
+	{
+	  get 
+	  {
+		return transaction;
+	  }
+	  set 
+	  {
+		transaction = value;
+	  }
+	}
+
+	/// <summary>
+	/// Gets or sets the wait time before terminating the attempt to execute a command and generating an error.
+	/// </summary>
+	public override int CommandTimeout 
+	{
+	  get 
+	  {
+		// Always reports 0, and the setter ignores its value.
+		int CommandTimeout=0;        
+		return CommandTimeout;
+	  }
+	  set 
+	  {
+		// do nothing
+	  }
+	}
+
+	/// <summary>
+	/// Gets or sets a value indicating how the System.Data.DataTransactions.ScimoreCommand.CommandText property is to be interpreted.
+	/// </summary>
+	public override CommandType CommandType
+	{
+	  get 
+	  {
+		return commandType;
+	  }
+	  set 
+	  {
+		commandType = value;
+	  }
+	}
+    
+	/// <summary>
+	/// Gets or sets a value indicating whether the command object should be visible in a control such as Windows Forms Designer.
+	/// </summary>
+	public override bool DesignTimeVisible
+	{
+	  get 
+	  {        
+		return false;
+	  }
+	  set 
+	  {
+		// not used
+	  }
+	}
+
+	/// <summary>
+	/// Gets or sets the Transact-SQL query to execute at the data source.
+	/// </summary>
+	public override string CommandText
+	{
+	  get 
+	  {
+		return commandText;
+	  }
+	  set 
+	  {
+		commandText = value;
+	  }
+	}
+
+	/// <summary>
+	/// Asynchronous query execution error.
+	/// </summary>
+	public string AsyncErrorMessage
+	{
+	  get 
+	  {
+		return this.asyncErrorMessage;
+	  }
+	}
+
+	/// <summary>
+	/// Gets the System.Data.DataTransactions.ScimoreParameterCollection.
+	/// </summary>
+	public ScimoreParameterCollection Parameters
+	{
+	  get 
+	  {
+		return this.parameters;
+	  }
+	}
+	
+	/// <summary>
+	/// Gets or sets how command results are applied to the System.Data.DataRow when
+	/// used by the System.Data.Common.DbDataAdapter.Update method of a System.Data.Common.DbDataAdapter.
+	/// </summary>
+	public override UpdateRowSource UpdatedRowSource
+	{
+	  get 
+	  { 
+		return UpdateRowSource.None;
+	  }
+	  set 
+	  {
+		//not used    
+	  }
+	}
+
+	/// <summary>
+	/// Gets or sets reference to created reader.
+	/// </summary>
+	public ScimoreDataReader ActiveReader
+	{
+	  set 
+	  {
+		this.activeReader = value;
+	  }
+	  get 
+	  {
+		return this.activeReader;
+	  }
+	}
+
+	/// <summary>
+	/// Creates a prepared (or compiled) version of the command on the data source.
+	/// Not supported for STQL.
+	/// </summary>
+	public override void Prepare () 
+	{
+	  // bc.Not supported for STQL.
+	}
+
+	/// <summary>
+	/// Attempts to cancel the execution of a command.
+	/// </summary>
+	public override void Cancel()
+	{
+	  // Cancels only while the connection is in the Executing state; a ServerException from the
+	  // native cancel is swallowed, so the call is best-effort and never reports failure.
+	  if (connection.State != ConnectionState.Executing)
+	  {
+		// Unable to cancel since nothing is being executed.
+		return;
+	  }
+
+	  try
+	  {
+		connection.sdkConnection.Cancel();
+	  }
+	  catch (ServerException)
+	  {
+	  }
+	}  
+
+	/// <summary>
+	/// Creates a new instance of a ScimoreParameter object.
+	/// </summary>        
+	public virtual ScimoreParameter CreateParameter()
+	{
+	  ScimoreParameter two = new ScimoreParameter();
+	  return two;
+	}
+	
+	/// <summary>
+	/// Executes a statement against the Connection object of a .NET Data Provider, 
+	/// and returns the number of rows affected.
+	/// </summary>
+	public override int ExecuteNonQuery() 
+	{
+	  int recordsAffected;
+	  // _Execute(false) runs the query synchronously; RecordsAffected is read before CloseReader
+	  // closes and clears activeReader.
+	  ScimoreDataReader reader = _Execute(false);
+
+	  recordsAffected = (int)reader.RecordsAffected;
+	  this.CloseReader();
+
+	  return recordsAffected;
+	}
+
+	/// <summary>
+	/// Executes the query and returns the first column of the first row in the result set 
+	/// returned by the query. Extra columns or rows are ignored.
+	/// </summary>
+	public override object ExecuteScalar() 
+	{
+	  ScimoreDataReader reader =_Execute(false);
+
+	  object ret = null;
+	  // An empty result set gives null, not DBNull; only column 0 of the first row is read.
+	  if (reader.Read())
+		ret = reader.GetValue(0);
+	  reader.Close();
+	    
+	  return ret;
+	}
+
+	/// <summary>
+	/// Sends the CommandText to the Connection object, and builds a ScimoreDataReader.
+	/// </summary>  
+	public virtual ScimoreDataReader ExecuteReader() 
+	{
+	  return ExecuteReader(CommandBehavior.Default);
+	}	
+	
+	/// <summary>
+	/// Sends the CommandText to the Connection object, and builds a System.Data.DataTransactions.ScimoreDataReader.
+	/// </summary>
+	/// <returns>A data reader object</returns>        
+	public virtual ScimoreDataReader ExecuteReader(CommandBehavior behavior) 
+	{	 
+	  // Same synchronous path as ExecuteNonQuery; the reader stays open for the caller.
+	  ScimoreDataReader reader = _Execute(false);
+	  return reader;
+	}
+
+	/// <summary>
+	/// Executes an asynchronous query.
+	/// </summary>
+	/// <param name="windowHandle">The window handle of the main application's window.</param>        
+	public virtual ScimoreDataReader ExecuteAsynchronous(int windowHandle) 
+	{
+	  ScimoreDataReader reader;
+	  IntPtr user_data;
+	  
+	  // clear error message
+	  this.asyncErrorMessage= string.Empty;
+
+	  // Validation runs before any handle is allocated or callback is registered, so a closed
+	  // connection or empty text throws without leaving either behind.
+	  CheckConnectionAndCommandText();	  	  
+	  
+	  // Gets the window handle and connection object
+	  this.windowHandle = windowHandle;
+	  // Stores reference to command    
+	  user_data = (IntPtr)GCHandle.Alloc(this);
+
+	  // Sets a special connection callback		  
+	  connection.sdkConnection.SetConnectionStateCallback(
+		CONNECTION_EVENT.CONNECTION_EVENT_QUERY_DONE,
+		(CONNECTION_STATE_CALLBACK)(scdriver_callback.Target),		
+		user_data);
+
+	  // Executes _Execute function
+	  reader = _Execute(true);  	
+	  return reader;
+	}
+
+	/// <summary>
+	/// Closes active reader (if any exists).
+	/// </summary>
+	public void CloseReader()
+	{   
+	  // Safe to call repeatedly; once activeReader is null, later calls do nothing.
+	  if(activeReader != null)
+	  {
+		activeReader.Close();
+		activeReader = null;  
+	  }
+	}
+
+	/// <summary>
+	/// Updates DataRow with query parameters values.
+	/// </summary>
+	/// <param name="row">DataRow to be updated.</param>
+	public void UpdateRow(DataRow row)
+	{
+	  // Copies the values of Output and InputOutput parameters into the row column named by each
+	  // parameter's SourceColumn, skipping parameters whose value is null.
+	  for(int i =0; i < this.parameters.Count; ++i)
+	  {
+		if(parameters[i].Direction == ParameterDirection.Output
+		  || parameters[i].Direction == ParameterDirection.InputOutput)
+		{	
+		  if(parameters[i].Value != typeof(DBNull) && 
+			parameters[i].Value != null)
+		  {		  
+			//set DataRow field value
+			row[parameters[i].SourceColumn] = parameters[i].Value;
+		  }
+		}
+	  }
+	}
+
+	/// <summary>
+	/// Resets all defined parameters' values to null.
+	/// </summary>
+	public void ResetParameters()
+	{
+	  for (int i = 0; i < this.parameters.Count; ++i)
+	  {
+		// Sets each parameter to DBNull.Value, so it reads as a database null rather than a
+		// missing value.
+		parameters[i].Value = DBNull.Value;
+	  }
+	}
+
+	/// <summary>
+	/// Sets command builder
+	/// </summary>
+	/// <param name="_builder">command builder</param>
+	public void SetBuilder(ScimoreCommandBuilder _builder)
+	{
+	  this.builder = _builder;
+	}
+
+	/// <summary>
+	/// Provides default command type.
+	/// </summary>
+	/// <returns>Default command type</returns>
+	public static CommandType DefaultCommandType()
+	{
+	  return CommandType.Text;
+	}
+
+	/// <summary>
+	/// Provides default command mapping
+	/// </summary>
+	/// <returns>Default command mapping</returns>
+	public static UpdateRowSource DefaultUpdatedRowSource()
+	{
+	  return UpdateRowSource.None;
+	}
+
+	/// <summary>
+	/// Initializes class fields.
+	/// </summary>
+	/// <param name="commandText">The text of the query.</param>
+	/// <param name="connection">A connection to use for this command, which must lifetime of the command.</param>
+	/// <param name="transaction">A transaction to use for this command, which must lifetime of the command.</param>
+	private void Init(string commandText, ScimoreConnection connection, ScimoreTransaction transaction) 
+	{
+	  asyncErrorMessage = string.Empty;
+
+	  this.parameters = new ScimoreParameterCollection();      
+	  this.CommandText = commandText;
+	  // Goes through the Connection property rather than the field, so the new connection gets its
+	  // AddRef.
+	  this.Connection = connection;
+	  this.transaction = transaction;
+	  this.commandType = DefaultCommandType();     
+	  this.builder = null;
+	}
+
+  /// <summary>
+  /// Checks whether Connection and CommandText fields are set.
+  /// </summary>
+  private void CheckConnectionAndCommandText()
+  {
+    // Only the Open state passes, so a connection that is still Executing a previous query is
+    // rejected too.
+    if ((null == this.connection) || (ConnectionState.Open != this.connection.State))
+        throw new InvalidOperationException("Cannot execute, connection must be valid and open.");    
+    
+    if (0 == string.Compare(this.commandText, string.Empty))
+      throw new InvalidOperationException("Cannot execute, command text is not defined.");
+  }
+  
+  delegate void QueryDoneDelegate();
+
+	/// <summary>
+	/// Gets called when query is done and where command is in ASYNC state.
+	/// </summary>
+  private void QueryDone()
+	{
+	  // Runs on a thread-pool thread after the native query-done event. The message chosen here
+	  // tells the window whether to read the results or AsyncErrorMessage.
+	  uint msg;
+	  
+	  try
+	  {
+		// Check if execution is complete
+		connection.sdkConnection.GetCompletionStatus();
+		// Update database name .. If USE statement is used
+		connection.sdkConnection.GetDatabase(connection.database, connection.username);
+
+		// The active reader created by _Execute(true) loads its field metadata only now that the
+		// query has completed.
+		this.ActiveReader.ReadFields();
+
+		msg = (uint)WM_ASYNC_EXECUTE_DONE;
+	  }
+	  catch(ServerException srvErr)
+	  {      
+		// The error text is stored before PostMessage, so the window can read AsyncErrorMessage as
+		// soon as the message arrives.
+		msg = (uint)WM_ASYNC_EXECUTE_ERROR;
+		// store async. error error
+		this.asyncErrorMessage = srvErr.Message;
+	  }
+	  catch (UnsupportedDataType udtErr)
+	  {
+      msg = (uint)WM_ASYNC_EXECUTE_ERROR;
+      // store async. error
+      this.asyncErrorMessage = udtErr.Message;		
+	  }
+    
+	  // Change the state to "Open" and no matter what error occurs we send a message
+	  // to command owner instance that execution is done.
+
+	  connection.ChangeState(ConnectionState.Open);
+	  // The connection is set back to Open before posting, so the window can run another command
+	  // while handling the message. An exception other than the two caught types leaves this
+	  // method before both steps.
+	  PostMessage(this.windowHandle, (int)msg, 0, 0);
+	}
+
+	/// <summary>
+	/// Query Done callback placed in unmanaged code.
+	/// </summary>
+	/// <param name="conn">Connection from which the event was fired.</param>
+	/// <param name="userData">Connection specific data.</param>
+	private static void ScdriverQueryDoneCallback(IntPtr conn, GCHandle userData)
+	{
+	  // Reset this callback
+	  CConnection._ResetConnectionStateCallback(conn, CONNECTION_EVENT.CONNECTION_EVENT_QUERY_DONE);  
+
+	  // Handle query done event.		
+	  ScimoreCommand cmd = (ScimoreCommand)userData.Target;
+	  // Resets the callback first, so each registration fires only once, then queues QueryDone.
+	  // The queued delegate holds its own reference to the command, so freeing the handle
+	  // afterwards does not let the command be collected before QueryDone runs.
+	  cmd.Fire_QueryDone();
+	  userData.Free();	  	  
+	}
+
+	private void Fire_QueryDone()
+	{
+	  // BeginInvoke runs QueryDone on the thread pool, so the native callback returns at once
+	  // without waiting for ReadFields or PostMessage.
+	  QueryDoneDelegate QueryDoneDelg = new QueryDoneDelegate(this.QueryDone);
+	  IAsyncResult ar = QueryDoneDelg.BeginInvoke(null, null);
+	}
+
+	/// <summary>
+	/// Gets called when the results of async QueryDone delegate is ready to be analyzed.
+	/// </summary>
+	/// <param name="ar">Async result</param>
+	private void QueryDoneAsyncCallback(IAsyncResult ar)
+	{      
+	  // Written as an AsyncCallback: an empty AsyncErrorMessage selects the done message and any
+	  // text selects the error message. After posting, it ends the asynchronous delegate call
+	  // unless EndInvoke has already been called.
+	  int msg;
+
+	  if(0 == string.Compare(this.asyncErrorMessage, string.Empty))
+		msg = WM_ASYNC_EXECUTE_DONE;
+	  else
+		msg = WM_ASYNC_EXECUTE_ERROR;
+
+	  // Change the state to "Open" and no matter what error occurs we send a message
+	  // to command owner instance that execution is done.
+	  connection.ChangeState(ConnectionState.Open);
+	  PostMessage(this.windowHandle, msg, 0, 0);
+
+	  System.Runtime.Remoting.Messaging.AsyncResult localResults = ar as System.Runtime.Remoting.Messaging.AsyncResult;
+
+	  QueryDoneDelegate lDelg = localResults.AsyncDelegate as QueryDoneDelegate;
+
+	  // The query processing is already done
+	  // callback has to call EndInvoke to complete the call
+	  if (!localResults.EndInvokeCalled)
+		lDelg.EndInvoke(ar);
+	}
+
+	/// <summary>
+	/// The DbCommand.ExecuteReader overloads route here and run the same synchronous
+	/// _Execute(false) path.
+	/// </summary>
+	protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+	{
+	  ScimoreDataReader reader = this._Execute(false);
+	  return reader;
+	}
+
+	protected override DbParameter CreateDbParameter()
+	{
+	  DbParameter t = new ScimoreParameter();
+	  return t;
+	}
+
+	protected override DbConnection DbConnection
+	{	 
+	  get
+	  {
+		return this.connection;
+	  }
+	  set 
+	  {
+		// Goes through the typed Connection property so reference counting still applies; a
+		// connection of another provider type fails the cast with InvalidCastException.
+		this.Connection = (ScimoreConnection)value;        
+	  }
+	}
+
+	protected override DbParameterCollection DbParameterCollection
+	{
+	  get
+	  {
+		return this.Parameters;		
+	  }
+	}
+
+	protected override DbTransaction DbTransaction
+	{
+	  get
+	  {
+		return this.transaction;
+	  }
+	  set
+	  {      
+		// Any transaction of another type fails the cast with InvalidCastException.
+		this.transaction = (ScimoreTransaction)value;
+	  }
+	}
+	
+	/// <summary>
+	/// Creates a new object that is a copy of the current command object.
+	/// </summary>
+	private ScimoreCommand Clone(ScimoreCommand obj) 
+	{
+		// MemberwiseClone makes a shallow copy, so the clone shares the same parameter collection,
+		// connection, transaction and active reader objects.
+		return (ScimoreCommand) obj.MemberwiseClone();		
+	}
+	
+	/// <summary>
+	/// Creates a new object that is a copy of the current command object.
+	/// </summary>
+	public virtual object Clone() 
+	{
+	  object NewObject = this.Clone(this);
+	  return NewObject;
+	}
+	
+	/// <summary>
+	/// Releases the unmanaged resources used by the ScimoreCommand and optionally releases the managed resources
+	/// </summary>
+	/// <param name="disposing">If true, this method releases all resources held by any managed objects that this ScimoreCommand references.We set this argument to true.</param>
+	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
+	{
+	  // The connection reference is released only when disposing; base.Dispose(true) sits in
+	  // finally so it still runs if Release throws.
+	  if (disposing) 
+	  {		
+		try
+		{
+		  // release the connection reference
+		  this.ReleaseConnection();
+		}  
+		finally
+		{
+		  base.Dispose(true);
+		}
+	  }
+	  else
+	  {
+		// The finalizer path leaves the connection alone, since that managed object may already
+		// have been finalized.
+		base.Dispose(false);
+	  }
+	}
+  }
+}
