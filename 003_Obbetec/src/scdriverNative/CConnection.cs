@@ -271,7 +271,7 @@ namespace scdriverNative
             }
         }
 
-        public void GetDatabase(string database, string username)
+        public void GetDatabase(ref string database, ref string username)
         {
             using (_node_exception _node_exception = new _node_exception())
             {

@@ -3,7 +3,7 @@
  * built on it. CTableSynchronize allocates and constructs a native synchronizer in unmanaged
  * memory, runs a table synchronization, and hands out CMergeConflict wrappers for the native
  * conflict objects it reports. TypeConverter boxes and pins .NET values so native code can read
- * them by address. ScimoreCommand runs queries either synchronously or in the background. A
+ * them by address. ObbetecCommand runs queries either synchronously or in the background. A
  * background query registers a static native callback; when the query finishes, that callback
  * queues QueryDone on the thread pool, which finishes the work, reopens the connection and posts a
  * done or error message to the caller's window.
@@ -32,15 +32,15 @@ namespace scdriverNative
 		/// The ThisCall entry points take the native object pointer as their first argument, so
 		/// every wrapper passes context first.
 		/// </summary>
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?Resolve@CMergeConflict@scdriver@@QAEXW4MERGE_TYPE@2@@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="?Resolve@CMergeConflict@scdriver@@QAEXW4MERGE_TYPE@2@@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern void CMergeConflict_Resolve(  IntPtr p0,  int  p1) ;
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?ExecutePublisher@CMergeConflict@scdriver@@QAEXPBD@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="?ExecutePublisher@CMergeConflict@scdriver@@QAEXPBD@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern void CMergeConflict_ExecutePublisher(  IntPtr p0,  IntPtr p1) ;
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?MakeSQL@CMergeConflict@scdriver@@QAEXQADE@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="?MakeSQL@CMergeConflict@scdriver@@QAEXQADE@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern void CMergeConflict_MakeSQL(  IntPtr p0,  IntPtr p1,  byte p2) ;
 	  
@@ -152,28 +152,28 @@ namespace scdriverNative
 	internal  class CTableSynchronize: IDisposable 
 	{
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="??0CTableSynchronize@scdriver@@QAE@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="??0CTableSynchronize@scdriver@@QAE@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern void CTableSynchronize_ctor(  IntPtr p0) ;
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="??1CTableSynchronize@scdriver@@QAE@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="??1CTableSynchronize@scdriver@@QAE@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern void CTableSynchronize_dtor(  IntPtr p0) ;
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?get_class_size@CTableSynchronize@scdriver@@SGHXZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="?get_class_size@CTableSynchronize@scdriver@@SGHXZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern int CTableSynchronize_GetClassSize() ;
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?Synchronize@CTableSynchronize@scdriver@@QAE_NPAVCConnection@2@PBD111@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="?Synchronize@CTableSynchronize@scdriver@@QAE_NPAVCConnection@2@PBD111@Z", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		[return:System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 		private static extern bool CTableSynchronize_Synchronize(  IntPtr p0,  IntPtr p1,  IntPtr p2,  IntPtr p3,  IntPtr p4,  IntPtr p5) ;
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?ReadNextConflict@CTableSynchronize@scdriver@@QAEPAVCMergeConflict@2@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="?ReadNextConflict@CTableSynchronize@scdriver@@QAEPAVCMergeConflict@2@XZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern IntPtr CTableSynchronize_ReadNextConflict(  IntPtr p0) ;
 	  
-		[System.Runtime.InteropServices.DllImportAttribute("Scimore.Data.TelsaTo.dll", EntryPoint="?Commit@CTableSynchronize@scdriver@@QAEXXZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+		[System.Runtime.InteropServices.DllImportAttribute("Obbetec.Data.TelsaTo.dll", EntryPoint="?Commit@CTableSynchronize@scdriver@@QAEXXZ", CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
 		private static extern void CTableSynchronize_Commit(  IntPtr p0) ;
 	  
@@ -353,18 +353,18 @@ namespace Obbetec.Data.GarveDex
 	public class TypeConverter
 	{
 	  /// <summary>
-	  /// Returns SCIMORE defined string representation of type
+	  /// Returns Obbetec defined string representation of type
 	  /// </summary>
-	  /// <param name="type"> SCIMORE type</param>
-	  public static string GetScimoreDBType(ScimoreDbType type, int prec, int scale)
+	  /// <param name="type"> Obbetec type</param>
+	  public static string GetObbetecDBType(ObbetecDbType type, int prec, int scale)
 	  {
 		// A type with prec 10 and scale 2 formats as its enum name followed by (10,2). If only one
 		// of the two is nonzero, both are still printed, as in (5,0). Zero for both gives the bare
 		// enum name.
 		if (prec != 0 || scale != 0)
-		  return String.Format("{0}({1},{2})", Enum.GetName(typeof(ScimoreDbType), type), prec, scale);
+		  return String.Format("{0}({1},{2})", Enum.GetName(typeof(ObbetecDbType), type), prec, scale);
 		else
-		  return Enum.GetName(typeof(ScimoreDbType), type);        
+		  return Enum.GetName(typeof(ObbetecDbType), type);        
 	  }
 	  
 	  /// <summary>
@@ -537,7 +537,7 @@ namespace Obbetec.Data.GarveDex
 namespace Obbetec.Data.GarveDex
 {        
   /// <summary>
-  /// Small wrapper class used to store a reference to a ScimoreCommand instance.
+  /// Small wrapper class used to store a reference to a ObbetecCommand instance.
   /// </summary>
   internal class ConnectionWrapper
   {    
@@ -546,7 +546,7 @@ namespace Obbetec.Data.GarveDex
 	/// </summary>
 	public GCHandle command;    
 	
-	public ConnectionWrapper(ScimoreCommand _command)
+	public ConnectionWrapper(ObbetecCommand _command)
 	{
 	  GCHandle tmp = GCHandle.Alloc(_command);
 	  this.command = tmp;      
@@ -555,16 +555,16 @@ namespace Obbetec.Data.GarveDex
   }
 
 
-  public partial class ScimoreCommand : DbCommand, ICloneable
+  public partial class ObbetecCommand : DbCommand, ICloneable
   {
     /// <summary>
-    /// When calling ScimoreCommand.ExecuteAsynchronous() method, a reference to the window handle
+    /// When calling ObbetecCommand.ExecuteAsynchronous() method, a reference to the window handle
     /// must be provided. When the query execution is complete, the user will receive this message.   
     /// </summary>
     public static int WM_ASYNC_EXECUTE_DONE = 0x464;
 
     /// <summary>
-    /// When calling ScimoreCommand.ExecuteAsynchronous() method, a reference to the window handle
+    /// When calling ObbetecCommand.ExecuteAsynchronous() method, a reference to the window handle
     /// must be provided. When query execution fails, the user will receive this message.
     /// </summary>
     public static int WM_ASYNC_EXECUTE_ERROR = 0x465;
@@ -572,23 +572,23 @@ namespace Obbetec.Data.GarveDex
     /// <summary>
     /// Holds a reference to reader created either by ExecuteReader or ExecuteAsynchronous method.
     /// </summary>
-    private ScimoreDataReader activeReader;
+    private ObbetecDataReader activeReader;
     /// <summary>
     /// Refers to command builder object associated with this command.Default is null.
     /// </summary>
-    private ScimoreCommandBuilder builder;
+    private ObbetecCommandBuilder builder;
     /// <summary>
-    /// This holds the text in this ScimoreCommand.
+    /// This holds the text in this ObbetecCommand.
     /// </summary>
     private string commandText;
     /// <summary>
-    /// Holds a reference to the connection object in this ScimoreCommand.    
+    /// Holds a reference to the connection object in this ObbetecCommand.    
     /// </summary>
-    private ScimoreConnection connection;
+    private ObbetecConnection connection;
     /// <summary>
-    /// Holds a reference to the transaction object in this ScimoreCommand.
+    /// Holds a reference to the transaction object in this ObbetecCommand.
     /// </summary>
-    private ScimoreTransaction transaction;
+    private ObbetecTransaction transaction;
     /// <summary>
     /// This specifies how the CommandText is interpreted. The default is CommandType.Text.
     /// </summary>
@@ -596,7 +596,7 @@ namespace Obbetec.Data.GarveDex
     /// <summary>
     /// A collection of parameters relevant to a SQL statement or a stored procedure
     /// </summary>
-    private ScimoreParameterCollection parameters;
+    private ObbetecParameterCollection parameters;
     /// <summary>
 	/// Error message received on ASYNC query execution.
     /// </summary>
@@ -619,9 +619,9 @@ namespace Obbetec.Data.GarveDex
     private static extern bool PostMessage(int hWnd, int Msg, int wParam, int lParam);
 
     /// <summary>
-    /// Static ScimoreCommand constructor.
+    /// Static ObbetecCommand constructor.
     /// </summary>
-    static ScimoreCommand()
+    static ObbetecCommand()
     {
       // The static handle keeps the callback delegate reachable for as long as native code may
       // still call through its function pointer.
@@ -630,12 +630,12 @@ namespace Obbetec.Data.GarveDex
     }
 
     /// <summary>
-    /// Initializes a new instance of the ScimoreCommand class with the text of the query, a connection and transaction
+    /// Initializes a new instance of the ObbetecCommand class with the text of the query, a connection and transaction
     /// </summary>
     /// <param name="commandText">The text of the query.</param>
     /// <param name="connection">A connection to use for this command, which must lifetime of the command.</param>
     /// <param name="transaction">A transaction to use for this command, which must lifetime of the command.</param>
-    public ScimoreCommand(string commandText, ScimoreConnection connection, ScimoreTransaction transaction) 
+    public ObbetecCommand(string commandText, ObbetecConnection connection, ObbetecTransaction transaction) 
       : base() 
     {
       // If Init throws, the base command is disposed before the exception propagates, so a
@@ -654,11 +654,11 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Initializes a new instance of the ScimoreCommand class with the text of the query and a connection.
+	/// Initializes a new instance of the ObbetecCommand class with the text of the query and a connection.
 	/// </summary>
 	/// <param name="commandText">The text of the query</param>
 	/// <param name="connection">A connection to use for this command which must lifetime of the command </param>
-	public ScimoreCommand(string commandText, ScimoreConnection connection) 
+	public ObbetecCommand(string commandText, ObbetecConnection connection) 
       : base() 
     {
       bool success = false;
@@ -675,10 +675,10 @@ namespace Obbetec.Data.GarveDex
     }
 
     /// <summary>
-    /// Initializes a new instance of the ScimoreCommand class with the text of the query.
+    /// Initializes a new instance of the ObbetecCommand class with the text of the query.
     /// </summary>
     /// <param name="commandText">The text of the query</param>
-    public ScimoreCommand(string commandText) 
+    public ObbetecCommand(string commandText) 
       : base()  
     {
       bool success = false;
@@ -695,9 +695,9 @@ namespace Obbetec.Data.GarveDex
     }
 
     /// <summary>
-    /// Initializes a new instance of the ScimoreCommand class.
+    /// Initializes a new instance of the ObbetecCommand class.
     /// </summary>
-    public ScimoreCommand() 
+    public ObbetecCommand() 
       : base() 
     {
       bool success = false;
@@ -731,9 +731,9 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Gets or sets the ScimoreConnection used by this instance of the ScimoreCommand
+	/// Gets or sets the ObbetecConnection used by this instance of the ObbetecCommand
 	/// </summary>
-	public new ScimoreConnection Connection 
+	public new ObbetecConnection Connection 
 	{
 	  get 
 	  {
@@ -758,9 +758,9 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Gets or sets the System.Data.DataTransactions.ScimoreTransaction within which this System.Data.DataTransactions.ScimoreCommand object executes
+	/// Gets or sets the System.Data.DataTransactions.ObbetecTransaction within which this System.Data.DataTransactions.ObbetecCommand object executes
 	/// </summary>
-	public new ScimoreTransaction Transaction 
+	public new ObbetecTransaction Transaction 
 	{
 	  get 
 	  {
@@ -790,7 +790,7 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Gets or sets a value indicating how the System.Data.DataTransactions.ScimoreCommand.CommandText property is to be interpreted.
+	/// Gets or sets a value indicating how the System.Data.DataTransactions.ObbetecCommand.CommandText property is to be interpreted.
 	/// </summary>
 	public override CommandType CommandType
 	{
@@ -846,9 +846,9 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Gets the System.Data.DataTransactions.ScimoreParameterCollection.
+	/// Gets the System.Data.DataTransactions.ObbetecParameterCollection.
 	/// </summary>
-	public ScimoreParameterCollection Parameters
+	public ObbetecParameterCollection Parameters
 	{
 	  get 
 	  {
@@ -875,7 +875,7 @@ namespace Obbetec.Data.GarveDex
 	/// <summary>
 	/// Gets or sets reference to created reader.
 	/// </summary>
-	public ScimoreDataReader ActiveReader
+	public ObbetecDataReader ActiveReader
 	{
 	  set 
 	  {
@@ -919,11 +919,11 @@ namespace Obbetec.Data.GarveDex
 	}  
 
 	/// <summary>
-	/// Creates a new instance of a ScimoreParameter object.
+	/// Creates a new instance of a ObbetecParameter object.
 	/// </summary>        
-	public virtual ScimoreParameter CreateParameter()
+	public virtual ObbetecParameter CreateParameter()
 	{
-	  ScimoreParameter two = new ScimoreParameter();
+	  ObbetecParameter two = new ObbetecParameter();
 	  return two;
 	}
 	
@@ -936,7 +936,7 @@ namespace Obbetec.Data.GarveDex
 	  int recordsAffected;
 	  // _Execute(false) runs the query synchronously; RecordsAffected is read before CloseReader
 	  // closes and clears activeReader.
-	  ScimoreDataReader reader = _Execute(false);
+	  ObbetecDataReader reader = _Execute(false);
 
 	  recordsAffected = (int)reader.RecordsAffected;
 	  this.CloseReader();
@@ -950,7 +950,7 @@ namespace Obbetec.Data.GarveDex
 	/// </summary>
 	public override object ExecuteScalar() 
 	{
-	  ScimoreDataReader reader =_Execute(false);
+	  ObbetecDataReader reader =_Execute(false);
 
 	  object ret = null;
 	  // An empty result set gives null, not DBNull; only column 0 of the first row is read.
@@ -962,21 +962,21 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Sends the CommandText to the Connection object, and builds a ScimoreDataReader.
+	/// Sends the CommandText to the Connection object, and builds a ObbetecDataReader.
 	/// </summary>  
-	public virtual ScimoreDataReader ExecuteReader() 
+	public virtual ObbetecDataReader ExecuteReader() 
 	{
 	  return ExecuteReader(CommandBehavior.Default);
 	}	
 	
 	/// <summary>
-	/// Sends the CommandText to the Connection object, and builds a System.Data.DataTransactions.ScimoreDataReader.
+	/// Sends the CommandText to the Connection object, and builds a System.Data.DataTransactions.ObbetecDataReader.
 	/// </summary>
 	/// <returns>A data reader object</returns>        
-	public virtual ScimoreDataReader ExecuteReader(CommandBehavior behavior) 
+	public virtual ObbetecDataReader ExecuteReader(CommandBehavior behavior) 
 	{	 
 	  // Same synchronous path as ExecuteNonQuery; the reader stays open for the caller.
-	  ScimoreDataReader reader = _Execute(false);
+	  ObbetecDataReader reader = _Execute(false);
 	  return reader;
 	}
 
@@ -984,9 +984,9 @@ namespace Obbetec.Data.GarveDex
 	/// Executes an asynchronous query.
 	/// </summary>
 	/// <param name="windowHandle">The window handle of the main application's window.</param>        
-	public virtual ScimoreDataReader ExecuteAsynchronous(int windowHandle) 
+	public virtual ObbetecDataReader ExecuteAsynchronous(int windowHandle) 
 	{
-	  ScimoreDataReader reader;
+	  ObbetecDataReader reader;
 	  IntPtr user_data;
 	  
 	  // clear error message
@@ -1065,7 +1065,7 @@ namespace Obbetec.Data.GarveDex
 	/// Sets command builder
 	/// </summary>
 	/// <param name="_builder">command builder</param>
-	public void SetBuilder(ScimoreCommandBuilder _builder)
+	public void SetBuilder(ObbetecCommandBuilder _builder)
 	{
 	  this.builder = _builder;
 	}
@@ -1094,11 +1094,11 @@ namespace Obbetec.Data.GarveDex
 	/// <param name="commandText">The text of the query.</param>
 	/// <param name="connection">A connection to use for this command, which must lifetime of the command.</param>
 	/// <param name="transaction">A transaction to use for this command, which must lifetime of the command.</param>
-	private void Init(string commandText, ScimoreConnection connection, ScimoreTransaction transaction) 
+	private void Init(string commandText, ObbetecConnection connection, ObbetecTransaction transaction) 
 	{
 	  asyncErrorMessage = string.Empty;
 
-	  this.parameters = new ScimoreParameterCollection();      
+	  this.parameters = new ObbetecParameterCollection();      
 	  this.CommandText = commandText;
 	  // Goes through the Connection property rather than the field, so the new connection gets its
 	  // AddRef.
@@ -1138,7 +1138,7 @@ namespace Obbetec.Data.GarveDex
 		// Check if execution is complete
 		connection.sdkConnection.GetCompletionStatus();
 		// Update database name .. If USE statement is used
-		connection.sdkConnection.GetDatabase(connection.database, connection.username);
+		connection.sdkConnection.GetDatabase(ref connection.database, ref connection.username);
 
 		// The active reader created by _Execute(true) loads its field metadata only now that the
 		// query has completed.
@@ -1182,7 +1182,7 @@ namespace Obbetec.Data.GarveDex
 	  CConnection._ResetConnectionStateCallback(conn, CONNECTION_EVENT.CONNECTION_EVENT_QUERY_DONE);  
 
 	  // Handle query done event.		
-	  ScimoreCommand cmd = (ScimoreCommand)userData.Target;
+	  ObbetecCommand cmd = (ObbetecCommand)userData.Target;
 	  // Resets the callback first, so each registration fires only once, then queues QueryDone.
 	  // The queued delegate holds its own reference to the command, so freeing the handle
 	  // afterwards does not let the command be collected before QueryDone runs.
@@ -1230,18 +1230,176 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
+	/// Runs the command through a native CCommand and returns a reader over a native recordset.
+	/// Synchronously the reader comes back with its fields read and the output parameters filled;
+	/// asynchronously the connection is Executing and QueryDone finishes the reader.
+	/// </summary>
+	private ObbetecDataReader _Execute(bool async)
+	{
+	  CheckConnectionAndCommandText();
+	  // A command from PrepareInsertCommand writes this row's INSERT text first.
+	  if (builder != null)
+		builder.MakeInsert(this);
+
+	  CCommand sdkCommand = new CCommand();
+	  System.Collections.Generic.List<GCHandle> handles = new System.Collections.Generic.List<GCHandle>();
+	  System.Collections.Generic.List<IDisposable> strings = new System.Collections.Generic.List<IDisposable>();
+	  try
+	  {
+		if (commandType == CommandType.StoredProcedure)
+		  sdkCommand.PrepareProcedure(connection.sdkConnection, commandText);
+		else
+		  sdkCommand.PrepareText(connection.sdkConnection, commandText);
+
+		foreach (ObbetecParameter p in parameters)
+		{
+		  DBPARAMETER_DIRECTION direction = (DBPARAMETER_DIRECTION)p._Direction;
+		  DATA_TYPE type = (DATA_TYPE)p.ObbetecType;
+		  object value = p.Value;
+		  if (value == null || value is DBNull || p._Direction == ParameterDirection.Output
+			|| p._Direction == ParameterDirection.ReturnValue || p.ObbetecType == ObbetecDbType.Null)
+		  {
+			sdkCommand.AddParameter(p.ParameterName, direction, type);
+			continue;
+		  }
+
+		  GCHandle handle;
+		  int size = 0;
+		  switch (p.ObbetecType)
+		  {
+			case ObbetecDbType.SmallInt: handle = TypeConverter.ObjectToNativeShort(value, p.ParameterName); size = 2; break;
+			case ObbetecDbType.Int: handle = TypeConverter.ObjectToNativeInt(value, p.ParameterName); size = 4; break;
+			case ObbetecDbType.BigInt:
+			case ObbetecDbType.UniqueIdentifier: handle = TypeConverter.ObjectToNativeBigInt(value); size = 8; break;
+			case ObbetecDbType.Double:
+			case ObbetecDbType.DateTime: handle = TypeConverter.ObjectToNativeDouble(value); size = 8; break;
+			case ObbetecDbType.Float: handle = TypeConverter.ObjectToNativeFloat(value); size = 4; break;
+			case ObbetecDbType.Bit: handle = TypeConverter.ObjectToNativeBoolean(value); size = 1; break;
+			case ObbetecDbType.Blob: handle = TypeConverter.ObjectToNativeArray(value, ref size); break;
+			case ObbetecDbType.Guid: handle = TypeConverter.ObjectToNativeArray(((Guid)value).ToByteArray(), ref size); break;
+			case ObbetecDbType.Decimal:
+			case ObbetecDbType.Money:
+			case ObbetecDbType.SmallMoney: handle = TypeConverter.ObjectToNativeDouble(Convert.ToDouble(value)); size = 8; break;
+			case ObbetecDbType.Char:
+			case ObbetecDbType.Text:
+			{
+			  AnsiString ansi = new AnsiString(Convert.ToString(value));
+			  strings.Add(ansi);
+			  sdkCommand.AddParameter(p.ParameterName, direction, type, ansi.Value, System.Text.Encoding.Default.GetByteCount(Convert.ToString(value)) + 1);
+			  continue;
+			}
+			case ObbetecDbType.NVarChar:
+			case ObbetecDbType.NText:
+			{
+			  UnicodeString unicode = new UnicodeString(Convert.ToString(value));
+			  strings.Add(unicode);
+			  sdkCommand.AddParameter(p.ParameterName, direction, type, unicode.Value, (Convert.ToString(value).Length + 1) * 2);
+			  continue;
+			}
+			default:
+			  sdkCommand.AddParameter(p.ParameterName, direction, type);
+			  continue;
+		  }
+		  handles.Add(handle);
+		  sdkCommand.AddParameter(p.ParameterName, direction, type, handle.AddrOfPinnedObject(), size);
+		}
+
+		// QueryDone reads ActiveReader the moment an asynchronous query ends.
+		CRecordset recordset = new CRecordset();
+		ObbetecDataReader reader = new ObbetecDataReader(recordset, this);
+		ActiveReader = reader;
+		if (async)
+		  connection.ChangeState(ConnectionState.Executing);
+		try
+		{
+		  sdkCommand.Open(recordset);
+		}
+		catch
+		{
+		  if (async)
+			connection.ChangeState(ConnectionState.Open);
+		  reader.Close();
+		  throw;
+		}
+		if (async)
+		  return reader;
+
+		foreach (ObbetecParameter p in parameters)
+		{
+		  if (p._Direction == ParameterDirection.Output || p._Direction == ParameterDirection.InputOutput
+			|| p._Direction == ParameterDirection.ReturnValue)
+			p.Value = ReadParameter(sdkCommand, p.ParameterName);
+		}
+		connection.sdkConnection.GetDatabase(ref connection.database, ref connection.username);
+		reader.ReadFields();
+		return reader;
+	  }
+	  finally
+	  {
+		foreach (GCHandle handle in handles)
+		  handle.Free();
+		foreach (IDisposable str in strings)
+		  str.Dispose();
+		sdkCommand.Dispose();
+	  }
+	}
+
+	/// <summary>
+	/// Reads an output parameter after the run, decoded by the type the driver returns; a NULL
+	/// or unknown parameter gives DBNull. Decimal types carry their default scale: decimal 0,
+	/// money and smallmoney 4.
+	/// </summary>
+	private static object ReadParameter(CCommand sdkCommand, string name)
+	{
+	  DATA_TYPE type = 0;
+	  IntPtr data = Marshal.AllocHGlobal(8192);
+	  try
+	  {
+		if (!sdkCommand.GetParameter(name, ref type, data, 8192))
+		  return DBNull.Value;
+		switch ((ObbetecDbType)type)
+		{
+		  case ObbetecDbType.SmallInt: return Marshal.ReadInt16(data);
+		  case ObbetecDbType.Int: return Marshal.ReadInt32(data);
+		  case ObbetecDbType.BigInt:
+		  case ObbetecDbType.UniqueIdentifier: return Marshal.ReadInt64(data);
+		  case ObbetecDbType.Double: return Marshal.PtrToStructure(data, typeof(double));
+		  case ObbetecDbType.Float: return Marshal.PtrToStructure(data, typeof(float));
+		  case ObbetecDbType.DateTime: return DateTime.FromOADate((double)Marshal.PtrToStructure(data, typeof(double)));
+		  case ObbetecDbType.Char:
+		  case ObbetecDbType.Text: return Marshal.PtrToStringAnsi(data);
+		  case ObbetecDbType.NVarChar:
+		  case ObbetecDbType.NText: return Marshal.PtrToStringUni(data);
+		  case ObbetecDbType.Bit: return Marshal.ReadByte(data) != 0;
+		  case ObbetecDbType.Guid:
+			byte[] bytes = new byte[16];
+			Marshal.Copy(data, bytes, 0, 16);
+			return new Guid(bytes);
+		  case ObbetecDbType.Decimal: return new decimal(Marshal.ReadInt64(data));
+		  case ObbetecDbType.Money: return new decimal(Marshal.ReadInt64(data)) / 10000;
+		  case ObbetecDbType.SmallMoney: return new decimal(Marshal.ReadInt32(data)) / 10000;
+		  default: return DBNull.Value;
+		}
+	  }
+	  finally
+	  {
+		Marshal.FreeHGlobal(data);
+	  }
+	}
+
+	/// <summary>
 	/// The DbCommand.ExecuteReader overloads route here and run the same synchronous
 	/// _Execute(false) path.
 	/// </summary>
 	protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 	{
-	  ScimoreDataReader reader = this._Execute(false);
+	  ObbetecDataReader reader = this._Execute(false);
 	  return reader;
 	}
 
 	protected override DbParameter CreateDbParameter()
 	{
-	  DbParameter t = new ScimoreParameter();
+	  DbParameter t = new ObbetecParameter();
 	  return t;
 	}
 
@@ -1255,7 +1413,7 @@ namespace Obbetec.Data.GarveDex
 	  {
 		// Goes through the typed Connection property so reference counting still applies; a
 		// connection of another provider type fails the cast with InvalidCastException.
-		this.Connection = (ScimoreConnection)value;        
+		this.Connection = (ObbetecConnection)value;        
 	  }
 	}
 
@@ -1276,18 +1434,18 @@ namespace Obbetec.Data.GarveDex
 	  set
 	  {      
 		// Any transaction of another type fails the cast with InvalidCastException.
-		this.transaction = (ScimoreTransaction)value;
+		this.transaction = (ObbetecTransaction)value;
 	  }
 	}
 	
 	/// <summary>
 	/// Creates a new object that is a copy of the current command object.
 	/// </summary>
-	private ScimoreCommand Clone(ScimoreCommand obj) 
+	private ObbetecCommand Clone(ObbetecCommand obj) 
 	{
 		// MemberwiseClone makes a shallow copy, so the clone shares the same parameter collection,
 		// connection, transaction and active reader objects.
-		return (ScimoreCommand) obj.MemberwiseClone();		
+		return (ObbetecCommand) obj.MemberwiseClone();		
 	}
 	
 	/// <summary>
@@ -1300,9 +1458,9 @@ namespace Obbetec.Data.GarveDex
 	}
 	
 	/// <summary>
-	/// Releases the unmanaged resources used by the ScimoreCommand and optionally releases the managed resources
+	/// Releases the unmanaged resources used by the ObbetecCommand and optionally releases the managed resources
 	/// </summary>
-	/// <param name="disposing">If true, this method releases all resources held by any managed objects that this ScimoreCommand references.We set this argument to true.</param>
+	/// <param name="disposing">If true, this method releases all resources held by any managed objects that this ObbetecCommand references.We set this argument to true.</param>
 	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) 
 	{
 	  // The connection reference is released only when disposing; base.Dispose(true) sits in

@@ -19,6 +19,14 @@ namespace scdriverNative
     /// </summary>
     public enum DATA_TYPE { DATA_TYPE_STRING, DATA_TYPE_DATETIME, DATA_TYPE_SMALLSTRING, DATA_TYPE_INTEGER, DATA_TYPE_BINARY, DATA_TYPE_DATE, DATA_TYPE_FLOAT, DATA_TYPE_CURRENCY, DATA_TYPE_LARGEINT, DATA_TYPE_MEMO, DATA_TYPE_CHAR, DATA_TYPE_BOOL, DATA_TYPE_BYTE, DATA_TYPE_SMALLINT, DATA_TYPE_STRINGLIST, DATA_TYPE_BLOB, DATA_TYPE_REFLIST, DATA_TYPE_STATICREFERENCE, DATA_TYPE_DYNAMICREFERENCE, DATA_TYPE_ARRAY, DATA_TYPE_INT64, DATA_TYPE_WSTRING, CTRZ_DATA_TYPE}
 
+    public enum TRAN_ISOLATION_LEVEL { READ_COMMIT, REPEAT_READ, SERIALIZE }
+
+    public enum CONNECTION_EVENT { CONNECTION_EVENT_QUERY_DONE }
+
+    public enum CONNECTION_LANG { DQL = 0, SQL = 1 }
+
+    public enum DBPARAMETER_DIRECTION { INPUT = 1, OUTPUT = 2, INPUTOUTPUT = 3, RETURNVALUE = 6 }
+
     /// <summary>
     /// Holds a pointer to a native field descriptor and forwards each query to it. The wrapper
     /// never allocates or frees that pointer, so its lifetime follows whatever produced it, such as

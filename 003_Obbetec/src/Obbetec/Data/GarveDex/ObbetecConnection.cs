@@ -15,9 +15,6 @@ using System.Data.Common;
 using System.Transactions;
 using Obbetec.Data;
 
-using Obbetec.Data.TelsaTo;
-using Obbetec.Data.SynoBex;
-
 namespace Obbetec.Data.GarveDex
 {
 	/// <summary>
@@ -153,12 +150,11 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// The setter only stores the name. The native side sees it later, in GetExecutionPlan,
+        /// ChangeDatabase only stores the name. The native side sees it later, in GetExecutionPlan,
         /// ExportData and ImportData.
         /// </summary>
         public override String Database {
             get { String result = database; return result; }
-            set { database = value; }
         }
 
         public virtual String Username {
@@ -181,7 +177,6 @@ namespace Obbetec.Data.GarveDex
         /// </summary>
         public override int ConnectionTimeout {
             get { int result = timeout; return result; }
-            set { timeout = value; }
         }
 
         public virtual ConnectionLanguage Language {

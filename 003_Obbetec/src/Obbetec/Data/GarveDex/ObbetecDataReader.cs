@@ -137,7 +137,7 @@ namespace Obbetec.Data.GarveDex
 					dr[SchemaTableColumn.BaseColumnName] = df.BaseName;
 					// Resolves the table name through a separate query for each column, using the
 					// column's table ordinal as the system table id.
-					dr[SchemaTableColumn.BaseTableName] = GetBaseTableName(df.TableOrdinal);
+					dr[SchemaTableColumn.BaseTableName] = GetBaseTableName((long)df.TableOrdinal);
 					dr[SchemaTableColumn.ColumnName] = df.FieldName;
 					dr[SchemaTableColumn.ColumnOrdinal] = df.Ordinal;
 					dr[SchemaTableColumn.ColumnSize] = df.FieldSize;

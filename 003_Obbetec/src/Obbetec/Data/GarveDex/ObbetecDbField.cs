@@ -10,8 +10,6 @@ using System;
 
 namespace Obbetec.Data.GarveDex
 {
-    using scdriverNativeLibrary;
-
 	/// <summary>
 	/// <para>
 	/// Internal use only. Raised when a database type has no matching System.Type.
@@ -77,7 +75,7 @@ namespace Obbetec.Data.GarveDex
 		/// <summary>
 		/// Raw field information
 		/// </summary>
-		public scdriverNativeLibrary.scdriverNative.FIELD_INFO FieldInfo
+		public scdriverNative.FIELD_INFO FieldInfo
 		{
 			get
 			{
@@ -334,10 +332,10 @@ namespace Obbetec.Data.GarveDex
         {
             System.Type _type;
 
-            // Several server types share one .NET type: Char, VarChar, CharLarge and NVarChar map
-            // to string, BigInt and Identity map to Int64, and Decimal, SmallMoney and Money map
-            // to decimal. Null maps to DBNull, and Binary maps to System.Array rather than a
-            // concrete array type.
+            // Several server types share one .NET type: Char (VarChar), Text, NVarChar and NText
+            // map to string, BigInt and UniqueIdentifier map to Int64, and Decimal, SmallMoney and
+            // Money map to decimal. Null maps to DBNull, and Blob maps to System.Array rather than
+            // a concrete array type.
             switch (_obbetecDataType)
             {
                 case ObbetecDbType.Null:
@@ -358,16 +356,16 @@ namespace Obbetec.Data.GarveDex
                 case ObbetecDbType.Char:
                     _type = typeof(string);
                     break;
-                case ObbetecDbType.VarChar:
-                    _type = typeof(string);
-                    break;
-                case ObbetecDbType.Binary:
+                case ObbetecDbType.Blob:
                     _type = typeof(System.Array);
                     break;
                 case ObbetecDbType.DateTime:
                     _type = typeof(System.DateTime);
                     break;
-                case ObbetecDbType.CharLarge:
+                case ObbetecDbType.Text:
+                    _type = typeof(string);
+                    break;
+                case ObbetecDbType.NText:
                     _type = typeof(string);
                     break;
                 case ObbetecDbType.NVarChar:
@@ -379,7 +377,7 @@ namespace Obbetec.Data.GarveDex
                 case ObbetecDbType.BigInt:
                     _type = typeof(System.Int64);
                     break;
-                case ObbetecDbType.Identity:
+                case ObbetecDbType.UniqueIdentifier:
                     _type = typeof(System.Int64);
                     break;
                 case ObbetecDbType.Decimal:
@@ -391,7 +389,7 @@ namespace Obbetec.Data.GarveDex
                 case ObbetecDbType.Money:
                     _type = typeof(decimal);
                     break;
-                case ObbetecDbType.Boolean:
+                case ObbetecDbType.Bit:
                     _type = typeof(System.Boolean);
                     break;
                 default:

@@ -51,7 +51,7 @@ namespace Obbetec.Data.GarveDex
 		{
 			InternalConstruction(name, obbetecType);
 			_size = size;
-			_direction = direction;
+			Direction = direction;
 			_isNullable = isNullable;
 			_precision = precision;
 			_scale = scale;
@@ -266,7 +266,7 @@ namespace Obbetec.Data.GarveDex
 			this._value = null;
 			this._size = 0;
 			this._srcColumn = string.Empty;
-			this._direction = System.Data.ParameterDirection.Input;
+			this.Direction = System.Data.ParameterDirection.Input;
 			this._isNullable = false;
 			this._precision = 0;
 			this._scale = 0;
