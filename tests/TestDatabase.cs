@@ -24,12 +24,14 @@ namespace Obbetec.Data.Tests
 
         public static int Run(ObbetecConnection connection, string sql)
         {
-            return new ObbetecCommand(sql, connection).ExecuteNonQuery();
+            using (ObbetecCommand command = new ObbetecCommand(sql, connection))
+                return command.ExecuteNonQuery();
         }
 
         public static object Scalar(ObbetecConnection connection, string sql)
         {
-            return new ObbetecCommand(sql, connection).ExecuteScalar();
+            using (ObbetecCommand command = new ObbetecCommand(sql, connection))
+                return command.ExecuteScalar();
         }
 
         public void Dispose()
