@@ -1236,10 +1236,10 @@ namespace Obbetec.Data.GarveDex
 	/// </summary>
 	private ObbetecDataReader _Execute(bool async)
 	{
-	  CheckConnectionAndCommandText();
-	  // A command from PrepareInsertCommand writes this row's INSERT text first.
+	  // A command from PrepareInsertCommand writes this row's INSERT text first; it has none before.
 	  if (builder != null)
 		builder.MakeInsert(this);
+	  CheckConnectionAndCommandText();
 
 	  CCommand sdkCommand = new CCommand();
 	  System.Collections.Generic.List<GCHandle> handles = new System.Collections.Generic.List<GCHandle>();

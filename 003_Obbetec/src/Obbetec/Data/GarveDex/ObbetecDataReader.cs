@@ -134,6 +134,9 @@ namespace Obbetec.Data.GarveDex
 				{
 					dr = dt.NewRow();
 					dr[SchemaTableColumn.AllowDBNull] = df.IsNullable.ToString();
+					// Only ReadDbSchema sets BaseName, so on this path it comes from the catalog.
+					if (df.BaseName == null)
+						df.BaseName = GetBaseColumnName((long)df.TableOrdinal, df.Ordinal);
 					dr[SchemaTableColumn.BaseColumnName] = df.BaseName;
 					// Resolves the table name through a separate query for each column, using the
 					// column's table ordinal as the system table id.
@@ -215,6 +218,18 @@ namespace Obbetec.Data.GarveDex
 			ObbetecCommand cmd = new ObbetecCommand("SELECT name FROM system.systables WHERE id = " +
 				tableId, command.Connection);
 			return (string)cmd.ExecuteScalar();
+		}
+		/// <summary>
+		/// Looks up the name of column columnId of the system table tableId; null when there is none.
+		/// </summary>
+		private string GetBaseColumnName(long tableId, int columnId)
+		{
+			using (ObbetecCommand cmd = new ObbetecCommand("SELECT name FROM system.syscolumns WHERE table_id = @table AND id = @column", command.Connection))
+			{
+				cmd.Parameters.Add(new ObbetecParameter("table", tableId));
+				cmd.Parameters.Add(new ObbetecParameter("column", columnId));
+				return (string)cmd.ExecuteScalar();
+			}
 		}
 		/// <summary>
 		/// Guards every ordinal-based accessor; the valid range is 0 to FieldCount - 1, so before
