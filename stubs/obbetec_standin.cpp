@@ -1434,3 +1434,155 @@ EXPORT void CConnection_ShowDQL(Conn* c, const char* sql, char* buf, int n) {
     snprintf(buf, n, "%s", plan.c_str());
   });
 }
+
+// ---------------------------------------------------------------------------------------------
+// Bulk transfer: CSV (RFC 4180) with a header line; NULL is an empty unquoted field, a blob 0x hex
+// ---------------------------------------------------------------------------------------------
+typedef void (*BulkCallback)(int done, int total);
+struct Bulk {
+  int unused;
+};
+
+EXPORT int CBulkExportFile_size() { return sizeof(Bulk); }
+EXPORT void CBulkExportFile_ctor(Bulk*) {}
+EXPORT void CBulkExportFile_dtor(Bulk*) {}
+EXPORT int CBulkImportFile_size() { return sizeof(Bulk); }
+EXPORT void CBulkImportFile_ctor(Bulk*) {}
+EXPORT void CBulkImportFile_dtor(Bulk*) {}
+
+// The table's quoted name; a name given as catalog.table keeps its catalog.
+static std::string bulkTable(sqlite3* db, const char* table, const char* format) {
+  if (!format || lower(format) != "csv") fail(std::string("Unsupported format '") + (format ? format : "") + "'.");
+  std::string name = table ? table : "", cat = "main";
+  if (name.size() > 1 && name[0] == '[') name = name.substr(1, name.size() - 2);
+  size_t dot = name.find('.');
+  if (dot != std::string::npos) cat = name.substr(0, dot), name = name.substr(dot + 1);
+  if (lower(cat) != "main") fail("Catalog '" + cat + "' does not exist.");
+  Q q(db, "SELECT 1 FROM main.sqlite_master WHERE type = 'table' AND name = ?", {vText(name)});
+  if (!q.step()) fail("Table '" + name + "' does not exist.");
+  return "main." + quoteId(name);
+}
+
+static std::string csvQuote(const std::string& s) {
+  std::string out = "\"";
+  for (char ch : s) out += ch == '"' ? std::string("\"\"") : std::string(1, ch);
+  return out + "\"";
+}
+
+EXPORT void CBulkExportFile_Export(Bulk*, Conn* c, const char* table, const char* file, const char* format, BulkCallback cb) {
+  guarded([&] {
+    sqlite3* db = c->live();
+    std::string name = bulkTable(db, table, format);
+    Q count(db, "SELECT count(*) FROM " + name);
+    int total = count.step() ? (int)count.i(0) : 0, done = 0;
+    std::unique_ptr<FILE, int (*)(FILE*)> f(fopen(file ? file : "", "wb"), fclose);
+    if (!f) fail(std::string("Cannot write the file '") + (file ? file : "") + "'.");
+    Q q(db, "SELECT * FROM " + name);
+    int n = sqlite3_column_count(q.st);
+    std::string line;
+    for (int k = 0; k < n; k++) line += (k ? "," : "") + csvQuote(sqlite3_column_name(q.st, k));
+    fputs((line + "\r\n").c_str(), f.get());
+    while (q.step()) {
+      line.clear();
+      for (int k = 0; k < n; k++) {
+        Val v = columnVal(q.st, k);
+        if (k) line += ",";
+        if (v.t == SQLITE_TEXT) line += csvQuote(v.s);
+        else if (v.t == SQLITE_BLOB) {
+          line += "0x";
+          for (unsigned char b : v.s) { char hex[3]; snprintf(hex, 3, "%02X", b); line += hex; }
+        } else if (!v.null()) {
+          char buf[64];
+          if (v.t == SQLITE_FLOAT) snprintf(buf, sizeof buf, "%.17g", v.d);
+          else snprintf(buf, sizeof buf, "%lld", v.i);
+          line += buf;
+        }
+      }
+      fputs((line + "\r\n").c_str(), f.get());
+      if (cb) cb(++done, total);
+    }
+  });
+}
+
+struct CsvField {
+  std::string text;
+  bool quoted;
+};
+
+static std::vector<std::vector<CsvField>> parseCsv(const std::string& s) {
+  std::vector<std::vector<CsvField>> records;
+  std::vector<CsvField> rec;
+  size_t k = 0, n = s.size();
+  while (k < n) {
+    CsvField f = {"", false};
+    if (s[k] == '"') {
+      f.quoted = true;
+      for (k++; k < n; k++) {
+        if (s[k] == '"') {
+          if (k + 1 < n && s[k + 1] == '"') { f.text += '"'; k++; }
+          else { k++; break; }
+        } else f.text += s[k];
+      }
+    }
+    while (k < n && s[k] != ',' && s[k] != '\r' && s[k] != '\n') f.text += s[k++];
+    rec.push_back(f);
+    if (k < n && s[k] == ',') { k++; if (k == n) rec.push_back({"", false}); continue; }
+    if (k < n && s[k] == '\r') k++;
+    if (k < n && s[k] == '\n') k++;
+    records.push_back(rec);
+    rec.clear();
+  }
+  return records;
+}
+
+static Val csvValue(const CsvField& f) {
+  if (f.quoted) return vText(f.text);
+  if (f.text.empty()) return Val();
+  if (f.text.size() > 1 && f.text[0] == '0' && (f.text[1] == 'x' || f.text[1] == 'X')) {
+    std::string bytes;
+    for (size_t k = 2; k + 1 < f.text.size(); k += 2) bytes += (char)strtol(f.text.substr(k, 2).c_str(), nullptr, 16);
+    return vBlob(bytes);
+  }
+  char* end;
+  i64 i = strtoll(f.text.c_str(), &end, 10);
+  if (!*end) return vInt(i);
+  double d = strtod(f.text.c_str(), &end);
+  if (!*end) return vReal(d);
+  return vText(f.text);
+}
+
+EXPORT void CBulkImportFile_Import(Bulk*, Conn* c, const char* table, const char* file, const char* format, BulkCallback cb) {
+  guarded([&] {
+    sqlite3* db = c->live();
+    std::string name = bulkTable(db, table, format);
+    std::unique_ptr<FILE, int (*)(FILE*)> f(fopen(file ? file : "", "rb"), fclose);
+    if (!f) fail(std::string("Cannot read the file '") + (file ? file : "") + "'.");
+    std::string text;
+    char buf[65536];
+    size_t got;
+    while ((got = fread(buf, 1, sizeof buf, f.get())) > 0) text.append(buf, got);
+    std::vector<std::vector<CsvField>> records = parseCsv(text);
+    if (records.empty()) fail("The file has no header line.");
+    std::string cols, marks;
+    for (size_t k = 0; k < records[0].size(); k++) {
+      cols += (k ? "," : "") + quoteId(records[0][k].text);
+      marks += k ? ",?" : "?";
+    }
+    exec(db, "SAVEPOINT obbetec_import");
+    try {
+      Q ins(db, "INSERT INTO " + name + " (" + cols + ") VALUES (" + marks + ")");
+      for (size_t r = 1; r < records.size(); r++) {
+        sqlite3_reset(ins.st);
+        sqlite3_clear_bindings(ins.st);
+        for (size_t k = 0; k < records[r].size() && k < records[0].size(); k++) bindVal(ins.st, (int)k + 1, csvValue(records[r][k]));
+        ins.step();
+        if (cb) cb((int)r, (int)records.size() - 1);
+      }
+    } catch (...) {
+      exec(db, "ROLLBACK TO obbetec_import");
+      exec(db, "RELEASE obbetec_import");
+      throw;
+    }
+    exec(db, "RELEASE obbetec_import");
+  });
+}
