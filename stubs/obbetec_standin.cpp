@@ -1586,3 +1586,283 @@ EXPORT void CBulkImportFile_Import(Bulk*, Conn* c, const char* table, const char
     exec(db, "RELEASE obbetec_import");
   });
 }
+
+// ---------------------------------------------------------------------------------------------
+// Table synchronization: rows matched by primary key against a copy of the last synchronized
+// rows kept in the subscriber (<sub_table>$sync)
+// ---------------------------------------------------------------------------------------------
+struct Row {
+  bool present = false;
+  std::vector<Val> vals;
+  bool operator==(const Row& o) const { return present == o.present && (!present || vals == o.vals); }
+};
+
+struct Sync;
+struct Conflict {
+  Sync* sync;
+  std::vector<Val> key;
+  Row pub, sub, old;
+};
+
+struct Sync {
+  Conn pub;
+  Conn* sub = nullptr;
+  bool active = false;
+  std::string subTable, pubTable, copyTable;
+  std::vector<std::string> cols;
+  std::vector<size_t> keys;  // indexes into cols of the primary key
+  std::vector<std::unique_ptr<Conflict>> conflicts;
+  size_t next = 0;
+};
+
+static std::string literal(const Val& v) {
+  if (v.t == SQLITE_NULL) return "NULL";
+  if (v.t == SQLITE_INTEGER || v.t == SQLITE_FLOAT) {
+    char buf[64];
+    if (v.t == SQLITE_INTEGER) snprintf(buf, sizeof buf, "%lld", v.i);
+    else snprintf(buf, sizeof buf, "%.17g", v.d);
+    return buf;
+  }
+  if (v.t == SQLITE_BLOB) {
+    std::string out = "X'";
+    for (unsigned char b : v.s) { char hex[3]; snprintf(hex, 3, "%02X", b); out += hex; }
+    return out + "'";
+  }
+  std::string out = "'";
+  for (char ch : v.s) out += ch == '\'' ? std::string("''") : std::string(1, ch);
+  return out + "'";
+}
+
+static std::string keyText(const std::vector<Val>& key) {
+  std::string out;
+  for (auto& v : key) out += literal(v) + "\x1f";
+  return out;
+}
+
+static std::string whereKey(const Sync& s) {
+  std::string w;
+  for (size_t k = 0; k < s.keys.size(); k++) w += (k ? " AND " : "") + quoteId(s.cols[s.keys[k]]) + " IS ?";
+  return w;
+}
+
+static std::string colList(const Sync& s) {
+  std::string out;
+  for (size_t k = 0; k < s.cols.size(); k++) out += (k ? "," : "") + quoteId(s.cols[k]);
+  return out;
+}
+
+static Row readRow(sqlite3* db, const Sync& s, const std::string& table, const std::vector<Val>& key) {
+  Q q(db, "SELECT " + colList(s) + " FROM main." + quoteId(table) + " WHERE " + whereKey(s), key);
+  Row r;
+  if (q.step()) {
+    r.present = true;
+    for (size_t k = 0; k < s.cols.size(); k++) r.vals.push_back(columnVal(q.st, (int)k));
+  }
+  return r;
+}
+
+// Makes the row of key in table equal r (insert, update or delete).
+static void applyRow(sqlite3* db, const Sync& s, const std::string& table, const std::vector<Val>& key, const Row& r) {
+  std::string t = "main." + quoteId(table);
+  exec(db, "DELETE FROM " + t + " WHERE " + whereKey(s), key);
+  if (!r.present) return;
+  std::string marks;
+  for (size_t k = 0; k < s.cols.size(); k++) marks += k ? ",?" : "?";
+  exec(db, "INSERT INTO " + t + " (" + colList(s) + ") VALUES (" + marks + ")", r.vals);
+}
+
+static std::map<std::string, std::pair<std::vector<Val>, Row>> loadRows(sqlite3* db, const Sync& s, const std::string& table, const std::string& filter) {
+  std::map<std::string, std::pair<std::vector<Val>, Row>> out;
+  Q q(db, "SELECT " + colList(s) + " FROM main." + quoteId(table) + (filter.empty() ? "" : " WHERE " + filter));
+  while (q.step()) {
+    Row r;
+    r.present = true;
+    for (size_t k = 0; k < s.cols.size(); k++) r.vals.push_back(columnVal(q.st, (int)k));
+    std::vector<Val> key;
+    for (size_t k : s.keys) key.push_back(r.vals[k]);
+    out[keyText(key)] = {key, r};
+  }
+  return out;
+}
+
+static void endSync(Sync* s, bool commit) {
+  if (!s->active) return;
+  s->active = false;
+  if (s->sub && s->sub->db) {
+    if (!commit) sqlite3_exec(s->sub->db, "ROLLBACK TO obbetec_sync", nullptr, nullptr, nullptr);
+    sqlite3_exec(s->sub->db, "RELEASE obbetec_sync", nullptr, nullptr, nullptr);
+  }
+  if (s->pub.db) sqlite3_exec(s->pub.db, commit ? "COMMIT" : "ROLLBACK", nullptr, nullptr, nullptr);
+}
+
+EXPORT int CTableSynchronize_size() { return sizeof(Sync); }
+EXPORT void CTableSynchronize_ctor(Sync* s) { new (s) Sync(); }
+EXPORT void CTableSynchronize_dtor(Sync* s) {
+  endSync(s, false);
+  closeDb(&s->pub);
+  s->~Sync();
+}
+
+// The folder of the database a connection string names: "data source=" or a server's host.
+static std::string publisherFile(const std::string& cs) {
+  std::map<std::string, std::string> keys;
+  for (size_t a = 0; a <= cs.size();) {
+    size_t b = cs.find(';', a);
+    if (b == std::string::npos) b = cs.size();
+    std::string pair = cs.substr(a, b - a);
+    size_t eq = pair.find('=');
+    if (eq != std::string::npos) {
+      std::string k = lower(pair.substr(0, eq)), v = pair.substr(eq + 1);
+      k.erase(0, k.find_first_not_of(" \t"));
+      k.erase(k.find_last_not_of(" \t") + 1);
+      v.erase(0, v.find_first_not_of(" \t"));
+      v.erase(v.find_last_not_of(" \t") + 1);
+      keys[k] = v;
+    }
+    a = b + 1;
+  }
+  if (keys.count("data source")) {
+    std::string file = keys["data source"] + "/main.db";
+    if (!fileExists(file)) fail("No database found in " + keys["data source"] + ".");
+    return file;
+  }
+  std::string host = keys.count("host") ? keys["host"] : keys.count("server") ? keys["server"] : "";
+  if (host.empty()) fail("The publisher's connection string names no database.");
+  struct addrinfo* ai = nullptr;
+  if (getaddrinfo(host.c_str(), nullptr, nullptr, &ai) != 0) fail("Cannot reach the server at " + host + ".");
+  freeaddrinfo(ai);
+  const char* env = getenv("OBBETEC_SERVER_DATA");
+  std::string dir = env && *env ? env : tempDir() + "/obbetec-server";
+  makeDirs(dir);
+  return dir + "/main.db";
+}
+
+static void tableKeys(sqlite3* db, const std::string& table, std::vector<std::string>& cols, std::vector<size_t>& keys) {
+  std::vector<std::pair<i64, size_t>> pk;
+  Q q(db, "SELECT name, pk FROM pragma_table_info(?, 'main')", {vText(table)});
+  while (q.step()) {
+    if (q.i(1) > 0) pk.push_back({q.i(1), cols.size()});
+    cols.push_back(q.t(0));
+  }
+  if (cols.empty()) fail("Table '" + table + "' does not exist.");
+  if (pk.empty()) fail("Table '" + table + "' has no primary key.");
+  std::sort(pk.begin(), pk.end());
+  for (auto& p : pk) keys.push_back(p.second);
+}
+
+EXPORT bool CTableSynchronize_Synchronize(Sync* s, Conn* sub, const char* pubCs, const char* subTable, const char* pubTable, const char* filter) {
+  bool clean = false;
+  guarded([&] {
+    endSync(s, false);
+    s->conflicts.clear();
+    s->next = 0;
+    s->cols.clear();
+    s->keys.clear();
+    sqlite3* sdb = sub->live();
+    s->sub = sub;
+    s->subTable = subTable ? subTable : "";
+    s->pubTable = pubTable ? pubTable : "";
+    s->copyTable = s->subTable + "$sync";
+    std::string where = filter ? filter : "";
+    openDb(&s->pub, publisherFile(pubCs ? pubCs : ""), SQLITE_OPEN_READWRITE, 0);
+    sqlite3* pdb = s->pub.db;
+    tableKeys(sdb, s->subTable, s->cols, s->keys);
+    std::vector<std::string> pubCols;
+    std::vector<size_t> pubKeys;
+    tableKeys(pdb, s->pubTable, pubCols, pubKeys);
+    exec(sdb, "SAVEPOINT obbetec_sync");
+    s->active = true;
+    exec(pdb, "BEGIN IMMEDIATE");
+    exec(sdb, "CREATE TABLE IF NOT EXISTS main." + quoteId(s->copyTable) + " AS SELECT " + colList(*s) + " FROM main." + quoteId(s->subTable) + " WHERE 0");
+    refreshIds(sdb);
+    auto pubRows = loadRows(pdb, *s, s->pubTable, where);
+    auto subRows = loadRows(sdb, *s, s->subTable, where);
+    auto oldRows = loadRows(sdb, *s, s->copyTable, "");
+    std::map<std::string, std::vector<Val>> all;
+    for (auto* m : {&pubRows, &subRows, &oldRows})
+      for (auto& e : *m) all[e.first] = e.second.first;
+    for (auto& e : all) {
+      Row p = pubRows.count(e.first) ? pubRows[e.first].second : Row();
+      Row b = subRows.count(e.first) ? subRows[e.first].second : Row();
+      Row o = oldRows.count(e.first) ? oldRows[e.first].second : Row();
+      const std::vector<Val>& key = e.second;
+      if (p == b || b == o || p == o) {
+        const Row& agreed = p == b || b == o ? p : b;
+        if (!(agreed == b)) applyRow(sdb, *s, s->subTable, key, agreed);
+        if (!(agreed == p)) applyRow(pdb, *s, s->pubTable, key, agreed);
+        if (!(agreed == o)) applyRow(sdb, *s, s->copyTable, key, agreed);
+      } else {
+        s->conflicts.emplace_back(new Conflict{s, key, p, b, o});
+      }
+    }
+    clean = s->conflicts.empty();
+  });
+  return clean;
+}
+
+EXPORT Conflict* CTableSynchronize_ReadNextConflict(Sync* s) {
+  Conflict* c = nullptr;
+  guarded([&] {
+    if (s->next < s->conflicts.size()) c = s->conflicts[s->next++].get();
+  });
+  return c;
+}
+
+EXPORT void CTableSynchronize_Commit(Sync* s) {
+  guarded([&] {
+    if (!s->active) fail("Nothing has been synchronized.");
+    endSync(s, true);
+  });
+}
+
+// The SQL that makes the publisher's row equal one version: NEW_PUB_ROW 2, NEW_SUB_ROW 1,
+// OLD_SUB_ROW 0.
+EXPORT void CMergeConflict_MakeSQL(Conflict* c, char* buf, unsigned char version) {
+  buf[0] = 0;
+  guarded([&] {
+    const Sync& s = *c->sync;
+    const Row* r = version == 2 ? &c->pub : version == 1 ? &c->sub : version == 0 ? &c->old : nullptr;
+    if (!r) return;
+    std::string t = quoteId(s.pubTable), where, sql;
+    for (size_t k = 0; k < s.keys.size(); k++)
+      where += (k ? " AND " : "") + quoteId(s.cols[s.keys[k]]) + " = " + literal(c->key[k]);
+    if (!r->present) {
+      sql = "DELETE FROM " + t + " WHERE " + where;
+    } else if (c->pub.present) {
+      std::string set;
+      for (size_t k = 0; k < s.cols.size(); k++) set += (k ? ", " : "") + quoteId(s.cols[k]) + " = " + literal(r->vals[k]);
+      sql = "UPDATE " + t + " SET " + set + " WHERE " + where;
+    } else {
+      std::string vals;
+      for (size_t k = 0; k < s.cols.size(); k++) vals += (k ? ", " : "") + literal(r->vals[k]);
+      sql = "INSERT INTO " + t + " (" + colList(s) + ") VALUES (" + vals + ")";
+    }
+    snprintf(buf, 8192, "%s", sql.c_str());
+  });
+}
+
+EXPORT void CMergeConflict_ExecutePublisher(Conflict* c, const char* sql) {
+  guarded([&] {
+    if (!c->sync->active) fail("The synchronization has ended.");
+    Vars vars;
+    runBatch(&c->sync->pub, sql ? sql : "", vars, nullptr);
+  });
+}
+
+// AUTO 2: the publisher's row wins; REVERT 3: the subscriber's row wins; CUSTOM 1: the
+// publisher's row as it now stands goes to the subscriber.
+EXPORT void CMergeConflict_Resolve(Conflict* c, int type) {
+  guarded([&] {
+    Sync& s = *c->sync;
+    if (!s.active) fail("The synchronization has ended.");
+    sqlite3* sdb = s.sub->live();
+    Row winner;
+    if (type == 2) winner = c->pub;
+    else if (type == 3) winner = c->sub;
+    else if (type == 1) winner = readRow(s.pub.db, s, s.pubTable, c->key);
+    else fail("Unknown merge type " + std::to_string(type) + ".");
+    applyRow(sdb, s, s.subTable, c->key, winner);
+    applyRow(s.pub.db, s, s.pubTable, c->key, winner);
+    applyRow(sdb, s, s.copyTable, c->key, winner);
+  });
+}
