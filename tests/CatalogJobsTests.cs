@@ -15,6 +15,18 @@ namespace Obbetec.Data.Tests
 
         static DataRow[] Rows(DataTable t, string filter) { return t.Select(filter); }
 
+        /// <summary>Fills the rows 'one' and 'two', renames the first, deletes the second and adds 'three'.</summary>
+        static DataRow FillAndChange(ObbetecDataAdapter adapter, DataTable table)
+        {
+            adapter.Fill(table);
+            table.Rows[0]["name"] = "first";
+            table.Rows[1].Delete();
+            DataRow added = table.NewRow();
+            added["name"] = "three";
+            table.Rows.Add(added);
+            return added;
+        }
+
         [Fact]
         public void SchemaCollections()
         {
@@ -114,12 +126,7 @@ namespace Obbetec.Data.Tests
                     "INSERT INTO item (name, qty) VALUES ('one', 1); INSERT INTO item (name, qty) VALUES ('two', 2)");
                 ObbetecDataAdapter adapter = new ObbetecDataAdapter("SELECT id, name, qty FROM item", c);
                 DataTable table = new DataTable();
-                adapter.Fill(table);
-                table.Rows[0]["name"] = "first";
-                table.Rows[1].Delete();
-                DataRow added = table.NewRow();
-                added["name"] = "three";
-                table.Rows.Add(added);
+                DataRow added = FillAndChange(adapter, table);
                 adapter.Update(table);
 
                 Assert.Equal(TestDatabase.Scalar(c, "SELECT id FROM item WHERE name = 'three'"), added["id"]);
@@ -146,12 +153,7 @@ namespace Obbetec.Data.Tests
                 Assert.Contains("WHERE", adapter.DeleteCommand.CommandText);
 
                 DataTable table = new DataTable();
-                adapter.Fill(table);
-                table.Rows[0]["name"] = "first";
-                table.Rows[1].Delete();
-                DataRow added = table.NewRow();
-                added["name"] = "three";
-                table.Rows.Add(added);
+                FillAndChange(adapter, table);
                 Assert.Equal(3, adapter.Update(table));
                 Assert.Equal("first,three", TestDatabase.Scalar(c, "SELECT group_concat(name) FROM (SELECT name FROM item ORDER BY id)"));
             }
