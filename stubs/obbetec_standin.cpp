@@ -289,6 +289,13 @@ static void exec(sqlite3* db, const std::string& sql, std::vector<Val> args = {}
   while (q.step()) {}
 }
 
+static std::string hex(const std::string& bytes) {
+  std::string out;
+  char buf[3];
+  for (unsigned char b : bytes) { snprintf(buf, 3, "%02X", b); out += buf; }
+  return out;
+}
+
 static std::string quoteId(const std::string& s) {
   std::string out = "\"";
   for (char c : s) out += c == '"' ? std::string("\"\"") : std::string(1, c);
@@ -431,6 +438,18 @@ static void makeDirs(const std::string& path) {
     if (k == path.size() || path[k] == '/') mkdir(path.substr(0, k).c_str(), 0755);
 }
 
+// The file that stands for the server's database: the host must resolve; the folder is
+// $OBBETEC_SERVER_DATA, or obbetec-server in the temp folder.
+static std::string serverDatabase(const std::string& host, const std::string& where) {
+  struct addrinfo* ai = nullptr;
+  if (host.empty() || getaddrinfo(host.c_str(), nullptr, nullptr, &ai) != 0) fail("Cannot reach the server at " + where + ".");
+  freeaddrinfo(ai);
+  const char* env = getenv("OBBETEC_SERVER_DATA");
+  std::string dir = env && *env ? env : tempDir() + "/obbetec-server";
+  makeDirs(dir);
+  return dir + "/main.db";
+}
+
 static bool fileExists(const std::string& p) {
   struct stat st;
   return stat(p.c_str(), &st) == 0;
@@ -467,22 +486,17 @@ static void refreshSystem(sqlite3* db) {
     exec(db, "INSERT INTO system.systables VALUES (?, ?, 1, ?, ?)", {vInt(id), vText(name), vInt(name.find('$') != std::string::npos ? 3 : 1), vInt(id)});
     std::map<std::string, int> cids;
     std::vector<std::pair<int, int>> pk;  // (order in key, cid)
-    int npk = 0;
-    bool intPk = false;
     {
-      Q q(db, "SELECT cid, name, type, \"notnull\", dflt_value, pk FROM pragma_table_info(?, 'main')", {vText(name)});
+      // A single INTEGER PRIMARY KEY is the rowid: uniqueidentifier.
+      Q q(db, "SELECT cid, name, type, \"notnull\", dflt_value, pk, (SELECT count(*) FROM pragma_table_info(?1, 'main') WHERE pk > 0) "
+              "FROM pragma_table_info(?1, 'main')", {vText(name)});
       while (q.step()) {
         int cid = (int)q.i(0);
         cids[lower(q.t(1))] = cid;
-        if (q.i(5) > 0) { pk.push_back({(int)q.i(5), cid}); npk++; intPk = upper(q.t(2)) == "INTEGER"; }
-      }
-    }
-    {
-      Q q(db, "SELECT cid, name, type, \"notnull\", dflt_value, pk FROM pragma_table_info(?, 'main')", {vText(name)});
-      while (q.step()) {
-        int type = (q.i(5) > 0 && npk == 1 && intPk) ? T_UNIQUEID : typeFromName(q.t(2));
+        if (q.i(5) > 0) pk.push_back({(int)q.i(5), cid});
+        int type = q.i(5) > 0 && q.i(6) == 1 && upper(q.t(2)) == "INTEGER" ? T_UNIQUEID : typeFromName(q.t(2));
         exec(db, "INSERT INTO system.syscolumns VALUES (?, ?, ?, ?, ?, ?, ?, -1, '')",
-             {vInt(q.i(0)), vInt(id), vText(q.t(1)), vInt(q.i(0)), vInt(type ? type : T_VARCHAR), vInt(q.i(3) == 0), vText(q.t(4))});
+             {vInt(cid), vInt(id), vText(q.t(1)), vInt(cid), vInt(type ? type : T_VARCHAR), vInt(q.i(3) == 0), vText(q.t(4))});
       }
     }
     std::sort(pk.begin(), pk.end());
@@ -1031,15 +1045,10 @@ EXPORT void CConnection_Version(Conn*, char* buf, int n) {
 
 EXPORT void CConnection_Connect(Conn* c, const char* host, int port, int instance) {
   guarded([&] {
-    struct addrinfo* ai = nullptr;
-    if (!host || getaddrinfo(host, nullptr, nullptr, &ai) != 0)
-      fail(std::string("Cannot reach the server at ") + (host ? host : "") + ":" + std::to_string(port) + " (instance " + std::to_string(instance) + ").");
-    freeaddrinfo(ai);
-    const char* env = getenv("OBBETEC_SERVER_DATA");
-    std::string dir = env && *env ? env : tempDir() + "/obbetec-server";
-    makeDirs(dir);
+    std::string h = host ? host : "";
+    std::string file = serverDatabase(h, h + ":" + std::to_string(port) + " (instance " + std::to_string(instance) + ")");
     closeConn(c);
-    openDb(c, dir + "/main.db", SQLITE_OPEN_READWRITE | SQLITE_OPEN_CREATE, 0);
+    openDb(c, file, SQLITE_OPEN_READWRITE | SQLITE_OPEN_CREATE, 0);
   });
 }
 
@@ -1379,8 +1388,7 @@ EXPORT char CCommand_GetParameter(Command* cmd, const char* name, int* type, voi
     *type = v.type ? v.type : typeFromValue(v.val);
     if (v.val.null()) return;
     // Decimal types travel with their default scale: decimal 0, money and smallmoney 4.
-    int prec = 0, scale = 0;
-    typeFromName(*type == T_MONEY ? "money" : *type == T_SMALLMONEY ? "smallmoney" : *type == T_DECIMAL ? "decimal" : "", &prec, &scale);
+    int prec = *type == T_SMALLMONEY ? 9 : 18, scale = *type == T_MONEY || *type == T_SMALLMONEY ? 4 : 0;
     std::string bytes = encode(v.val, *type, prec, scale);
     memcpy(data, bytes.data(), std::min((int)bytes.size(), size));
     ok = true;
@@ -1488,10 +1496,8 @@ EXPORT void CBulkExportFile_Export(Bulk*, Conn* c, const char* table, const char
         Val v = columnVal(q.st, k);
         if (k) line += ",";
         if (v.t == SQLITE_TEXT) line += csvQuote(v.s);
-        else if (v.t == SQLITE_BLOB) {
-          line += "0x";
-          for (unsigned char b : v.s) { char hex[3]; snprintf(hex, 3, "%02X", b); line += hex; }
-        } else if (!v.null()) {
+        else if (v.t == SQLITE_BLOB) line += "0x" + hex(v.s);
+        else if (!v.null()) {
           char buf[64];
           if (v.t == SQLITE_FLOAT) snprintf(buf, sizeof buf, "%.17g", v.d);
           else snprintf(buf, sizeof buf, "%lld", v.i);
@@ -1623,11 +1629,7 @@ static std::string literal(const Val& v) {
     else snprintf(buf, sizeof buf, "%.17g", v.d);
     return buf;
   }
-  if (v.t == SQLITE_BLOB) {
-    std::string out = "X'";
-    for (unsigned char b : v.s) { char hex[3]; snprintf(hex, 3, "%02X", b); out += hex; }
-    return out + "'";
-  }
+  if (v.t == SQLITE_BLOB) return "X'" + hex(v.s) + "'";
   std::string out = "'";
   for (char ch : v.s) out += ch == '\'' ? std::string("''") : std::string(1, ch);
   return out + "'";
@@ -1728,13 +1730,7 @@ static std::string publisherFile(const std::string& cs) {
   }
   std::string host = keys.count("host") ? keys["host"] : keys.count("server") ? keys["server"] : "";
   if (host.empty()) fail("The publisher's connection string names no database.");
-  struct addrinfo* ai = nullptr;
-  if (getaddrinfo(host.c_str(), nullptr, nullptr, &ai) != 0) fail("Cannot reach the server at " + host + ".");
-  freeaddrinfo(ai);
-  const char* env = getenv("OBBETEC_SERVER_DATA");
-  std::string dir = env && *env ? env : tempDir() + "/obbetec-server";
-  makeDirs(dir);
-  return dir + "/main.db";
+  return serverDatabase(host, host);
 }
 
 static void tableKeys(sqlite3* db, const std::string& table, std::vector<std::string>& cols, std::vector<size_t>& keys) {
