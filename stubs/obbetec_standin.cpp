@@ -613,7 +613,7 @@ static size_t skipSpace(const std::vector<Tok>& t, size_t k) {
 
 static bool isStatementWord(const Tok& t) {
   static const char* words[] = {"SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "USE", "CREATE", "DROP", "ALTER",
-                                "WITH", "BEGIN", "COMMIT", "ROLLBACK", "PRAGMA", "REPLACE", "EXPLAIN", "VACUUM", "ANALYZE", "END"};
+                                "WITH", "BEGIN", "COMMIT", "ROLLBACK", "PRAGMA", "REPLACE", "EXPLAIN", "VACUUM", "ANALYZE"};
   for (auto w : words)
     if (isWord(t, w)) return true;
   return false;

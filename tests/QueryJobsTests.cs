@@ -137,7 +137,7 @@ namespace Obbetec.Data.Tests
         {
             using (TestDatabase db = new TestDatabase())
             {
-                ObbetecCommand cmd = new ObbetecCommand("DECLARE @x int SET @x = @a * 2 SET @io = @io + 1; SET @s = 'done'", db.Open());
+                ObbetecCommand cmd = new ObbetecCommand("DECLARE @x int SET @x = CASE WHEN @a > 0 THEN @a * 2 ELSE 0 END SET @io = @io + 1; SET @s = 'done'", db.Open());
                 cmd.Parameters.Add(new ObbetecParameter("a", 21));
                 ObbetecParameter x = cmd.Parameters.Add(new ObbetecParameter("x", ObbetecDbType.Int) { Direction = ParameterDirection.Output });
                 ObbetecParameter io = cmd.Parameters.Add(new ObbetecParameter("io", ObbetecDbType.Int) { Direction = ParameterDirection.InputOutput, Value = 5 });
