@@ -28,14 +28,16 @@ namespace Obbetec.Data.Tests
 
         const string Slow = "WITH RECURSIVE r(n) AS (SELECT 1 UNION ALL SELECT n + 1 FROM r WHERE n < {0}) SELECT count(*) AS total FROM r";
 
-        /// <summary>Plays the window: waits for the next message posted to hwnd.</summary>
-        static int WaitForMessage(int hwnd)
+        /// <summary>Plays the window: waits for the next message posted to hwnd, doing whileWaiting meanwhile.</summary>
+        static int WaitForMessage(int hwnd, Action whileWaiting = null)
         {
             Stopwatch watch = Stopwatch.StartNew();
             MSG msg;
             while (!PeekMessage(out msg, (IntPtr)hwnd, 0, 0, 1))
             {
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "no message reached the window");
+                if (whileWaiting != null)
+                    whileWaiting();
                 Thread.Sleep(10);
             }
             return (int)msg.message;
@@ -85,9 +87,7 @@ namespace Obbetec.Data.Tests
                 ObbetecCommand cmd = new ObbetecCommand(string.Format(Slow, 500000000), c);
                 cmd.Cancel();
                 cmd.ExecuteAsynchronous(103);
-                Thread.Sleep(200);
-                cmd.Cancel();
-                Assert.Equal(ObbetecCommand.WM_ASYNC_EXECUTE_ERROR, WaitForMessage(103));
+                Assert.Equal(ObbetecCommand.WM_ASYNC_EXECUTE_ERROR, WaitForMessage(103, cmd.Cancel));
                 Assert.Contains("interrupt", cmd.AsyncErrorMessage);
                 Assert.Equal(1L, TestDatabase.Scalar(c, "SELECT 1"));
             }
