@@ -1283,17 +1283,19 @@ namespace Obbetec.Data.GarveDex
 			case ObbetecDbType.Char:
 			case ObbetecDbType.Text:
 			{
-			  AnsiString ansi = new AnsiString(Convert.ToString(value));
+			  string text = Convert.ToString(value);
+			  AnsiString ansi = new AnsiString(text);
 			  strings.Add(ansi);
-			  sdkCommand.AddParameter(p.ParameterName, direction, type, ansi.Value, System.Text.Encoding.Default.GetByteCount(Convert.ToString(value)) + 1);
+			  sdkCommand.AddParameter(p.ParameterName, direction, type, ansi.Value, System.Text.Encoding.Default.GetByteCount(text) + 1);
 			  continue;
 			}
 			case ObbetecDbType.NVarChar:
 			case ObbetecDbType.NText:
 			{
-			  UnicodeString unicode = new UnicodeString(Convert.ToString(value));
+			  string text = Convert.ToString(value);
+			  UnicodeString unicode = new UnicodeString(text);
 			  strings.Add(unicode);
-			  sdkCommand.AddParameter(p.ParameterName, direction, type, unicode.Value, (Convert.ToString(value).Length + 1) * 2);
+			  sdkCommand.AddParameter(p.ParameterName, direction, type, unicode.Value, (text.Length + 1) * 2);
 			  continue;
 			}
 			default:
