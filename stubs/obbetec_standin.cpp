@@ -1,8 +1,11 @@
 // STAND-IN: a small replacement for the ObbetecDB native driver (Obbetec.Data.TelsaTo.dll), the
 // database server/engine behind it and the two Windows libraries the provider calls (kernel32
-// LoadLibrary, user32 PostMessage/PeekMessage). It is not the real driver: every SQL job is handed
-// to SQLite, as shared/standin.md sets out. Mono reaches these plain C names through the dllmap in
-// Obbetec.Data.GarveDex.dll.config.
+// LoadLibrary, user32 PostMessage/PeekMessage). It is not the real driver: its entry points hand
+// every SQL job to SQLite. An embedded database is the file main.db in the folder the connection
+// names, shared or locked by obbetec.lock; a server's database is main.db in $OBBETEC_SERVER_DATA
+// (default: obbetec-server in the temp folder). LoadLibrary opens the library with dlopen, and the
+// user32 calls keep a queue of posted messages. Mono reaches these plain C names through the dllmap
+// in Obbetec.Data.GarveDex.dll.config.
 #include <sqlite3.h>
 #include <dlfcn.h>
 #include <fcntl.h>
