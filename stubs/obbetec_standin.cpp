@@ -305,6 +305,20 @@ static std::string quoteId(const std::string& s) {
   return out + "\"";
 }
 
+static std::string literal(const Val& v) {
+  if (v.t == SQLITE_NULL) return "NULL";
+  if (v.t == SQLITE_INTEGER || v.t == SQLITE_FLOAT) {
+    char buf[64];
+    if (v.t == SQLITE_INTEGER) snprintf(buf, sizeof buf, "%lld", v.i);
+    else snprintf(buf, sizeof buf, "%.17g", v.d);
+    return buf;
+  }
+  if (v.t == SQLITE_BLOB) return "X'" + hex(v.s) + "'";
+  std::string out = "'";
+  for (char ch : v.s) out += ch == '\'' ? std::string("''") : std::string(1, ch);
+  return out + "'";
+}
+
 static const char* OBJECTS = "main.\"obbetec$objects\"";
 
 // ---------------------------------------------------------------------------------------------
@@ -471,6 +485,22 @@ static uint64_t tableId(sqlite3* db, const std::string& dbName, const std::strin
   return ~0ULL;
 }
 
+// A procedure's stored parameter list, "name type[ OUTPUT];...", as (name, type text) pairs.
+static std::vector<std::pair<std::string, std::string>> splitParams(const std::string& ps) {
+  std::vector<std::pair<std::string, std::string>> out;
+  for (size_t a = 0; a < ps.size();) {
+    size_t b = ps.find(';', a);
+    std::string one = ps.substr(a, b - a);
+    size_t sp = one.find(' ');
+    out.push_back({one.substr(0, sp), sp == std::string::npos ? "" : one.substr(sp + 1)});
+    a = b == std::string::npos ? ps.size() : b + 1;
+  }
+  return out;
+}
+
+// A single INTEGER PRIMARY KEY is the rowid: uniqueidentifier.
+static bool isRowidKey(i64 pk, i64 keyCount, const std::string& decl) { return pk > 0 && keyCount == 1 && upper(decl) == "INTEGER"; }
+
 // Rebuilds the system catalog from SQLite's own schema.
 static void refreshSystem(sqlite3* db) {
   refreshIds(db);
@@ -490,14 +520,13 @@ static void refreshSystem(sqlite3* db) {
     std::map<std::string, int> cids;
     std::vector<std::pair<int, int>> pk;  // (order in key, cid)
     {
-      // A single INTEGER PRIMARY KEY is the rowid: uniqueidentifier.
       Q q(db, "SELECT cid, name, type, \"notnull\", dflt_value, pk, (SELECT count(*) FROM pragma_table_info(?1, 'main') WHERE pk > 0) "
               "FROM pragma_table_info(?1, 'main')", {vText(name)});
       while (q.step()) {
         int cid = (int)q.i(0);
         cids[lower(q.t(1))] = cid;
         if (q.i(5) > 0) pk.push_back({(int)q.i(5), cid});
-        int type = q.i(5) > 0 && q.i(6) == 1 && upper(q.t(2)) == "INTEGER" ? T_UNIQUEID : typeFromName(q.t(2));
+        int type = isRowidKey(q.i(5), q.i(6), q.t(2)) ? T_UNIQUEID : typeFromName(q.t(2));
         exec(db, "INSERT INTO system.syscolumns VALUES (?, ?, ?, ?, ?, ?, ?, -1, '')",
              {vInt(cid), vInt(id), vText(q.t(1)), vInt(cid), vInt(type ? type : T_VARCHAR), vInt(q.i(3) == 0), vText(q.t(4))});
       }
@@ -537,19 +566,12 @@ static void refreshSystem(sqlite3* db) {
   Q q(db, std::string("SELECT id, name, params FROM ") + OBJECTS + " WHERE kind='P'");
   while (q.step()) {
     exec(db, "INSERT INTO system.sysprocedures VALUES (?, ?, 1)", {vInt(q.i(0)), vText(q.t(1))});
-    // params: name type OUT; ...
-    std::string ps = q.t(2);
     int pos = 0;
-    for (size_t a = 0; a < ps.size();) {
-      size_t b = ps.find(';', a);
-      std::string one = ps.substr(a, b - a);
-      char pname[256] = "", ptype[256] = "";
-      sscanf(one.c_str(), "%255s %255s", pname, ptype);
-      int type = typeFromName(ptype);
+    for (auto& p : splitParams(q.t(2))) {
+      int type = typeFromName(p.second);
       exec(db, "INSERT INTO system.syscolumns VALUES (?, ?, ?, ?, ?, 1, '', -1, '')",
-           {vInt(pos), vInt(q.i(0)), vText(pname), vInt(pos), vInt(type ? type : T_VARCHAR)});
+           {vInt(pos), vInt(q.i(0)), vText(p.first), vInt(pos), vInt(type ? type : T_VARCHAR)});
       pos++;
-      a = b == std::string::npos ? ps.size() : b + 1;
     }
   }
 }
@@ -749,7 +771,7 @@ static void typeColumns(sqlite3* db, Result& r) {
       if (q.step()) {
         col.id = (int)q.i(0);
         if (q.i(2) > 0) col.mask = 4;
-        if (q.i(2) > 0 && q.i(3) == 1 && upper(q.t(1)) == "INTEGER") col.type = T_UNIQUEID;
+        if (isRowidKey(q.i(2), q.i(3), q.t(1))) col.type = T_UNIQUEID;
       }
       col.tableId = tableId(db, col.db, col.table);
       col.userTable = col.db == "main" && col.tableId >= 20 && col.table.find('$') == std::string::npos;
@@ -770,14 +792,7 @@ struct Proc {
 static bool findProc(sqlite3* db, const std::string& name, Proc& p) {
   Q q(db, std::string("SELECT params, body FROM ") + OBJECTS + " WHERE kind='P' AND lower(name)=lower(?)", {vText(name)});
   if (!q.step()) return false;
-  std::string ps = q.t(0);
-  for (size_t a = 0; a < ps.size();) {
-    size_t b = ps.find(';', a);
-    std::string one = ps.substr(a, b - a);
-    size_t sp = one.find(' ');
-    p.params.push_back({one.substr(0, sp), sp == std::string::npos ? "" : one.substr(sp + 1)});
-    a = b == std::string::npos ? ps.size() : b + 1;
-  }
+  p.params = splitParams(q.t(0));
   p.body = q.t(1);
   return true;
 }
@@ -1474,12 +1489,6 @@ static std::string bulkTable(sqlite3* db, const char* table, const char* format)
   return "main." + quoteId(name);
 }
 
-static std::string csvQuote(const std::string& s) {
-  std::string out = "\"";
-  for (char ch : s) out += ch == '"' ? std::string("\"\"") : std::string(1, ch);
-  return out + "\"";
-}
-
 EXPORT void CBulkExportFile_Export(Bulk*, Conn* c, const char* table, const char* file, const char* format, BulkCallback cb) {
   guarded([&] {
     sqlite3* db = c->live();
@@ -1491,21 +1500,17 @@ EXPORT void CBulkExportFile_Export(Bulk*, Conn* c, const char* table, const char
     Q q(db, "SELECT * FROM " + name);
     int n = sqlite3_column_count(q.st);
     std::string line;
-    for (int k = 0; k < n; k++) line += (k ? "," : "") + csvQuote(sqlite3_column_name(q.st, k));
+    // A CSV field is quoted as an SQL name is: in double quotes, a quote doubled.
+    for (int k = 0; k < n; k++) line += (k ? "," : "") + quoteId(sqlite3_column_name(q.st, k));
     fputs((line + "\r\n").c_str(), f.get());
     while (q.step()) {
       line.clear();
       for (int k = 0; k < n; k++) {
         Val v = columnVal(q.st, k);
         if (k) line += ",";
-        if (v.t == SQLITE_TEXT) line += csvQuote(v.s);
+        if (v.t == SQLITE_TEXT) line += quoteId(v.s);
         else if (v.t == SQLITE_BLOB) line += "0x" + hex(v.s);
-        else if (!v.null()) {
-          char buf[64];
-          if (v.t == SQLITE_FLOAT) snprintf(buf, sizeof buf, "%.17g", v.d);
-          else snprintf(buf, sizeof buf, "%lld", v.i);
-          line += buf;
-        }
+        else if (!v.null()) line += literal(v);
       }
       fputs((line + "\r\n").c_str(), f.get());
       if (cb) cb(++done, total);
@@ -1623,20 +1628,6 @@ struct Sync {
   std::vector<std::unique_ptr<Conflict>> conflicts;
   size_t next = 0;
 };
-
-static std::string literal(const Val& v) {
-  if (v.t == SQLITE_NULL) return "NULL";
-  if (v.t == SQLITE_INTEGER || v.t == SQLITE_FLOAT) {
-    char buf[64];
-    if (v.t == SQLITE_INTEGER) snprintf(buf, sizeof buf, "%lld", v.i);
-    else snprintf(buf, sizeof buf, "%.17g", v.d);
-    return buf;
-  }
-  if (v.t == SQLITE_BLOB) return "X'" + hex(v.s) + "'";
-  std::string out = "'";
-  for (char ch : v.s) out += ch == '\'' ? std::string("''") : std::string(1, ch);
-  return out + "'";
-}
 
 static std::string keyText(const std::vector<Val>& key) {
   std::string out;
