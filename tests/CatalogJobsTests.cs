@@ -113,6 +113,8 @@ namespace Obbetec.Data.Tests
                 new ObbetecDataAdapter("SELECT name FROM system.systables", c).Fill(set);
                 Assert.True(set.Tables[0].Rows.Count >= 5);
                 Assert.False(set.Tables[0].DefaultView.AllowEdit);
+                new ObbetecDataAdapter("SELECT id, qty, qty * 2 AS twice FROM child", c).Fill(set, "child");
+                Assert.True(set.Tables["child"].Columns["twice"].ReadOnly);
             }
         }
 
@@ -122,9 +124,9 @@ namespace Obbetec.Data.Tests
             using (TestDatabase db = new TestDatabase())
             {
                 ObbetecConnection c = db.Open();
-                TestDatabase.Run(c, "CREATE TABLE item (id INTEGER PRIMARY KEY, name varchar(20), qty int NOT NULL DEFAULT 5);" +
+                TestDatabase.Run(c, "CREATE TABLE item (id INTEGER PRIMARY KEY, name varchar(20), pic blob, qty int NOT NULL DEFAULT 5);" +
                     "INSERT INTO item (name, qty) VALUES ('one', 1); INSERT INTO item (name, qty) VALUES ('two', 2)");
-                ObbetecDataAdapter adapter = new ObbetecDataAdapter("SELECT id, name, qty FROM item", c);
+                ObbetecDataAdapter adapter = new ObbetecDataAdapter("SELECT id, name, pic, qty FROM item", c);
                 DataTable table = new DataTable();
                 DataRow added = FillAndChange(adapter, table);
                 adapter.Update(table);
@@ -134,6 +136,23 @@ namespace Obbetec.Data.Tests
                 Assert.Equal("first", TestDatabase.Scalar(c, "SELECT name FROM item WHERE id = 1"));
                 Assert.Equal(0L, TestDatabase.Scalar(c, "SELECT count(*) FROM item WHERE name = 'two'"));
                 Assert.Equal(5, TestDatabase.Scalar(c, "SELECT qty FROM item WHERE name = 'three'"));
+
+                // A joined table without its key in the result is read-only; the other still takes changes.
+                TestDatabase.Run(c, "CREATE TABLE tag (k INTEGER PRIMARY KEY, label varchar(10)); INSERT INTO tag (label) VALUES ('x')");
+                foreach (string[] run in new[] {
+                    new[] { "SELECT item.id, item.name, tag.label FROM item JOIN tag ON item.id = tag.k", "item", "name" },
+                    new[] { "SELECT tag.k, tag.label, item.name FROM item JOIN tag ON item.id = tag.k", "tag", "label" } })
+                {
+                    adapter = new ObbetecDataAdapter(run[0], c);
+                    table = new DataTable();
+                    adapter.Fill(table);
+                    table.Rows[0][run[2]] = "changed";
+                    added = table.NewRow();
+                    added[run[2]] = "added";
+                    table.Rows.Add(added);
+                    adapter.Update(table);
+                    Assert.Equal("changed,added", TestDatabase.Scalar(c, string.Format("SELECT group_concat({1}) FROM {0} WHERE {1} IN ('changed', 'added')", run[1], run[2])));
+                }
             }
         }
 

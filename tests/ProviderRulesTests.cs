@@ -28,6 +28,8 @@ namespace Obbetec.Data.Tests
             ObbetecConnection e = new ObbetecConnection("Data Source=/some/folder;Open Mode=Exclusive;Max Connections=0");
             Assert.True(e.IsEmbedded);
             Assert.Equal("/some/folder", e.EmbeddedDBPath);
+            e.ConnectionString = "host=other";
+            Assert.False(e.IsEmbedded);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace Obbetec.Data.Tests
                 Assert.Equal(1L, TestDatabase.Scalar(embedded.CreateConnection(), "SELECT count(*) FROM t"));
                 embedded.Shutdown();
                 Assert.Throws<ServerException>(() => embedded.CreateConnection());
+                embedded.Dispose();
             }
         }
 
@@ -44,6 +45,16 @@ namespace Obbetec.Data.Tests
                 Assert.Throws<ServerException>(() => db.Open(";Open Mode=exclusive"));
                 c.Close();
                 Assert.Equal(ConnectionState.Closed, c.State);
+                db.Open(";Open Mode=exclusive").Close();
+
+                // Disposing without Close, and a failed Open, both leave the database free.
+                db.Open(";Open Mode=exclusive").Dispose();
+                ObbetecConnection f = new ObbetecConnection("Data Source=" + db.Folder + "-missing");
+                Assert.Throws<ServerException>(() => f.Open());
+                f.ConnectionString = "Data Source=" + db.Folder + ";Open Mode=exclusive";
+                f.Open();
+                f.Close();
+                Assert.Equal(ConnectionState.Closed, f.State);
                 db.Open(";Open Mode=exclusive").Close();
             }
         }
@@ -122,6 +133,10 @@ namespace Obbetec.Data.Tests
                 Assert.Equal(5.5m, r.GetDecimal(14));
                 Assert.Equal(1234.5678m, r.GetDecimal(15));
                 Assert.True(r.GetBoolean(16));
+                Assert.True((bool)r.GetValue(16));
+                char[] chars = new char[4];
+                Assert.Equal(4L, r.GetChars(8, 5, chars, 0, 4));
+                Assert.Equal("text", new string(chars));
                 Assert.Equal("n", r.GetName(17));
                 Assert.Equal(typeof(DBNull), r.GetFieldType(17));
                 Assert.True(r.IsDBNull(17));
@@ -129,6 +144,15 @@ namespace Obbetec.Data.Tests
                 r.Close();
                 Assert.Equal(1L, TestDatabase.Scalar(c, "SELECT count(*) FROM v"));
                 Assert.Null(TestDatabase.Scalar(c, "SELECT id FROM v WHERE id = 99"));
+                TestDatabase.Run(c, "CREATE TABLE w (de decimal(20,2)); INSERT INTO w VALUES (123456789.25)");
+                Assert.Equal(123456789.25m, TestDatabase.Scalar(c, "SELECT de FROM w"));
+
+                // A clone holds its own reference, so disposing both leaves the connection working.
+                ObbetecConnection fresh = db.Open();
+                ObbetecCommand original = new ObbetecCommand("SELECT 1", fresh);
+                ((ObbetecCommand)original.Clone()).Dispose();
+                original.Dispose();
+                Assert.Equal(1L, TestDatabase.Scalar(fresh, "SELECT count(*) FROM v"));
             }
         }
 
@@ -173,6 +197,9 @@ namespace Obbetec.Data.Tests
                     TestDatabase.Run(c, "INSERT INTO t VALUES (3)");
                     tx.Commit();
                 }
+                using (c.BeginTransaction())
+                    TestDatabase.Run(c, "INSERT INTO t VALUES (4)");
+                Assert.Equal(ConnectionState.Open, c.State);
                 Assert.Equal(5L, TestDatabase.Scalar(c, "SELECT sum(x) FROM t"));
                 Assert.Throws<ArgumentException>(() => c.BeginTransaction(System.Data.IsolationLevel.Snapshot));
             }

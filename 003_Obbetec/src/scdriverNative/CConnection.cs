@@ -99,10 +99,13 @@ namespace scdriverNative
 
 		private void Destroy()
 		{
-			// The destructor must run while the block is still allocated, and context must not be
-			// used after this.
+			// The destructor must run while the block is still allocated. context is cleared
+			// afterwards, so a second Dispose finds nothing to release.
+			if (context == IntPtr.Zero)
+				return;
 			CConnection.dtor(context);
 			Marshal.FreeHGlobal(context);
+			context = IntPtr.Zero;
 		}
 
         /// <summary>
@@ -357,7 +360,7 @@ namespace scdriverNative
 
 		/// <summary>
 		/// Address of the native object: set once in the constructor, passed as the first argument
-		/// of every instance import, and invalid after Dispose.
+		/// of every instance import, and zero after Dispose.
 		/// </summary>
 		public IntPtr context;
 	}

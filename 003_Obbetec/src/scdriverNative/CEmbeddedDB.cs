@@ -84,8 +84,11 @@ namespace scdriverNative
         // Destructor
         private void DestroyNative()
         {
-            // Delete class
+            // Delete class, once: context is cleared so a second Dispose finds nothing to free.
+            if (context == IntPtr.Zero)
+                return;
             Marshal.FreeHGlobal(context);
+            context = IntPtr.Zero;
         }
 
         public void Create(string _embPath)

@@ -116,7 +116,7 @@ namespace scdriverNative
 
 		/// <summary>
 		/// Native code writes a null-terminated ANSI string into a fixed 8192-byte unmanaged
-		/// buffer, which is then read back into a managed string before the buffer is freed.
+		/// buffer, which is then read back into a managed string; the buffer is freed in finally.
 		/// </summary>
 		public string MakeSQL(int version) 
 		{
@@ -131,12 +131,12 @@ namespace scdriverNative
 				// arrives as 44 and 256 arrives as 0.
 				CMergeConflict_MakeSQL((IntPtr)context, RetVal_sql, (byte)version);
 				StrRetVal_sql = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(RetVal_sql); 
-				System.Runtime.InteropServices.Marshal.FreeHGlobal(RetVal_sql);
 				currentException.end_handler();
 				return StrRetVal_sql;
 			}
 			finally
 			{
+				System.Runtime.InteropServices.Marshal.FreeHGlobal(RetVal_sql);
 				if (null != currentException) 
 				{
 					currentException.Dispose();
@@ -217,8 +217,12 @@ namespace scdriverNative
 		/// </summary>
 		private void DestroyNative() 
 		{
+			// context is cleared afterwards, so a second Dispose finds nothing to release.
+			if (context == IntPtr.Zero)
+				return;
 			CTableSynchronize_dtor((IntPtr)context); 
 			System.Runtime.InteropServices.Marshal.FreeHGlobal(context);
+			context = IntPtr.Zero;
 		}
  
 
@@ -1007,8 +1011,18 @@ namespace Obbetec.Data.GarveDex
 		(CONNECTION_STATE_CALLBACK)(scdriver_callback.Target),		
 		user_data);
 
-	  // Executes _Execute function
-	  reader = _Execute(true);  	
+	  // Executes _Execute function. If it throws, no query runs, so the callback is reset and the
+	  // handle freed here.
+	  try
+	  {
+		reader = _Execute(true);
+	  }
+	  catch
+	  {
+		connection.sdkConnection.ResetConnectionStateCallback(CONNECTION_EVENT.CONNECTION_EVENT_QUERY_DONE);
+		GCHandle.FromIntPtr(user_data).Free();
+		throw;
+	  }
 	  return reader;
 	}
 
@@ -1032,13 +1046,13 @@ namespace Obbetec.Data.GarveDex
 	public void UpdateRow(DataRow row)
 	{
 	  // Copies the values of Output and InputOutput parameters into the row column named by each
-	  // parameter's SourceColumn, skipping parameters whose value is null.
+	  // parameter's SourceColumn, skipping parameters whose value is null or DBNull.
 	  for(int i =0; i < this.parameters.Count; ++i)
 	  {
 		if(parameters[i].Direction == ParameterDirection.Output
 		  || parameters[i].Direction == ParameterDirection.InputOutput)
 		{	
-		  if(parameters[i].Value != typeof(DBNull) && 
+		  if(!(parameters[i].Value is DBNull) && 
 			parameters[i].Value != null)
 		  {		  
 			//set DataRow field value
@@ -1446,8 +1460,12 @@ namespace Obbetec.Data.GarveDex
 	private ObbetecCommand Clone(ObbetecCommand obj) 
 	{
 		// MemberwiseClone makes a shallow copy, so the clone shares the same parameter collection,
-		// connection, transaction and active reader objects.
-		return (ObbetecCommand) obj.MemberwiseClone();		
+		// connection, transaction and active reader objects. It adds its own reference to the
+		// connection, which its Dispose releases.
+		ObbetecCommand clone = (ObbetecCommand) obj.MemberwiseClone();
+		if (clone.connection != null)
+		  clone.connection.AddRef();
+		return clone;
 	}
 	
 	/// <summary>

@@ -80,7 +80,7 @@ namespace scdriverNative
 
         /// <summary>
         /// Gets the name by letting native code write an ANSI string into a 128-byte unmanaged
-        /// buffer, copying it into a managed string, then freeing the buffer.
+        /// buffer and copying it into a managed string; the buffer is freed in finally.
         /// </summary>
         public System.String GetName()
         {
@@ -88,22 +88,22 @@ namespace scdriverNative
             // and end_handler after it. Disposal sits in finally so it happens even when the call
             // throws, while end_handler is reached only on success.
             _node_exception handler = new _node_exception();
+            IntPtr i = IntPtr.Zero;
             try
             {
                 handler.begin_handler();
-                IntPtr i;
         
                 i = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
                 FIELD_INFO_GetName(context,i);
                 // PtrToStringAnsi copies up to the first null byte. The buffer may be freed only
                 // after this copy, or the string would be read from released memory.
                 System.String __tmp_return_variable__ = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(i);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(i);
                 handler.end_handler();
                 return __tmp_return_variable__;
             }
             finally
             {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(i);
                 ((IDisposable)handler).Dispose();
             }
         }
@@ -326,13 +326,16 @@ namespace scdriverNative
 
         /// <summary>
         /// The native destructor runs before FreeHGlobal because it still works on the memory being
-        /// freed. Swapping the two would run native cleanup on released memory.
+        /// freed. Swapping the two would run native cleanup on released memory. context is then
+        /// cleared, so a second Dispose finds nothing to release.
         /// </summary>
         private void ReleaseNative() 
         {
-            
+            if (context == IntPtr.Zero)
+                return;
             CRecordset_dtor(context);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(context);
+            context = IntPtr.Zero;
         }
 
         /// <summary>

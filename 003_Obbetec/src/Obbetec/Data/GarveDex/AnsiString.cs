@@ -27,6 +27,7 @@ namespace Obbetec.Data.GarveDex
 			if (pch != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(pch);
+				pch = IntPtr.Zero;
 			}
 			GC.SuppressFinalize(this);
 		}

@@ -83,8 +83,8 @@ namespace Obbetec.Data.GarveDex
 #region Public interface
 
     /// <summary>
-    /// Called only from Dispose(true); disposes the select, insert and delete commands, skipping
-    /// any that are unset.
+    /// Called only from Dispose(true); disposes the select, insert, delete and update commands and
+    /// the cached builder, skipping any that are unset.
     /// </summary>
     private void DisposeStatements() {
       if ((SelectCommand != null)) {
@@ -97,6 +97,14 @@ namespace Obbetec.Data.GarveDex
 
       if ((DeleteCommand != null)) {
         DeleteCommand.Dispose();
+      }
+
+      if ((UpdateCommand != null)) {
+        UpdateCommand.Dispose();
+      }
+
+      if ((builder != null)) {
+        builder.Dispose();
       }
 
     }
@@ -117,20 +125,20 @@ namespace Obbetec.Data.GarveDex
     }
 
     /// <summary>
-    /// The flags are taken from the select command's ActiveReader and applied to the first table of
-    /// the set, after the base fill.
+    /// The flags are taken from the select command's ActiveReader and applied, after the base fill,
+    /// to the table of the set that srcTable maps to.
     /// </summary>
     public virtual new int Fill(DataSet dataSet, int startRecord, int maxRecords, string srcTable)
     {
       int ret = base.Fill (dataSet, startRecord, maxRecords, srcTable);
-      SetColumnStyle (dataSet.Tables[0], SelectCommand.ActiveReader);
+      SetColumnStyle (dataSet.Tables[DataTableMappingCollection.GetTableMappingBySchemaAction(TableMappings, srcTable, srcTable, MissingMappingAction).DataSetTable], SelectCommand.ActiveReader);
       return ret;
     }
 
     public virtual new int Fill(DataSet dataSet, string srcTable)
     {
       int ret = base.Fill (dataSet, srcTable);
-      SetColumnStyle (dataSet.Tables[0], SelectCommand.ActiveReader);
+      SetColumnStyle (dataSet.Tables[DataTableMappingCollection.GetTableMappingBySchemaAction(TableMappings, srcTable, srcTable, MissingMappingAction).DataSetTable], SelectCommand.ActiveReader);
       return ret;
     }
 
@@ -142,13 +150,14 @@ namespace Obbetec.Data.GarveDex
     }
 
     /// <summary>
-    /// Same pattern as the other Fill overloads: base fill first, then reader flags onto Tables[0].
+    /// Same pattern as the other Fill overloads: base fill first, then reader flags onto the table
+    /// that the default source table maps to.
     /// </summary>
     public override int Fill(DataSet dataSet)
     {
       DataTable table;
       int ret = base.Fill (dataSet);
-      table = dataSet.Tables[0];
+      table = dataSet.Tables[DataTableMappingCollection.GetTableMappingBySchemaAction(TableMappings, DefaultSourceTableName, DefaultSourceTableName, MissingMappingAction).DataSetTable];
       SetColumnStyle (table, SelectCommand.ActiveReader);
       return ret;
     }
@@ -282,11 +291,11 @@ namespace Obbetec.Data.GarveDex
     /// Wraps the arguments in the provider's type, whose Command property returns a
     /// ObbetecCommand.
     /// </summary>
-    public virtual System.Data.Common.RowUpdatedEventArgs CreateRowUpdatedEvent(DataRow dataRow, DbCommand command, StatementType statementType, DataTableMapping tableMapping) {
+    protected override System.Data.Common.RowUpdatedEventArgs CreateRowUpdatedEvent(DataRow dataRow, IDbCommand command, StatementType statementType, DataTableMapping tableMapping) {
       return new ObbetecRowUpdatedEventArgs (dataRow, command, statementType, tableMapping);
     }
 
-    public virtual System.Data.Common.RowUpdatingEventArgs CreateRowUpdatingEvent(DataRow dataRow, DbCommand command, StatementType statementType, DataTableMapping tableMapping) {
+    protected override System.Data.Common.RowUpdatingEventArgs CreateRowUpdatingEvent(DataRow dataRow, IDbCommand command, StatementType statementType, DataTableMapping tableMapping) {
       return new ObbetecRowUpdatingEventArgs (dataRow, command, statementType, tableMapping);
     }
 
@@ -337,7 +346,7 @@ namespace Obbetec.Data.GarveDex
     }
 
     /// <summary>
-    /// Runs on both the commit and rollback paths, even when they throw. It clears and disposes the
+    /// Runs on the commit, rollback and in-doubt paths, even when they throw. It clears and disposes the
     /// connection's enlistment, closes the connection and then disposes the database transaction.
     /// </summary>
     public void Cleanup(ObbetecConnection conn) {
@@ -367,8 +376,15 @@ namespace Obbetec.Data.GarveDex
     }
 
     public virtual void InDoubt(System.Transactions.Enlistment enlistment) {
-      // No database action is taken; the enlistment only reports that it is done.
-      enlistment.Done();
+      // No commit or rollback is sent; the enlistment reports that it is done and, as on the other
+      // paths, Cleanup releases the connection and the database transaction.
+      ObbetecConnection conn = (ObbetecConnection)db_tran.Connection;
+
+      try {
+        enlistment.Done();
+      } finally {
+        Cleanup(conn);
+      }
     }
 
     public virtual void Prepare(System.Transactions.PreparingEnlistment preparingEnlistment) {
@@ -482,9 +498,9 @@ namespace Obbetec.Data.GarveDex
       get 
       {
         object objValue;
-        // A key that was never set leaves objValue null.
+        // A key that was never set leaves objValue null, which Convert.ToString turns into "".
         TryGetValue("Data Source", out objValue);
-        return objValue.ToString();
+        return Convert.ToString(objValue);
       }
       set { base["Data Source"] = value; }
     }
@@ -498,7 +514,7 @@ namespace Obbetec.Data.GarveDex
       {
         object objValue;
         TryGetValue("Port", out objValue);
-        return Convert.ToInt32(objValue);
+        return objValue == null ? ObbetecConnection.DefaultPort() : Convert.ToInt32(objValue);
       }
       // Setters write through the base indexer, so each value is stored under its spaced key such
       // as "Initial Catalog".
@@ -514,7 +530,7 @@ namespace Obbetec.Data.GarveDex
       {
         object objValue;
         TryGetValue("Initial Catalog", out objValue);
-        return objValue.ToString();
+        return Convert.ToString(objValue);
       }
       set { base["Initial Catalog"] = value; }
     }
@@ -528,7 +544,7 @@ namespace Obbetec.Data.GarveDex
       {
         object objValue;
         TryGetValue("Username", out objValue);
-        return objValue.ToString();
+        return Convert.ToString(objValue);
       }
       set { base["Username"] = value; }
     }
@@ -542,7 +558,7 @@ namespace Obbetec.Data.GarveDex
       {
         object objValue;
         TryGetValue("Password", out objValue);
-        return objValue.ToString();
+        return Convert.ToString(objValue);
       }
       set { base["Password"] = value; }
     }

@@ -61,11 +61,13 @@ namespace Obbetec.Data.GarveDex
 		/// <summary>
 		/// Runs for each row to insert. It appends one INSERT to command.CommandText, using the
 		/// parameters PrepareInsertCommand added and their current values to choose which columns
-		/// to send. It reads command.Parameters by the same running counter.
+		/// to send. It finds each column's parameter by the name built from the same running
+		/// counter; a column that got none is skipped, and a table that PrepareInsertCommand refused
+		/// writes nothing.
 		/// </summary>
 		public void MakeInsert(ObbetecCommand command)
 		{
-			if (command == null)
+			if (command == null || read_only==true || allow_add==false)
 				return;
 
 			String delta = string.Format("INSERT INTO [{0}.{1}]", this.catalog, this.table_name);
@@ -81,7 +83,13 @@ namespace Obbetec.Data.GarveDex
 			while(enumerator.MoveNext())
 			{
 				act_as_output = false;
-				_param = command.Parameters[nParams];
+				int index = command.Parameters.IndexOf(string.Format("p{0}{1}", table_id, nParams));
+				if (index < 0)
+				{
+					++nParams;
+					continue;
+				}
+				_param = command.Parameters[index];
 				_fld = (ObbetecDbField) enumerator.Value;
 				// _Direction is the working direction for this row. Direction keeps the value
 				// PrepareInsertCommand set, so an InputOutput column is decided again for every
@@ -592,11 +600,12 @@ namespace Obbetec.Data.GarveDex
 			{
 				TABLE_SCHEMA table = (TABLE_SCHEMA)enumerator.Value;
 				// The same command passes through every table, collecting their parameters. A
-				// read-only table returns null, so the next table starts a new command.
-				cmd=table.PrepareInsertCommand(this.command.Connection, cmd);
+				// read-only table returns null and leaves the command as it was.
+				cmd=table.PrepareInsertCommand(this.command.Connection, cmd) ?? cmd;
 			}
-			// Registers this builder with the returned command.
-			cmd.SetBuilder(this);
+			// Registers this builder with the returned command; with no writable table there is none.
+			if (cmd != null)
+				cmd.SetBuilder(this);
 			return cmd;
 		}
 
@@ -609,8 +618,8 @@ namespace Obbetec.Data.GarveDex
 			{
 				TABLE_SCHEMA table = (TABLE_SCHEMA)enumerator.Value;
 				// As with inserts, each table appends its DELETE to the command it is handed and
-				// returns it, or returns null if read-only.
-				cmd=table.MakeDeleteCommand(this.command.Connection, cmd);
+				// returns it, or returns null if read-only, which leaves the command as it was.
+				cmd=table.MakeDeleteCommand(this.command.Connection, cmd) ?? cmd;
 			}
 			return cmd;
 		}
@@ -623,8 +632,8 @@ namespace Obbetec.Data.GarveDex
 			{
 				TABLE_SCHEMA table = (TABLE_SCHEMA)enumerator.Value;
 				// Each table appends its UPDATE and parameters to the same command, or returns
-				// null if read-only.
-				cmd=table.MakeUpdateCommand(this.command.Connection, cmd);
+				// null if read-only, which leaves the command as it was.
+				cmd=table.MakeUpdateCommand(this.command.Connection, cmd) ?? cmd;
 			}
 			return cmd;
 		}

@@ -65,11 +65,11 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// Called only from Dispose. It gives up one reference through Release and then disposes
-        /// any enlistment. Unlike Close, it leaves state unchanged.
+        /// Called only from Dispose. It gives up one reference through Close, so the last reference
+        /// closes the engine and marks the connection Closed, and then disposes any enlistment.
         /// </summary>
         private void ReleaseResources() {
-            Release();
+            Close();
             if (enlistment != null) {
                 // The enlistment is disposed only if its type implements IDisposable. The field is
                 // cleared either way, so a later EnlistTransaction can create a fresh one.
@@ -129,8 +129,9 @@ namespace Obbetec.Data.GarveDex
         public override String ConnectionString {
             get { String result = connectionString; return result; }
             // Allowed only while Closed. Defaults are restored first, so keys missing from the new
-            // string fall back to them. embdb_path, username and password are not part of that
-            // reset and keep earlier values unless the new string sets them.
+            // string fall back to them, and only a string with "data source" is embedded. username
+            // and password are not part of that reset and keep earlier values unless the new string
+            // sets them.
             set {
                 if (State != System.Data.ConnectionState.Closed) {
                     throw new System.InvalidOperationException(String.Format("Setting the ConnectionString property is not allowed while the connection is {0}", State));
@@ -471,6 +472,9 @@ namespace Obbetec.Data.GarveDex
                     if (embdb_conn != 0) embdb.MaxConnections = embdb_conn;
                     if (embdb_pages != 0) embdb.MemoryPages = embdb_pages;
                     if (embdb_locks != 0) embdb.MaxLocks = embdb_locks;
+                    // Raised before opening, as on the server path, so that the Close in the catch
+                    // brings the count back down.
+                    ref_count++;
                     try {
                         // embdb_mode is 1 only when "Open Mode" was "exclusive", which selects
                         // in-process opening; any other mode uses Open.
@@ -478,11 +482,9 @@ namespace Obbetec.Data.GarveDex
                             embdb.OpenInProcess(embdb_path);
                         else
                             embdb.Open(embdb_path);
-                        // The engine is handed this connection object. ref_count rises only after
-                        // both the open and the connect calls succeed. This branch does not assign
+                        // The engine is handed this connection object. This branch does not assign
                         // state itself.
                         embdb.Connect(this);
-                        ref_count++;
                     } catch (ServerException e) {
                         // Close runs before the server exception is rethrown.
                         this.Close();
@@ -1264,8 +1266,9 @@ namespace Obbetec.Data.GarveDex
 
         private void ResetConnectionParameters()
         {
-            // Restores server and embedded tuning defaults before a new string is parsed.
-            // embdb_path, username, password and timeout are left as they were.
+            // Restores server and embedded tuning defaults and clears the embedded path before a new
+            // string is parsed. username, password and timeout are left as they were.
+            embdb_path = null;
             embdb_pages = 3000;
             embdb_conn = 8;
             embdb_locks = 1000000;

@@ -409,9 +409,8 @@ namespace Obbetec.Data.GarveDex
 			if (buffer == null)
 				return fields[i].FieldSize;
 
-			// Same bounded copy as GetBytes, but over characters; the cast succeeds only when the
-			// cached value is a char array.
-			char[] val = (char[])fields[i].Value;
+			// Same bounded copy as GetBytes, but over the characters of the cached string.
+			char[] val = ((string)fields[i].Value).ToCharArray();
 			long count = 0;
 			for (int j = 0; j < length && bufferOffset + j < buffer.Length && fieldOffset + count < val.Length; j++, count++)
 			{
@@ -674,25 +673,23 @@ namespace Obbetec.Data.GarveDex
 					}
 					else if (fields[i].FieldType == typeof(bool))
 					{
-						// Boolean columns are cached as the string bool.TrueString or
-						// bool.FalseString depending on whether the first byte is zero; GetBoolean
-						// turns them back with Convert.ToBoolean.
-						fields[i].Value = (0 == Marshal.ReadByte(ptr) ? bool.FalseString : bool.TrueString);
+						// Boolean columns are cached as a bool, true when the first byte is not zero,
+						// matching the type GetFieldType reports.
+						fields[i].Value = (0 != Marshal.ReadByte(ptr));
 					}
 					else if (fields[i].FieldType == typeof(decimal))
 					{
 						// The stored integer's width follows precision: up to 2 digits read as
-						// Int16, up to 9 as Int32, up to 18 as Int64, and above 18 nothing is
-						// read, so num stays 0. The magnitude is split into low and high 32-bit
-						// words, with sign and scale passed separately. Raw 12345 with scale 2
-						// gives 123.45, and raw -500 with scale 1 gives -50.0.
+						// Int16, up to 9 as Int32, and above that as Int64. The magnitude is split
+						// into low and high 32-bit words, with sign and scale passed separately.
+						// Raw 12345 with scale 2 gives 123.45, and raw -500 with scale 1 gives -50.0.
 						bool negative = false;
 						long num = 0;
 						if (fields[i].Precision <= 2)
 							num = Marshal.ReadInt16(ptr);
 						else if (fields[i].Precision <= 9)
 							num = Marshal.ReadInt32(ptr);
-						else if (fields[i].Precision <= 18)
+						else
 							num = Marshal.ReadInt64(ptr);
 						if (num < 0)
 						{

@@ -132,9 +132,14 @@ namespace Obbetec.Data.GarveDex
     }
 
     protected override void SetRowUpdatingHandler (DbDataAdapter adapter) {
+      // The base class passes the current adapter to unsubscribe from it and a new one to subscribe.
       // The delegate is kept in a field so the same instance is available to unsubscribe.
-      rowUpdatingHandler = new ObbetecRowUpdatingEventHandler(this.RowUpdatingHandler);
-      ((ObbetecDataAdapter)adapter).RowUpdating += rowUpdatingHandler;
+      if (adapter == base.DataAdapter) {
+        ((ObbetecDataAdapter)adapter).RowUpdating -= rowUpdatingHandler;
+      } else {
+        rowUpdatingHandler = new ObbetecRowUpdatingEventHandler(this.RowUpdatingHandler);
+        ((ObbetecDataAdapter)adapter).RowUpdating += rowUpdatingHandler;
+      }
     }
 
     // Internal functions

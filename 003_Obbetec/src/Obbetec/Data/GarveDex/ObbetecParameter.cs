@@ -101,10 +101,9 @@ namespace Obbetec.Data.GarveDex
 			get { return _dbType; }
 			// Unsigned integers share the provider type of the signed type of the same width.
 			// DbType.Byte maps to Blob, and DbType.String maps to NVarChar while AnsiString maps
-			// to Char. Any other DbType throws ServerException and leaves ObbetecType unchanged.
+			// to Char. Any other DbType throws ServerException and leaves ObbetecType and DbType unchanged.
 			set
 			{
-				_dbType = value;
 				switch (value)
 				{
 					case DbType.AnsiString:

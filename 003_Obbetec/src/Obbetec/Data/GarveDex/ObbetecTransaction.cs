@@ -2,7 +2,8 @@
  * Wraps a native transaction on a ObbetecConnection. The constructor records the connection's
  * state, Commit and Rollback end the transaction through the connection's sdkConnection, and then
  * the connection is closed only if it was closed when the transaction was created. Dispose(true)
- * always closes the connection.
+ * rolls back a transaction that was neither committed nor rolled back, then always closes the
+ * connection, which gives back the reference the transaction took.
  */
 using System.Data.Common;
 namespace Obbetec.Data.GarveDex
@@ -64,6 +65,7 @@ public class ObbetecTransaction: DbTransaction
 	public override void Commit()
 	{
 		this.connection.sdkConnection.CommitTransaction();
+		completed = true;
 		// This runs only after the native commit returns, so if CommitTransaction throws, the
 		// connection's state is left unchanged.
 		this.RestoreConnectionState();
@@ -76,6 +78,7 @@ public class ObbetecTransaction: DbTransaction
 	public override void Rollback()
 	{
 		this.connection.sdkConnection.AbortTransaction();
+		completed = true;
 		this.RestoreConnectionState();
 	}
 
@@ -121,8 +124,12 @@ protected override void Dispose([System.Runtime.InteropServices.MarshalAs (Syste
 		{
 			try
 			{
-				// The finally block ensures base disposal runs even if closing the connection
-				// throws.
+				// The finally block ensures base disposal runs even if the rollback or closing the
+				// connection throws.
+				if (!completed)
+				{
+					this.Rollback();
+				}
 				this.CloseConnection();
 			}
 			finally
@@ -141,6 +148,10 @@ protected override void Dispose([System.Runtime.InteropServices.MarshalAs (Syste
 	/// Captured once in the constructor and never updated.
 	/// </summary>
 	private System.Data.ConnectionState originalState;
+	/// <summary>
+	/// Set once Commit or Rollback has ended the native transaction.
+	/// </summary>
+	private bool completed;
 	private ObbetecConnection connection;
 }
 

@@ -17,6 +17,7 @@ namespace Obbetec.Data.GarveDex
 		private void FreeString()
 		{
 			Marshal.FreeHGlobal(pch);
+			pch = IntPtr.Zero;
 			GC.SuppressFinalize(this);
 		}
 
