@@ -66,6 +66,9 @@ namespace Obbetec.Data.Tests
                 Assert.Single(foreign.Rows);
                 Assert.Equal("child", foreign.Rows[0]["TABLE_NAME"]);
                 Assert.Equal("parent", foreign.Rows[0]["REFERENCED_TABLE"]);
+                c.Close();
+                Assert.Equal(ConnectionState.Closed, c.State);
+                c.Open();
 
                 Assert.Throws<ArgumentException>(() => c.GetSchema("Databases", new[] { "a", "b" }));
                 Assert.Throws<NotSupportedException>(() => c.GetSchema("Views"));
@@ -92,6 +95,8 @@ namespace Obbetec.Data.Tests
                     Assert.Equal(typeof(int), schema.Rows[0]["DataType"]);
                     Assert.Equal(DBNull.Value, schema.Rows[3]["BaseTableName"]);
                 }
+                c.Close();
+                Assert.Equal(ConnectionState.Closed, c.State);
             }
         }
 
@@ -143,6 +148,7 @@ namespace Obbetec.Data.Tests
                     new[] { "SELECT item.id, item.name, tag.label FROM item JOIN tag ON item.id = tag.k", "item", "name" },
                     new[] { "SELECT tag.k, tag.label, item.name FROM item JOIN tag ON item.id = tag.k", "tag", "label" } })
                 {
+                    adapter.Dispose();
                     adapter = new ObbetecDataAdapter(run[0], c);
                     table = new DataTable();
                     adapter.Fill(table);
@@ -153,6 +159,9 @@ namespace Obbetec.Data.Tests
                     adapter.Update(table);
                     Assert.Equal("changed,added", TestDatabase.Scalar(c, string.Format("SELECT group_concat({1}) FROM {0} WHERE {1} IN ('changed', 'added')", run[1], run[2])));
                 }
+                adapter.Dispose();
+                c.Close();
+                Assert.Equal(ConnectionState.Closed, c.State);
             }
         }
 

@@ -416,6 +416,8 @@ namespace Obbetec.Data.GarveDex
 			cmd.Parameters.Add(new ObbetecParameter("tableId",(object)this.table_id));
 			cmd.Prepare();
 			reader=cmd.ExecuteReader();
+			// The reader holds its own connection reference, so the command is disposed now.
+			cmd.Dispose();
 			if(bOpen==true)
 				conn.Close();
 

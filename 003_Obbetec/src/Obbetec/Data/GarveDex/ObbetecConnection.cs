@@ -65,11 +65,11 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// Called only from Dispose. It gives up one reference through Close, so the last reference
-        /// closes the engine and marks the connection Closed, and then disposes any enlistment.
+        /// Called only from Dispose. It gives up one reference through Release and then disposes
+        /// any enlistment.
         /// </summary>
         private void ReleaseResources() {
-            Close();
+            Release();
             if (enlistment != null) {
                 // The enlistment is disposed only if its type implements IDisposable. The field is
                 // cleared either way, so a later EnlistTransaction can create a fresh one.
@@ -90,9 +90,10 @@ namespace Obbetec.Data.GarveDex
         }
 
         /// <summary>
-        /// Drops one reference; at zero the native connection is closed, disposed and cleared.
-        /// Unlike Close, it does not touch the embedded engine, the enlistment or state. Example:
-        /// after Open (count 1) and AddRef (2), one Release leaves 1 and the connection stays open.
+        /// Drops one reference; at zero the native connection is closed, disposed and cleared, and,
+        /// as in Close, the embedded engine is closed and the state becomes Closed. Unlike Close, it
+        /// does not touch the enlistment. Example: after Open (count 1) and AddRef (2), one Release
+        /// leaves 1 and the connection stays open.
         /// </summary>
         public void Release() {
             ref_count--;
@@ -102,6 +103,13 @@ namespace Obbetec.Data.GarveDex
                     ((System.IDisposable) sdkConnection).Dispose();
                 }
                 sdkConnection = null;
+            }
+            if (ref_count == 0) {
+                if (embdb != null) {
+                    embdb.Close();
+                    embdb = null;
+                }
+                state = System.Data.ConnectionState.Closed;
             }
         }
 
@@ -431,6 +439,8 @@ namespace Obbetec.Data.GarveDex
             {
                 throw new NotSupportedException(String.Format("Unsupported collection name: {0}.", collectionName));
             }
+            // Disposing the adapter gives back the connection reference its command holds.
+            dataAdapter.Dispose();
             return resultSet;
         }
 
@@ -1065,6 +1075,7 @@ namespace Obbetec.Data.GarveDex
                         }
                     }
                 }
+                dataAdapter.Dispose();
             }
 
             return result;

@@ -215,9 +215,9 @@ namespace Obbetec.Data.GarveDex
 		/// </summary>
 		private string GetBaseTableName(long tableId)
 		{
-			ObbetecCommand cmd = new ObbetecCommand("SELECT name FROM system.systables WHERE id = " +
-				tableId, command.Connection);
-			return (string)cmd.ExecuteScalar();
+			using (ObbetecCommand cmd = new ObbetecCommand("SELECT name FROM system.systables WHERE id = " +
+				tableId, command.Connection))
+				return (string)cmd.ExecuteScalar();
 		}
 		/// <summary>
 		/// Looks up the name of column columnId of the system table tableId; null when there is none.
