@@ -131,14 +131,14 @@ namespace Obbetec.Data.GarveDex
     public virtual new int Fill(DataSet dataSet, int startRecord, int maxRecords, string srcTable)
     {
       int ret = base.Fill (dataSet, startRecord, maxRecords, srcTable);
-      SetColumnStyle (dataSet.Tables[DataTableMappingCollection.GetTableMappingBySchemaAction(TableMappings, srcTable, srcTable, MissingMappingAction).DataSetTable], SelectCommand.ActiveReader);
+      SetColumnStyle (FilledTable (dataSet, srcTable), SelectCommand.ActiveReader);
       return ret;
     }
 
     public virtual new int Fill(DataSet dataSet, string srcTable)
     {
       int ret = base.Fill (dataSet, srcTable);
-      SetColumnStyle (dataSet.Tables[DataTableMappingCollection.GetTableMappingBySchemaAction(TableMappings, srcTable, srcTable, MissingMappingAction).DataSetTable], SelectCommand.ActiveReader);
+      SetColumnStyle (FilledTable (dataSet, srcTable), SelectCommand.ActiveReader);
       return ret;
     }
 
@@ -157,7 +157,7 @@ namespace Obbetec.Data.GarveDex
     {
       DataTable table;
       int ret = base.Fill (dataSet);
-      table = dataSet.Tables[DataTableMappingCollection.GetTableMappingBySchemaAction(TableMappings, DefaultSourceTableName, DefaultSourceTableName, MissingMappingAction).DataSetTable];
+      table = FilledTable (dataSet, DefaultSourceTableName);
       SetColumnStyle (table, SelectCommand.ActiveReader);
       return ret;
     }
@@ -207,6 +207,13 @@ namespace Obbetec.Data.GarveDex
       set {
         base.InsertCommand = value;
       }
+    }
+
+    /// <summary>
+    /// The table of the set that a fill from srcTable wrote into, found through TableMappings.
+    /// </summary>
+    private DataTable FilledTable (DataSet dataSet, string srcTable) {
+      return dataSet.Tables[DataTableMappingCollection.GetTableMappingBySchemaAction(TableMappings, srcTable, srcTable, MissingMappingAction).DataSetTable];
     }
 
     /// <summary>
