@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 
 namespace scdriverNative
 {
-    internal class CFieldStream2
+    internal class CFieldStream
 	{	       
 		[MethodImpl(MethodImplOptions.ForwardRef | MethodImplOptions.PreserveSig)]
 		private extern int CFieldStream_GetFieldSize();
