@@ -42,9 +42,7 @@ namespace scdriverNative
         {
             // The dependency object is created and disposed before any native export call, so that
             // step always comes first.
-            using (ScdriverDLLDependency d = new ScdriverDLLDependency())
-            {
-            }
+            using (new ScdriverDLLDependency()) { }
 
             // Create class
             context = Marshal.AllocHGlobal(CBulkExportFile_GetSize());
@@ -76,12 +74,9 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_table = __table.Value;
-                IntPtr p_filename = __filename.Value;
-                IntPtr p_format = __format.Value;
                 CBulkExportFile_Export(context,
                     conn.context,
-                    p_table, p_filename, p_format,
+                    __table.Value, __filename.Value, __format.Value,
                     callback);
                 // Runs only on a normal return from the native export.
                 node_ex.end_handler();

@@ -42,9 +42,7 @@ namespace scdriverNative
         {
             // Creating and disposing the dependency object at once is the first step, before the
             // size query and the native constructor.
-            using (ScdriverDLLDependency d = new ScdriverDLLDependency())
-            {
-            }
+            using (new ScdriverDLLDependency()) { }
 
             // Create class
             context = Marshal.AllocHGlobal(CBulkImportFile_GetSize());
@@ -76,12 +74,9 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_table = __table.Value;
-                IntPtr p_filename = __filename.Value;
-                IntPtr p_format = __format.Value;
                 CBulkImportFile_Import(context,
                     conn.context,
-                    p_table, p_filename, p_format,
+                    __table.Value, __filename.Value, __format.Value,
                     callback);
                 // Skipped if the native import throws; the handler is then only disposed.
                 node_ex.end_handler();

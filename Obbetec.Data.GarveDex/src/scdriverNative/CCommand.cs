@@ -82,9 +82,7 @@ namespace scdriverNative
             // The dependency object is created and disposed at once, before the first native call
             // in the constructor. Nothing inside the block uses it, so only its construction and
             // disposal matter here.
-            using (ScdriverDLLDependency d = new ScdriverDLLDependency())
-            {
-            }
+            using (new ScdriverDLLDependency()) { }
 
             // Create class
             context = Marshal.AllocHGlobal(CCommand_GetSize());
@@ -112,8 +110,7 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_cmd = __cmd.Value;
-                CCommand_PrepareText(context, conn.context, p_cmd);
+                CCommand_PrepareText(context, conn.context, __cmd.Value);
                 // end_handler is reached only when the native call returns normally. If it throws,
                 // only the using blocks' disposal runs.
                 node_ex.end_handler();
@@ -126,8 +123,7 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_proc = __proc.Value;
-                CCommand_PrepareProcedure(context, conn.context, p_proc);
+                CCommand_PrepareProcedure(context, conn.context, __proc.Value);
                 node_ex.end_handler();
             }
         }
@@ -143,10 +139,9 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_name = __name.Value;
                 // The data pointer and size are passed through unchanged. The caller owns the
                 // buffer, and this method neither allocates nor frees it.
-                CCommand_AddParameter(context, p_name, direction, type, data, size);
+                CCommand_AddParameter(context, __name.Value, direction, type, data, size);
                 node_ex.end_handler();
             }
         }
@@ -160,9 +155,8 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_name = __name.Value;
                 // This overload passes only name, direction and type, with no value buffer.
-                CCommand_AddParameter(context, p_name, direction, type);
+                CCommand_AddParameter(context, __name.Value, direction, type);
                 node_ex.end_handler();
             }
         }
@@ -173,11 +167,10 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_name = __name.Value;
                 // Any nonzero byte counts as true. For example, a native result of 1 yields true
                 // and 0 yields false. The type written back through dbtype is visible to the
                 // caller even when the result is false.
-                bool ret = (CCommand_GetParameter(context, p_name, ref dbtype, data, size) != 0);
+                bool ret = (CCommand_GetParameter(context, __name.Value, ref dbtype, data, size) != 0);
                 node_ex.end_handler();
                 // Returning inside the using block still disposes the name wrapper and the
                 // handler, after end_handler has run.

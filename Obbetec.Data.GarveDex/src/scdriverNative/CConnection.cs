@@ -139,10 +139,10 @@ namespace scdriverNative
         /// </summary>
         public string GetVersion()
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(128);
-            _Version(context, intPtr, 128);
-            string result = Marshal.PtrToStringAnsi(intPtr);
-            Marshal.FreeHGlobal(intPtr);
+            IntPtr buffer = Marshal.AllocHGlobal(128);
+            _Version(context, buffer, 128);
+            string result = Marshal.PtrToStringAnsi(buffer);
+            Marshal.FreeHGlobal(buffer);
             return result;
         }
 
@@ -156,9 +156,8 @@ namespace scdriverNative
                 using (_node_exception _node_exception = new _node_exception())
                 {
                     _node_exception.begin_handler();
-                    IntPtr value = ansiString.Value;
                     // port and inst are passed through unchanged.
-                    _Connect(this.context, value, port, inst);
+                    _Connect(this.context, ansiString.Value, port, inst);
                     _node_exception.end_handler();
                 }
             }
@@ -172,10 +171,9 @@ namespace scdriverNative
                 using (_node_exception _node_exception = new _node_exception())
                 {
                     _node_exception.begin_handler();
-                    IntPtr value = ansiString.Value;
                     // No output is requested: a null pointer and a length of zero go along with
                     // the command text.
-                    _Execute(this.context, value, IntPtr.Zero, 0);
+                    _Execute(this.context, ansiString.Value, IntPtr.Zero, 0);
                     _node_exception.end_handler();
                 }
             }
@@ -231,17 +229,16 @@ namespace scdriverNative
             {
                 // The output buffer is exactly idql bytes, and that same count is passed to native
                 // code as its size.
-                IntPtr intPtr = Marshal.AllocHGlobal(idql);
+                IntPtr buffer = Marshal.AllocHGlobal(idql);
                 using (_node_exception _node_exception = new _node_exception())
                 {
                     _node_exception.begin_handler();
-                    IntPtr value = ansiString.Value;
-                    _ShowDQL(this.context, value, intPtr, idql);
+                    _ShowDQL(this.context, ansiString.Value, buffer, idql);
                     // The text is copied and the buffer freed before end_handler runs, so if the
                     // native side reported an error, _dql has already been overwritten when the
                     // ServerException is thrown.
-                    _dql = Marshal.PtrToStringAnsi(intPtr);
-                    Marshal.FreeHGlobal(intPtr);
+                    _dql = Marshal.PtrToStringAnsi(buffer);
+                    Marshal.FreeHGlobal(buffer);
                     _node_exception.end_handler();
                 }
             }
@@ -251,22 +248,17 @@ namespace scdriverNative
         {
             // Three nested ANSI copies, one per argument, all alive until the native call and the
             // error check have finished.
-            using (AnsiString ansiString = new AnsiString(_database))
+            using (AnsiString ansiDatabase = new AnsiString(_database))
             {
-                using (AnsiString ansiString2 = new AnsiString(_username))
+                using (AnsiString ansiUsername = new AnsiString(_username))
                 {
-                    using (AnsiString ansiString3 = new AnsiString(_password))
+                    using (AnsiString ansiPassword = new AnsiString(_password))
                     {
                         using (_node_exception _node_exception = new _node_exception())
                         {
                             _node_exception.begin_handler();
-                            IntPtr value = ansiString3.Value;
-                            IntPtr value2 = ansiString2.Value;
-                            IntPtr value3 = ansiString.Value;
-                            // The locals are named in reverse: value3 is the database, value2 the
-                            // user name and value the password, which gives the native argument
-                            // order database, user, password.
-                            _SetDatabase(this.context, value3, value2, value);
+                            // The native argument order is database, user, password.
+                            _SetDatabase(this.context, ansiDatabase.Value, ansiUsername.Value, ansiPassword.Value);
                             _node_exception.end_handler();
                         }
                     }
@@ -281,13 +273,13 @@ namespace scdriverNative
                 _node_exception.begin_handler();
                 // Two 128-byte buffers are passed with no length; after the native call both are
                 // read as ANSI strings and freed before the error check.
-                IntPtr ptr = Marshal.AllocHGlobal(128);
-                IntPtr intPtr = Marshal.AllocHGlobal(128);
-                _GetDatabase(this.context, ptr, intPtr);
-                database = Marshal.PtrToStringAnsi(ptr);
-                username = Marshal.PtrToStringAnsi(intPtr);
-                Marshal.FreeHGlobal(ptr);
-                Marshal.FreeHGlobal(intPtr);
+                IntPtr databaseBuffer = Marshal.AllocHGlobal(128);
+                IntPtr usernameBuffer = Marshal.AllocHGlobal(128);
+                _GetDatabase(this.context, databaseBuffer, usernameBuffer);
+                database = Marshal.PtrToStringAnsi(databaseBuffer);
+                username = Marshal.PtrToStringAnsi(usernameBuffer);
+                Marshal.FreeHGlobal(databaseBuffer);
+                Marshal.FreeHGlobal(usernameBuffer);
                 _node_exception.end_handler();
             }
         }

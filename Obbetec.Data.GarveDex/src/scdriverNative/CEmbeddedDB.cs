@@ -70,9 +70,7 @@ namespace scdriverNative
             // This class creates and disposes ObbetecDBDLLDependency instead of
             // ScdriverDLLDependency. The same class later supplies the DllPath pointer used by the
             // create and open calls.
-            using (ObbetecDBDLLDependency d = new ObbetecDBDLLDependency())
-            {
-            }
+            using (new ObbetecDBDLLDependency()) { }
 
             // Create class
             context = Marshal.AllocHGlobal(CEmbeddedDB_GetSize());
@@ -99,9 +97,7 @@ namespace scdriverNative
                 node_ex.begin_handler();
                 // DllPath is a static pointer that this method neither creates nor frees. It goes
                 // in the second string slot, after the embedded path.
-                IntPtr p_dllPath = ObbetecDBDLLDependency.DllPath;
-                IntPtr p_embPath = __embPath.Value;
-                CEmbeddedDB_Create(context, p_embPath, p_dllPath);
+                CEmbeddedDB_Create(context, __embPath.Value, ObbetecDBDLLDependency.DllPath);
                 node_ex.end_handler();
             }
         }
@@ -113,12 +109,10 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_dllPath = ObbetecDBDLLDependency.DllPath;
-                IntPtr p_embPath = __embPath.Value;
                 // The integer arguments are forwarded unchanged in the order maxLocks, memPages,
                 // maxConn. No range check happens here, so zero or negative values reach the
                 // native side as given.
-                CEmbeddedDB_OpenInProcess(context, p_embPath, p_dllPath,
+                CEmbeddedDB_OpenInProcess(context, __embPath.Value, ObbetecDBDLLDependency.DllPath,
                     maxLocks, memPages, maxConn);
                 node_ex.end_handler();
             }
@@ -131,11 +125,9 @@ namespace scdriverNative
             using (_node_exception node_ex = new _node_exception())
             {
                 node_ex.begin_handler();
-                IntPtr p_dllPath = ObbetecDBDLLDependency.DllPath;
-                IntPtr p_embPath = __embPath.Value;
                 // timeout is forwarded last, after the three limits shared with the in-process
                 // open.
-                CEmbeddedDB_OpenShared(context, p_embPath, p_dllPath,
+                CEmbeddedDB_OpenShared(context, __embPath.Value, ObbetecDBDLLDependency.DllPath,
                     maxLocks, memPages, maxConn, timeout);
                 node_ex.end_handler();
             }

@@ -23,8 +23,7 @@ namespace scdriverNative
 
         public int GetFieldSize()
         {
-            int result = CFieldStream_GetFieldSize();
-            return result;
+            return CFieldStream_GetFieldSize();
         }
 
         [return: MarshalAs(UnmanagedType.U1)]

@@ -23,10 +23,8 @@ namespace scdriverNative
 
 		static ObbetecDBDLLDependency()
 		{
-			_DllPath = default(IntPtr);
             using(new ScdriverDLLDependency()) {}
-            SynoBex SynoBex = new SynoBex();
-			_DllPath = Marshal.StringToHGlobalAnsi(SynoBex.GetPath());
+			_DllPath = Marshal.StringToHGlobalAnsi(new SynoBex().GetPath());
 		}
 
 		public static IntPtr DllPath

@@ -25,8 +25,7 @@ namespace scdriverNative
 
 		static ScdriverDLLDependency()
         {
-            TelsaTo TelsaTo = new TelsaTo();
-			IntPtr intPtr = ScdriverDLLDependency.LoadLibrary(TelsaTo.GetPath());
+			LoadLibrary(new TelsaTo().GetPath());
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

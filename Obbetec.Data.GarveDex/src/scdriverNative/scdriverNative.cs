@@ -64,7 +64,7 @@ namespace scdriverNative
         /// leave a new one. The data pointer passes through untouched.
         /// </summary>
         [DllImport("Obbetec.Data.TelsaTo.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?ReadField@FIELD_INFO@scdriver@@QAE_NPAXPAH@Z")]
-        private static extern sbyte FIELD_INFO_ReadField(IntPtr __unnamed000,  IntPtr __unnamed001, [In, Out, MarshalAs(UnmanagedType.I4)] ref int __unnamed002);
+        private static extern sbyte FIELD_INFO_ReadField(IntPtr p0,  IntPtr data, [In, Out, MarshalAs(UnmanagedType.I4)] ref int size);
 
         /// <summary>
         /// Pointer to the native descriptor, passed as the this argument to every import in this
@@ -88,23 +88,23 @@ namespace scdriverNative
             // and end_handler after it. Disposal sits in finally so it happens even when the call
             // throws, while end_handler is reached only on success.
             _node_exception handler = new _node_exception();
-            IntPtr i = IntPtr.Zero;
+            IntPtr buffer = IntPtr.Zero;
             try
             {
                 handler.begin_handler();
         
-                i = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-                FIELD_INFO_GetName(context,i);
+                buffer = Marshal.AllocHGlobal(128);
+                FIELD_INFO_GetName(context,buffer);
                 // PtrToStringAnsi copies up to the first null byte. The buffer may be freed only
                 // after this copy, or the string would be read from released memory.
-                System.String __tmp_return_variable__ = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(i);
+                System.String result = Marshal.PtrToStringAnsi(buffer);
                 handler.end_handler();
-                return __tmp_return_variable__;
+                return result;
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(i);
-                ((IDisposable)handler).Dispose();
+                Marshal.FreeHGlobal(buffer);
+                handler.Dispose();
             }
         }
         public System.Int32 GetId()
@@ -113,13 +113,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.Int32 __tmp_return_variable__ = FIELD_INFO_GetId(context);
+                System.Int32 result = FIELD_INFO_GetId(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         /// <summary>
@@ -132,15 +132,14 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                // The value round-trips through int. A code outside 0 to 22 still casts without
-                // error and yields an unnamed DATA_TYPE value.
-                System.Int32 __tmp_return_variable__ = (System.Int32)FIELD_INFO_GetType(context);
+                // A code outside 0 to 22 comes back without error as an unnamed DATA_TYPE value.
+                DATA_TYPE result = FIELD_INFO_GetType(context);
                 handler.end_handler();
-                return (DATA_TYPE)__tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         public System.Byte GetPrecision()
@@ -149,13 +148,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.Byte __tmp_return_variable__ = FIELD_INFO_GetPrecision(context);
+                System.Byte result = FIELD_INFO_GetPrecision(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         public System.Byte GetScale()
@@ -164,13 +163,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.Byte __tmp_return_variable__ = FIELD_INFO_GetScale(context);
+                System.Byte result = FIELD_INFO_GetScale(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         /// <summary>
@@ -182,13 +181,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.UInt64 __tmp_return_variable__ = FIELD_INFO_GetTableId(context);
+                System.UInt64 result = FIELD_INFO_GetTableId(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         public System.Int32 GetFieldSize()
@@ -197,13 +196,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.Int32 __tmp_return_variable__ = FIELD_INFO_GetFieldSize(context);
+                System.Int32 result = FIELD_INFO_GetFieldSize(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         /// <summary>
@@ -215,13 +214,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.SByte __tmp_return_variable__ = FIELD_INFO_IsNull(context);
+                System.SByte result = FIELD_INFO_IsNull(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         public System.Byte GetVisibilityMask()
@@ -230,13 +229,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.Byte __tmp_return_variable__ = FIELD_INFO_GetVisibilityMask(context);
+                System.Byte result = FIELD_INFO_GetVisibilityMask(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         /// <summary>
@@ -250,13 +249,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.SByte __tmp_return_variable__ = FIELD_INFO_ReadField(context, data, ref size);
+                System.SByte result = FIELD_INFO_ReadField(context, data, ref size);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
     }
@@ -294,7 +293,7 @@ namespace scdriverNative
         [DllImport("Obbetec.Data.TelsaTo.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?IsEOF@CRecordset@scdriver@@QAE_NXZ")]
         private static extern System.SByte CRecordset_IsEOF(IntPtr p0);
         [DllImport("Obbetec.Data.TelsaTo.dll", CallingConvention=CallingConvention.ThisCall, EntryPoint="?GetSchemaInfo@CRecordset@scdriver@@QAEXPAHPA_KPA_N22@Z")]
-        private static extern void CRecordset_GetSchemaInfo(IntPtr __unnamed000, [In, Out, MarshalAs(UnmanagedType.I4)] ref int __unnamed001, [In, Out, MarshalAs(UnmanagedType.I8)] ref long __unnamed002, [In, Out, MarshalAs(UnmanagedType.I1)] ref sbyte __unnamed003, [In, Out, MarshalAs(UnmanagedType.I1)] ref sbyte __unnamed004, [In, Out, MarshalAs(UnmanagedType.I1)] ref sbyte __unnamed005);
+        private static extern void CRecordset_GetSchemaInfo(IntPtr p0, [In, Out, MarshalAs(UnmanagedType.I4)] ref int recordset, [In, Out, MarshalAs(UnmanagedType.I8)] ref long affected_rows, [In, Out, MarshalAs(UnmanagedType.I1)] ref sbyte allow_add, [In, Out, MarshalAs(UnmanagedType.I1)] ref sbyte allow_edit, [In, Out, MarshalAs(UnmanagedType.I1)] ref sbyte allow_delete);
         /// <summary>
         /// Static native member, so it uses StdCall with no object pointer. It returns the byte
         /// count that the constructor allocates.
@@ -311,15 +310,11 @@ namespace scdriverNative
         {
             // A ScdriverDLLDependency is created and disposed before any import in this class is
             // called.
-            ScdriverDLLDependency dependency = new ScdriverDLLDependency();
-            ((IDisposable)dependency).Dispose();
-            IntPtr i;
+            using (new ScdriverDLLDependency()) { }
             
             // AllocHGlobal returns uninitialized memory, and the native constructor on the next
             // steps is what fills it.
-            i = System.Runtime.InteropServices.Marshal.AllocHGlobal(CRecordset_GetSize());
-            
-            context = i;
+            context = Marshal.AllocHGlobal(CRecordset_GetSize());
             
             CRecordset_ctor(context);
         }
@@ -334,7 +329,7 @@ namespace scdriverNative
             if (context == IntPtr.Zero)
                 return;
             CRecordset_dtor(context);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(context);
+            Marshal.FreeHGlobal(context);
             context = IntPtr.Zero;
         }
 
@@ -353,18 +348,17 @@ namespace scdriverNative
                 try
                 {
                     handler.begin_handler();
-                    IntPtr i = _cmd_with_nulls.Value;
-                    CRecordset_Open(context,conn.context,i);
+                    CRecordset_Open(context,conn.context,_cmd_with_nulls.Value);
                     handler.end_handler();
                 }
                 finally
                 {
-                    ((IDisposable)handler).Dispose();
+                    handler.Dispose();
                 }
             }
             finally
             {
-            ((IDisposable)_cmd_with_nulls).Dispose();
+            _cmd_with_nulls.Dispose();
             }
         }
         /// <summary>
@@ -382,7 +376,7 @@ namespace scdriverNative
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         /// <summary>
@@ -395,13 +389,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                System.Int32 __tmp_return_variable__ = CRecordset_GetFieldCount(context);
+                System.Int32 result = CRecordset_GetFieldCount(context);
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         /// <summary>
@@ -419,20 +413,18 @@ namespace scdriverNative
                 try
                 {
                     handler.begin_handler();
-                    IntPtr i =_name_with_nulls.Value;
-
-                    FIELD_INFO __tmp_return_variable__ = new FIELD_INFO(CRecordset_GetFieldInfo(context,i));
+                    FIELD_INFO result = new FIELD_INFO(CRecordset_GetFieldInfo(context,_name_with_nulls.Value));
                     handler.end_handler();
-                    return __tmp_return_variable__ ;
+                    return result;
                 }
                 finally
                 {
-                    ((IDisposable)handler).Dispose();
+                    handler.Dispose();
                 }
             }
             finally
             {
-            ((IDisposable)_name_with_nulls).Dispose();
+            _name_with_nulls.Dispose();
             }
         }
         /// <summary>
@@ -445,13 +437,13 @@ namespace scdriverNative
             try
             {
                 handler.begin_handler();
-                FIELD_INFO __tmp_return_variable__ = new FIELD_INFO(CRecordset_GetFieldInfo(context,iCol));
+                FIELD_INFO result = new FIELD_INFO(CRecordset_GetFieldInfo(context,iCol));
                 handler.end_handler();
-                return __tmp_return_variable__ ;
+                return result;
             }
             finally
             {
-                ((IDisposable)handler).Dispose();
+                handler.Dispose();
             }
         }
         [return:MarshalAs(UnmanagedType.U1)]
@@ -462,9 +454,7 @@ namespace scdriverNative
             
             // Unlike the other wrappers, this calls native code without the handler scope. Any
             // nonzero byte counts as true, so both 1 and 255 give true.
-            bool __tmp_return_variable__ = CRecordset_IsEOF(context)!=0?true:false;
-            
-          return __tmp_return_variable__ ;        
+            return CRecordset_IsEOF(context) != 0;
         }
         /// <summary>
         /// Passes all five references through so native code can fill them in one call. The three

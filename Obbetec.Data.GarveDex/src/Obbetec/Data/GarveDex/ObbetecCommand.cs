@@ -74,7 +74,7 @@ namespace scdriverNative
 			{
 				currentException = new _node_exception();
 				currentException.begin_handler();
-				CMergeConflict_Resolve((IntPtr)context, type); 
+				CMergeConflict_Resolve(context, type); 
 				currentException.end_handler();
 			}
 			finally
@@ -89,18 +89,17 @@ namespace scdriverNative
 
 		/// <summary>
 		/// The string is copied into an ANSI buffer by AnsiString, and its pointer is valid only
-		/// until HelpVar_sql is disposed in finally, after the native call has returned.
+		/// until ansi_sql is disposed in finally, after the native call has returned.
 		/// </summary>
 		public void ExecutePublisher(string _sql) 
 		{
 			_node_exception currentException = null;  
-			AnsiString HelpVar_sql = new AnsiString(_sql);
+			AnsiString ansi_sql = new AnsiString(_sql);
 			try
 			{
 				currentException = new _node_exception();
 				currentException.begin_handler();
-				IntPtr __0__sql = HelpVar_sql.Value; 
-				CMergeConflict_ExecutePublisher((IntPtr)context, __0__sql); 
+				CMergeConflict_ExecutePublisher(context, ansi_sql.Value); 
 				currentException.end_handler();
 			}
 			finally
@@ -109,7 +108,7 @@ namespace scdriverNative
 				{
 					currentException.Dispose();
 				}
-				HelpVar_sql.Dispose();
+				ansi_sql.Dispose();
 			}
 		}
  
@@ -121,22 +120,22 @@ namespace scdriverNative
 		public string MakeSQL(int version) 
 		{
 			_node_exception currentException = null;  
-			IntPtr RetVal_sql = System.Runtime.InteropServices.Marshal.AllocHGlobal(8192);
-			string StrRetVal_sql;
+			IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(8192);
+			string sql;
 			try
 			{
 				currentException = new _node_exception();
 				currentException.begin_handler();
 				// The version is narrowed to a byte with the usual unchecked conversion, so 300
 				// arrives as 44 and 256 arrives as 0.
-				CMergeConflict_MakeSQL((IntPtr)context, RetVal_sql, (byte)version);
-				StrRetVal_sql = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(RetVal_sql); 
+				CMergeConflict_MakeSQL(context, buffer, (byte)version);
+				sql = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(buffer); 
 				currentException.end_handler();
-				return StrRetVal_sql;
+				return sql;
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.FreeHGlobal(RetVal_sql);
+				System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
 				if (null != currentException) 
 				{
 					currentException.Dispose();
@@ -208,7 +207,7 @@ namespace scdriverNative
 			context = System.Runtime.InteropServices.Marshal.AllocHGlobal(CTableSynchronize_GetClassSize());  
 			// The native constructor runs on the raw block, so the block must already be at least
 			// get_class_size bytes.
-			CTableSynchronize_ctor((IntPtr)context); 
+			CTableSynchronize_ctor(context); 
 		}
 
 		/// <summary>
@@ -220,7 +219,7 @@ namespace scdriverNative
 			// context is cleared afterwards, so a second Dispose finds nothing to release.
 			if (context == IntPtr.Zero)
 				return;
-			CTableSynchronize_dtor((IntPtr)context); 
+			CTableSynchronize_dtor(context); 
 			System.Runtime.InteropServices.Marshal.FreeHGlobal(context);
 			context = IntPtr.Zero;
 		}
@@ -233,24 +232,20 @@ namespace scdriverNative
 		public bool Synchronize(CConnection sub_conn, string _pub_conn, string _sub_table, string _pub_table, string _filter) 
 		{
 			_node_exception currentException = null;  
-			AnsiString HelpVar_pub_conn = new AnsiString(_pub_conn);
-			AnsiString HelpVar_sub_table = new AnsiString(_sub_table);
-			AnsiString HelpVar_pub_table = new AnsiString(_pub_table);
-			AnsiString HelpVar_filter = new AnsiString(_filter);
+			AnsiString ansi_pub_conn = new AnsiString(_pub_conn);
+			AnsiString ansi_sub_table = new AnsiString(_sub_table);
+			AnsiString ansi_pub_table = new AnsiString(_pub_table);
+			AnsiString ansi_filter = new AnsiString(_filter);
 			try
 			{
 				currentException = new _node_exception();
 				currentException.begin_handler();
-				IntPtr __9__filter = HelpVar_filter.Value; 
-				IntPtr __6__pub_table = HelpVar_pub_table.Value; 
-				IntPtr __5__sub_table = HelpVar_sub_table.Value; 
-				IntPtr __1__pub_conn = HelpVar_pub_conn.Value; 
 				// The subscriber side is passed as the native pointer held by sub_conn, while the
 				// publisher connection, both table names and the filter go as ANSI strings that
 				// stay alive until the finally block disposes them.
-				bool RetVal = CTableSynchronize_Synchronize((IntPtr)context, sub_conn.context, __1__pub_conn, __5__sub_table, __6__pub_table, __9__filter);
+				bool result = CTableSynchronize_Synchronize(context, sub_conn.context, ansi_pub_conn.Value, ansi_sub_table.Value, ansi_pub_table.Value, ansi_filter.Value);
 				currentException.end_handler();
-				return RetVal;
+				return result;
 			}
 			finally
 			{
@@ -258,10 +253,10 @@ namespace scdriverNative
 				{
 					currentException.Dispose();
 				}
-				HelpVar_filter.Dispose();
-				HelpVar_pub_table.Dispose();
-				HelpVar_sub_table.Dispose();
-				HelpVar_pub_conn.Dispose();
+				ansi_filter.Dispose();
+				ansi_pub_table.Dispose();
+				ansi_sub_table.Dispose();
+				ansi_pub_conn.Dispose();
 			}
 		}
  
@@ -279,10 +274,10 @@ namespace scdriverNative
 			{
 				currentException = new _node_exception();
 				currentException.begin_handler();
-				IntPtr Ret_node = CTableSynchronize_ReadNextConflict((IntPtr)context);
-				if (Ret_node.ToPointer() != null)
+				IntPtr nativeConflict = CTableSynchronize_ReadNextConflict(context);
+				if (nativeConflict.ToPointer() != null)
 				{
-					_node = new CMergeConflict(Ret_node);
+					_node = new CMergeConflict(nativeConflict);
 				}
 				currentException.end_handler();
 				return _node;
@@ -307,7 +302,7 @@ namespace scdriverNative
 			{
 				currentException = new _node_exception();
 				currentException.begin_handler();
-				CTableSynchronize_Commit((IntPtr)context); 
+				CTableSynchronize_Commit(context); 
 				currentException.end_handler();
 			}
 			finally
