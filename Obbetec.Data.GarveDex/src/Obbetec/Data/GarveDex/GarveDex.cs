@@ -155,10 +155,8 @@ namespace Obbetec.Data.GarveDex
     /// </summary>
     public override int Fill(DataSet dataSet)
     {
-      DataTable table;
       int ret = base.Fill (dataSet);
-      table = FilledTable (dataSet, DefaultSourceTableName);
-      SetColumnStyle (table, SelectCommand.ActiveReader);
+      SetColumnStyle (FilledTable (dataSet, DefaultSourceTableName), SelectCommand.ActiveReader);
       return ret;
     }
 
@@ -168,9 +166,7 @@ namespace Obbetec.Data.GarveDex
       // through the matching command.
       InitializeCommandBuilder();
       
-      int ret = base.Update (dataRows, tableMapping);
-
-      return ret;
+      return base.Update (dataRows, tableMapping);
     }
 
     //
@@ -229,7 +225,7 @@ namespace Obbetec.Data.GarveDex
         if (i >= reader.VisibleFieldCount)
           dataTable.Columns[i].ColumnMapping = MappingType.Hidden;
         else 
-        if (reader.Fields[i].TableOrdinal == 0xffffffffffffffff)
+        if (reader.Fields[i].TableOrdinal == ulong.MaxValue)
           dataTable.Columns[i].ReadOnly = true;
       }
       // The view's add, edit and delete permissions follow the reader, so bound controls offer
@@ -357,7 +353,7 @@ namespace Obbetec.Data.GarveDex
     /// connection's enlistment, closes the connection and then disposes the database transaction.
     /// </summary>
     public void Cleanup(ObbetecConnection conn) {
-      if ((object)conn.Enlistment is IDisposable) {
+      if (conn.Enlistment is IDisposable) {
         (conn.Enlistment as IDisposable).Dispose();
       }
 
@@ -422,11 +418,11 @@ internal class MetaDataCollectionsRecord
   public string collectionName;
   public int numberOfRestrictions;
   public int numberOfIdentifierParts;
-  public MetaDataCollectionsRecord(string f1, int f2, int f3)
+  public MetaDataCollectionsRecord(string collectionName, int numberOfRestrictions, int numberOfIdentifierParts)
   {
-    this.collectionName = f1;
-    this.numberOfRestrictions = f2;
-    this.numberOfIdentifierParts = f3;
+    this.collectionName = collectionName;
+    this.numberOfRestrictions = numberOfRestrictions;
+    this.numberOfIdentifierParts = numberOfIdentifierParts;
   }
 }
 
@@ -446,18 +442,18 @@ internal class DataTypesRecord
   public string isFixedLength;
   public string isFixedPrecisionScale;
   public string isLong;
-  public DataTypesRecord(string f1, int f2, string f3, string f4, string f5, string f6, string f7, string f8, string f9, string f10)
+  public DataTypesRecord(string typeName, int providerDbType, string dataType, string columnSize, string createFormat, string isAutoIncrementable, string isBestMatch, string isFixedLength, string isFixedPrecisionScale, string isLong)
   {
-    this.typeName = f1;
-    this.providerDbType = f2;
-    this.dataType = f3;
-    this.columnSize = f4;
-    this.createFormat = f5;
-    this.isAutoIncrementable = f6;
-    this.isBestMatch = f7;
-    this.isFixedLength = f8;
-    this.isFixedPrecisionScale = f9;
-    this.isLong = f10;
+    this.typeName = typeName;
+    this.providerDbType = providerDbType;
+    this.dataType = dataType;
+    this.columnSize = columnSize;
+    this.createFormat = createFormat;
+    this.isAutoIncrementable = isAutoIncrementable;
+    this.isBestMatch = isBestMatch;
+    this.isFixedLength = isFixedLength;
+    this.isFixedPrecisionScale = isFixedPrecisionScale;
+    this.isLong = isLong;
   }
 }
 
@@ -471,13 +467,13 @@ internal class RestrictionsRecord
   public string parameterName;
   public string restrictionDefault;
   public string restrictionNumber;
-  public RestrictionsRecord(string f1, string f2, string f3, string f4, string f5)
+  public RestrictionsRecord(string collectionName, string restrictionName, string parameterName, string restrictionDefault, string restrictionNumber)
   {
-    this.collectionName = f1;
-    this.restrictionName = f2;
-    this.parameterName = f3;
-    this.restrictionDefault = f4;
-    this.restrictionNumber = f5;
+    this.collectionName = collectionName;
+    this.restrictionName = restrictionName;
+    this.parameterName = parameterName;
+    this.restrictionDefault = restrictionDefault;
+    this.restrictionNumber = restrictionNumber;
   }
 }
 

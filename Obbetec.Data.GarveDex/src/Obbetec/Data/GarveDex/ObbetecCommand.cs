@@ -624,7 +624,6 @@ namespace Obbetec.Data.GarveDex
     {
       // The static handle keeps the callback delegate reachable for as long as native code may
       // still call through its function pointer.
-      scdriver_callback = new GCHandle();          
       scdriver_callback = GCHandle.Alloc(new CONNECTION_STATE_CALLBACK(ScdriverQueryDoneCallback));
     }
 
@@ -757,7 +756,7 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Gets or sets the System.Data.DataTransactions.ObbetecTransaction within which this System.Data.DataTransactions.ObbetecCommand object executes
+	/// Gets or sets the ObbetecTransaction within which this ObbetecCommand object executes
 	/// </summary>
 	public new ObbetecTransaction Transaction 
 	{
@@ -779,8 +778,7 @@ namespace Obbetec.Data.GarveDex
 	  get 
 	  {
 		// Always reports 0, and the setter ignores its value.
-		int CommandTimeout=0;        
-		return CommandTimeout;
+		return 0;
 	  }
 	  set 
 	  {
@@ -789,7 +787,7 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Gets or sets a value indicating how the System.Data.DataTransactions.ObbetecCommand.CommandText property is to be interpreted.
+	/// Gets or sets a value indicating how the ObbetecCommand.CommandText property is to be interpreted.
 	/// </summary>
 	public override CommandType CommandType
 	{
@@ -845,7 +843,7 @@ namespace Obbetec.Data.GarveDex
 	}
 
 	/// <summary>
-	/// Gets the System.Data.DataTransactions.ObbetecParameterCollection.
+	/// Gets the ObbetecParameterCollection.
 	/// </summary>
 	public ObbetecParameterCollection Parameters
 	{
@@ -922,8 +920,7 @@ namespace Obbetec.Data.GarveDex
 	/// </summary>        
 	public virtual ObbetecParameter CreateParameter()
 	{
-	  ObbetecParameter two = new ObbetecParameter();
-	  return two;
+	  return new ObbetecParameter();
 	}
 	
 	/// <summary>
@@ -932,12 +929,11 @@ namespace Obbetec.Data.GarveDex
 	/// </summary>
 	public override int ExecuteNonQuery() 
 	{
-	  int recordsAffected;
 	  // _Execute(false) runs the query synchronously; RecordsAffected is read before CloseReader
 	  // closes and clears activeReader.
 	  ObbetecDataReader reader = _Execute(false);
 
-	  recordsAffected = (int)reader.RecordsAffected;
+	  int recordsAffected = reader.RecordsAffected;
 	  this.CloseReader();
 
 	  return recordsAffected;
@@ -969,14 +965,13 @@ namespace Obbetec.Data.GarveDex
 	}	
 	
 	/// <summary>
-	/// Sends the CommandText to the Connection object, and builds a System.Data.DataTransactions.ObbetecDataReader.
+	/// Sends the CommandText to the Connection object, and builds a ObbetecDataReader.
 	/// </summary>
 	/// <returns>A data reader object</returns>        
 	public virtual ObbetecDataReader ExecuteReader(CommandBehavior behavior) 
 	{	 
 	  // Same synchronous path as ExecuteNonQuery; the reader stays open for the caller.
-	  ObbetecDataReader reader = _Execute(false);
-	  return reader;
+	  return _Execute(false);
 	}
 
 	/// <summary>
@@ -1140,7 +1135,7 @@ namespace Obbetec.Data.GarveDex
 	{
 	  // Runs on a thread-pool thread after the native query-done event. The message chosen here
 	  // tells the window whether to read the results or AsyncErrorMessage.
-	  uint msg;
+	  int msg;
 	  
 	  try
 	  {
@@ -1153,19 +1148,19 @@ namespace Obbetec.Data.GarveDex
 		// query has completed.
 		this.ActiveReader.ReadFields();
 
-		msg = (uint)WM_ASYNC_EXECUTE_DONE;
+		msg = WM_ASYNC_EXECUTE_DONE;
 	  }
 	  catch(ServerException srvErr)
 	  {      
 		// The error text is stored before PostMessage, so the window can read AsyncErrorMessage as
 		// soon as the message arrives.
-		msg = (uint)WM_ASYNC_EXECUTE_ERROR;
+		msg = WM_ASYNC_EXECUTE_ERROR;
 		// store async. error error
 		this.asyncErrorMessage = srvErr.Message;
 	  }
 	  catch (UnsupportedDataType udtErr)
 	  {
-      msg = (uint)WM_ASYNC_EXECUTE_ERROR;
+      msg = WM_ASYNC_EXECUTE_ERROR;
       // store async. error
       this.asyncErrorMessage = udtErr.Message;		
 	  }
@@ -1177,7 +1172,7 @@ namespace Obbetec.Data.GarveDex
 	  // The connection is set back to Open before posting, so the window can run another command
 	  // while handling the message. An exception other than the two caught types leaves this
 	  // method before both steps.
-	  PostMessage(this.windowHandle, (int)msg, 0, 0);
+	  PostMessage(this.windowHandle, msg, 0, 0);
 	}
 
 	/// <summary>
@@ -1203,8 +1198,7 @@ namespace Obbetec.Data.GarveDex
 	{
 	  // BeginInvoke runs QueryDone on the thread pool, so the native callback returns at once
 	  // without waiting for ReadFields or PostMessage.
-	  QueryDoneDelegate QueryDoneDelg = new QueryDoneDelegate(this.QueryDone);
-	  IAsyncResult ar = QueryDoneDelg.BeginInvoke(null, null);
+	  new QueryDoneDelegate(this.QueryDone).BeginInvoke(null, null);
 	}
 
 	/// <summary>
@@ -1404,14 +1398,12 @@ namespace Obbetec.Data.GarveDex
 	/// </summary>
 	protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 	{
-	  ObbetecDataReader reader = this._Execute(false);
-	  return reader;
+	  return this._Execute(false);
 	}
 
 	protected override DbParameter CreateDbParameter()
 	{
-	  DbParameter t = new ObbetecParameter();
-	  return t;
+	  return new ObbetecParameter();
 	}
 
 	protected override DbConnection DbConnection
@@ -1468,8 +1460,7 @@ namespace Obbetec.Data.GarveDex
 	/// </summary>
 	public virtual object Clone() 
 	{
-	  object NewObject = this.Clone(this);
-	  return NewObject;
+	  return this.Clone(this);
 	}
 	
 	/// <summary>

@@ -73,7 +73,7 @@ namespace Obbetec.Data.GarveDex
             if (enlistment != null) {
                 // The enlistment is disposed only if its type implements IDisposable. The field is
                 // cleared either way, so a later EnlistTransaction can create a fresh one.
-                System.IDisposable disposable = (object) enlistment as System.IDisposable;
+                System.IDisposable disposable = enlistment as System.IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
@@ -98,10 +98,8 @@ namespace Obbetec.Data.GarveDex
         public void Release() {
             ref_count--;
             if (ref_count == 0 && sdkConnection != null) {
-                ((scdriverNative.CConnection) sdkConnection).Close();
-                if (((scdriverNative.CConnection) sdkConnection) != null) {
-                    ((System.IDisposable) sdkConnection).Dispose();
-                }
+                sdkConnection.Close();
+                sdkConnection.Dispose();
                 sdkConnection = null;
             }
             if (ref_count == 0) {
@@ -123,8 +121,7 @@ namespace Obbetec.Data.GarveDex
                 if (sdkConnection == null) {
                     sdkConnection = new scdriverNative.CConnection();
                 }
-                String result = ((scdriverNative.CConnection) sdkConnection).GetVersion();
-                return result;
+                return sdkConnection.GetVersion();
             }
 		}
 
@@ -135,7 +132,7 @@ namespace Obbetec.Data.GarveDex
         /// </summary>
         /// <value>The connection string.</value>
         public override String ConnectionString {
-            get { String result = connectionString; return result; }
+            get { return connectionString; }
             // Allowed only while Closed. Defaults are restored first, so keys missing from the new
             // string fall back to them, and only a string with "data source" is embedded. username
             // and password are not part of that reset and keep earlier values unless the new string
@@ -155,7 +152,7 @@ namespace Obbetec.Data.GarveDex
         /// which EmbeddedDBPath exposes.
         /// </summary>
         public override String DataSource {
-            get { String result = Host; return result; }
+            get { return Host; }
         }
 
         /// <summary>
@@ -163,21 +160,21 @@ namespace Obbetec.Data.GarveDex
         /// ExportData and ImportData.
         /// </summary>
         public override String Database {
-            get { String result = database; return result; }
+            get { return database; }
         }
 
         public virtual String Username {
-            get { String result = username; return result; }
+            get { return username; }
             set { username = value; }
         }
 
         public virtual String Password {
-            get { String result = password; return result; }
+            get { return password; }
             set { password = value; }
         }
 
         public override System.Data.ConnectionState State {
-            get { System.Data.ConnectionState result = state; return result; }
+            get { return state; }
         }
 
         /// <summary>
@@ -185,11 +182,11 @@ namespace Obbetec.Data.GarveDex
         /// class reads it.
         /// </summary>
         public override int ConnectionTimeout {
-            get { int result = timeout; return result; }
+            get { return timeout; }
         }
 
         public virtual ConnectionLanguage Language {
-            get { ConnectionLanguage result = language; return result; }
+            get { return language; }
             // Requires Open. The language is sent to the native connection first and cached only
             // if that call returns, so Language reflects what was accepted.
             set {
@@ -206,25 +203,25 @@ namespace Obbetec.Data.GarveDex
         /// key. Open uses this to choose ObbetecEmbedded over the native server connection.
         /// </summary>
         public virtual bool IsEmbedded {
-            get { bool result = embdb_path != null; return result; }
+            get { return embdb_path != null; }
         }
 
         public virtual String EmbeddedDBPath {
-            get { String result = embdb_path; return result; }
+            get { return embdb_path; }
         }
 
         /// <summary>
         /// Empty after a reset; on the server path Open throws if it is still empty.
         /// </summary>
         public virtual String Host {
-            get { String result = host; return result; }
+            get { return host; }
         }
 
         /// <summary>
         /// DefaultPort() unless the connection string sets "port".
         /// </summary>
         public virtual int Port {
-            get { int result = port; return result; }
+            get { return port; }
         }
 
         /// <summary>
@@ -234,7 +231,7 @@ namespace Obbetec.Data.GarveDex
         public virtual int Instance {
             // AutoInstance() unless "instance" is set; it is passed to Connect together with host
             // and port.
-            get { int result = instance; return result; }
+            get { return instance; }
         }
         #endregion
 
@@ -449,8 +446,7 @@ namespace Obbetec.Data.GarveDex
         /// condition.
         /// </summary>
         public override System.Data.DataTable GetSchema(String collectionName) {
-            System.Data.DataTable result = GetSchema(collectionName, null);
-            return result;
+            return GetSchema(collectionName, null);
         }
 
         /// <summary>
@@ -458,8 +454,7 @@ namespace Obbetec.Data.GarveDex
         /// overloads accept.
         /// </summary>
         public override System.Data.DataTable GetSchema() {
-            System.Data.DataTable result = GetSchema("MetaDataCollections");
-            return result;
+            return GetSchema("MetaDataCollections");
         }
 
         #endregion
@@ -541,7 +536,7 @@ namespace Obbetec.Data.GarveDex
             if (ref_count == 0) {
                 try {
                     if (enlistment != null) {
-                        System.IDisposable disposable = (object) enlistment as System.IDisposable;
+                        System.IDisposable disposable = enlistment as System.IDisposable;
                         if (disposable != null) {
                             disposable.Dispose();
                         }
@@ -552,16 +547,14 @@ namespace Obbetec.Data.GarveDex
                         embdb = null;
                     }
                     if (sdkConnection != null) {
-                        ((scdriverNative.CConnection) sdkConnection).Close();
+                        sdkConnection.Close();
                     }
                 } catch (ServerException) {}
                 // ServerExceptions from the close steps above are swallowed, so the state change
                 // and the native disposal still happen.
                 state = System.Data.ConnectionState.Closed;
                 if (sdkConnection != null) {
-                    if (((scdriverNative.CConnection) sdkConnection) != null) {
-                        ((System.IDisposable) sdkConnection).Dispose();
-                    }
+                    sdkConnection.Dispose();
                 }
                 sdkConnection = null;
             }
@@ -572,21 +565,18 @@ namespace Obbetec.Data.GarveDex
         /// CreateDbCommand returns to base-typed callers.
         /// </summary>
         public ObbetecCommand CreateCommand() {
-            ObbetecCommand result = new ObbetecCommand("", this);
-            return result;
+            return new ObbetecCommand("", this);
         }
 
         public virtual ObbetecTransaction BeginTransaction() {
             // Uses DefaultIsolationLevel, which is ReadCommitted.
-            ObbetecTransaction result = BeginTransaction(DefaultIsolationLevel());
-            return result;
+            return BeginTransaction(DefaultIsolationLevel());
         }
 
         public virtual ObbetecTransaction BeginTransaction(System.Data.IsolationLevel iso) {
             // Delegates to CreateTransaction, which checks the level and that the connection is
             // open.
-            ObbetecTransaction result = CreateTransaction(iso);
-            return result;
+            return CreateTransaction(iso);
         }
 
         /// <summary>
@@ -598,14 +588,11 @@ namespace Obbetec.Data.GarveDex
             if (State == System.Data.ConnectionState.Closed) {
                 throw new InvalidOperationException("Connection must be open.");
             }
-            string result;
             string value = null;
-            int size = 8192;
 
             sdkConnection.SetDatabase(Database, Username, Password);
-            sdkConnection.ShowDQL(commandText, ref value, size);
-            result = value;
-            return result;
+            sdkConnection.ShowDQL(commandText, ref value, 8192);
+            return value;
         }
 
         /// <summary>
@@ -622,13 +609,12 @@ namespace Obbetec.Data.GarveDex
             }
             // The exporter is disposed in finally, whether Export succeeds or throws. Table name,
             // file name and format go to the native call unchanged.
-            scdriverNative.CBulkExportFile bulkExport = default(scdriverNative.CBulkExportFile);
-            bulkExport = new scdriverNative.CBulkExportFile();
+            scdriverNative.CBulkExportFile bulkExport = new scdriverNative.CBulkExportFile();
             try {
                 bulkExport.Export(sdkConnection, tableName, fileName, format, null);
             } finally {
                 if (bulkExport != null) {
-                    ((System.IDisposable) bulkExport).Dispose();
+                    bulkExport.Dispose();
                 }
             }
         }
@@ -646,13 +632,12 @@ namespace Obbetec.Data.GarveDex
                 sdkConnection.GetCompletionStatus();
             }
             // Disposed in finally, as in ExportData.
-            scdriverNative.CBulkImportFile bulkImport = default(scdriverNative.CBulkImportFile);
-            bulkImport = new scdriverNative.CBulkImportFile();
+            scdriverNative.CBulkImportFile bulkImport = new scdriverNative.CBulkImportFile();
             try {
                 bulkImport.Import(sdkConnection, tableName, fileName, format, null);
             } finally {
                 if (bulkImport != null) {
-                    ((System.IDisposable) bulkImport).Dispose();
+                    bulkImport.Dispose();
                 }
             }
         }
@@ -669,27 +654,23 @@ namespace Obbetec.Data.GarveDex
 
         public static int DefaultPort() {
             // Default port used by ResetConnectionParameters when the string has no "port" key.
-            int result = 999;
-            return result;
+            return 999;
         }
 
         public static int AutoInstance() {
             // Default instance value used when no "instance" key is given.
-            int result = -1;
-            return result;
+            return -1;
         }
 
         public static System.Data.IsolationLevel DefaultIsolationLevel() {
             // Used when BeginTransaction gets no level and when CreateTransaction receives
             // Unspecified.
-            System.Data.IsolationLevel result = System.Data.IsolationLevel.ReadCommitted;
-            return result;
+            return System.Data.IsolationLevel.ReadCommitted;
         }
 
         public static ConnectionLanguage DefaultLanguage() {
             // Initial Language, assigned by Init.
-            ConnectionLanguage result = ConnectionLanguage.SQL;
-            return result;
+            return ConnectionLanguage.SQL;
         }
 
         /// <summary>
@@ -697,14 +678,12 @@ namespace Obbetec.Data.GarveDex
         /// CreateCommand.
         /// </summary>
         protected override DbCommand CreateDbCommand() {
-            DbCommand result = new ObbetecCommand("", this);
-            return result;
+            return new ObbetecCommand("", this);
         }
 
         protected override DbTransaction BeginDbTransaction(System.Data.IsolationLevel iso) {
             // Routes base-class BeginTransaction calls through the same isolation-level checks.
-            DbTransaction result = BeginTransaction(iso);
-            return result;
+            return BeginTransaction(iso);
         }
 
         /// <summary>
@@ -868,24 +847,24 @@ namespace Obbetec.Data.GarveDex
             // The array size must match the 18 entries filled below.
             recordsMetdata = new DataTypesRecord[18];
 
-            recordsMetdata[0] = new DataTypesRecord("smallint", 2, "System.Int16", "2", "smallint", "False", "True", "True", "True", "False");
-            recordsMetdata[1] = new DataTypesRecord("int", 3, "System.Int32", "4", "int", "False", "True", "True", "True", "False");
-            recordsMetdata[2] = new DataTypesRecord("bigint", 32769, "System.Int64", "8", "bigint", "False", "True", "True", "True", "False");
-            recordsMetdata[3] = new DataTypesRecord("uniqueidentifier", 32768, "System.Int64", "8", "uniqueidentifier", "True", "True", "True", "True", "False");
-            recordsMetdata[4] = new DataTypesRecord("double", 5, "System.Double", "8", "double", "False", "True", "True", "False", "False");
-            recordsMetdata[5] = new DataTypesRecord("float", 4, "System.Double", "8", "float", "False", "True", "True", "False", "False");
-            recordsMetdata[6] = new DataTypesRecord("datetime", 7, "System.DateTime", "8", "datetime", "False", "True", "True", "True", "False");
-            recordsMetdata[7] = new DataTypesRecord("varchar", 8, "System.String", "32767", "varchar", "False", "True", "False", "False", "False");
-            recordsMetdata[8] = new DataTypesRecord("text", 32770, "System.String", "2147483647", "text", "False", "True", "False", "False", "True");
-            recordsMetdata[9] = new DataTypesRecord("nvarchar", 25, "System.String", "32767", "nvarchar", "False", "True", "False", "False", "False");
-            recordsMetdata[10] = new DataTypesRecord("ntext", 32772, "System.String", "2147483647", "ntext", "False", "True", "False", "False", "True");
-            recordsMetdata[11] = new DataTypesRecord("blob", 32771, "System.Byte[]", "2147483647", "blob", "False", "True", "False", "False", "True");
-            recordsMetdata[12] = new DataTypesRecord("guid", 72, "System.Guid", "16", "guid", "False", "True", "True", "True", "False");
-            recordsMetdata[13] = new DataTypesRecord("null", 1, "System.DBNull", "4", "null", "False", "True", "True", "True", "False");
-            recordsMetdata[14] = new DataTypesRecord("decimal", 2048, "System.Decimal", "4", "decimal", "False", "True", "True", "True", "False");
-            recordsMetdata[15] = new DataTypesRecord("smallmoney", 100, "System.Decimal", "4", "smallmoney", "False", "True", "True", "True", "False");
-            recordsMetdata[16] = new DataTypesRecord("money", 101, "System.Decimal", "4", "money", "False", "True", "True", "True", "False");
-            recordsMetdata[17] = new DataTypesRecord("bit", 102, "System.Boolean", "4", "bit", "False", "True", "True", "True", "False");
+            recordsMetdata[0] = new DataTypesRecord("smallint", (int)ObbetecDbType.SmallInt, "System.Int16", "2", "smallint", "False", "True", "True", "True", "False");
+            recordsMetdata[1] = new DataTypesRecord("int", (int)ObbetecDbType.Int, "System.Int32", "4", "int", "False", "True", "True", "True", "False");
+            recordsMetdata[2] = new DataTypesRecord("bigint", (int)ObbetecDbType.BigInt, "System.Int64", "8", "bigint", "False", "True", "True", "True", "False");
+            recordsMetdata[3] = new DataTypesRecord("uniqueidentifier", (int)ObbetecDbType.UniqueIdentifier, "System.Int64", "8", "uniqueidentifier", "True", "True", "True", "True", "False");
+            recordsMetdata[4] = new DataTypesRecord("double", (int)ObbetecDbType.Double, "System.Double", "8", "double", "False", "True", "True", "False", "False");
+            recordsMetdata[5] = new DataTypesRecord("float", (int)ObbetecDbType.Float, "System.Double", "8", "float", "False", "True", "True", "False", "False");
+            recordsMetdata[6] = new DataTypesRecord("datetime", (int)ObbetecDbType.DateTime, "System.DateTime", "8", "datetime", "False", "True", "True", "True", "False");
+            recordsMetdata[7] = new DataTypesRecord("varchar", (int)ObbetecDbType.VarChar, "System.String", "32767", "varchar", "False", "True", "False", "False", "False");
+            recordsMetdata[8] = new DataTypesRecord("text", (int)ObbetecDbType.Text, "System.String", "2147483647", "text", "False", "True", "False", "False", "True");
+            recordsMetdata[9] = new DataTypesRecord("nvarchar", (int)ObbetecDbType.NVarChar, "System.String", "32767", "nvarchar", "False", "True", "False", "False", "False");
+            recordsMetdata[10] = new DataTypesRecord("ntext", (int)ObbetecDbType.NText, "System.String", "2147483647", "ntext", "False", "True", "False", "False", "True");
+            recordsMetdata[11] = new DataTypesRecord("blob", (int)ObbetecDbType.Blob, "System.Byte[]", "2147483647", "blob", "False", "True", "False", "False", "True");
+            recordsMetdata[12] = new DataTypesRecord("guid", (int)ObbetecDbType.Guid, "System.Guid", "16", "guid", "False", "True", "True", "True", "False");
+            recordsMetdata[13] = new DataTypesRecord("null", (int)ObbetecDbType.Null, "System.DBNull", "4", "null", "False", "True", "True", "True", "False");
+            recordsMetdata[14] = new DataTypesRecord("decimal", (int)ObbetecDbType.Decimal, "System.Decimal", "4", "decimal", "False", "True", "True", "True", "False");
+            recordsMetdata[15] = new DataTypesRecord("smallmoney", (int)ObbetecDbType.SmallMoney, "System.Decimal", "4", "smallmoney", "False", "True", "True", "True", "False");
+            recordsMetdata[16] = new DataTypesRecord("money", (int)ObbetecDbType.Money, "System.Decimal", "4", "money", "False", "True", "True", "True", "False");
+            recordsMetdata[17] = new DataTypesRecord("bit", (int)ObbetecDbType.Bit, "System.Boolean", "4", "bit", "False", "True", "True", "True", "False");
 
             for(int i = 0; i < recordsMetdata.Length; i++)
             {
@@ -1104,8 +1083,7 @@ namespace Obbetec.Data.GarveDex
                 // ArgumentException. Fewer values are allowed, and the missing ones are treated as
                 // absent.
                 if (collectionRestrictions.Length < restrictionValues.Length) {
-                    ArgumentException argumentException = new ArgumentException();
-                    throw argumentException;
+                    throw new ArgumentException();
                 }
 
                 for (int i = 0; i < restrictionValues.Length; i++) {
@@ -1171,23 +1149,13 @@ namespace Obbetec.Data.GarveDex
         {
             // Each character of delimiters acts as a separate separator, and empty entries are
             // kept.
-            char[] delimitersArr = delimiters.ToCharArray();
-            String[] strArr = str.Split(delimitersArr);
-            return strArr;
+            return str.Split(delimiters.ToCharArray());
         }
 
         private bool SupposeToBeParameter(String str)
         {
             // Empty segments and segments without '=' are not treated as pairs.
-            bool parameter;
-            if (String.Compare(str, "") != 0 && str.IndexOf("=") != -1)
-            {
-                parameter = true;
-            } else {
-                parameter = 
-                    false;
-            }
-            return parameter;
+            return String.Compare(str, "") != 0 && str.IndexOf("=") != -1;
         }
 
         private int RecognizeParameter(String parameter)
@@ -1198,9 +1166,7 @@ namespace Obbetec.Data.GarveDex
             String[] arr = SplitString(parameter, "=");
             if (arr.Length == 2)
             {
-                String key = arr[0];
-                String value = arr[1];
-                result = RecognizeKeyValuePair(key, value);
+                result = RecognizeKeyValuePair(arr[0], arr[1]);
             } else
                 result =  0;
             return result;
@@ -1265,14 +1231,8 @@ namespace Obbetec.Data.GarveDex
 
         private bool IsKey(String key, String keyName)
         {
-            bool isKey;
             // String.Compare with ignoreCase true makes the match case-insensitive.
-            if (String.Compare(key, keyName, true) == 0) {
-                isKey = true;
-            } else {
-                isKey = false;
-            }
-            return isKey;
+            return String.Compare(key, keyName, true) == 0;
         }
 
         private void ResetConnectionParameters()
@@ -1411,7 +1371,7 @@ namespace Obbetec.Data.GarveDex
         /// Stored for other types in the assembly; this class never reads or changes it.
         /// </summary>
         internal int NestedTransactions {
-            get { int result = nested_tran; return result; }
+            get { return nested_tran; }
             set { nested_tran = value; }
         }
 
@@ -1420,7 +1380,7 @@ namespace Obbetec.Data.GarveDex
         /// detect an existing enlistment, and Close and ReleaseResources clear the field.
         /// </summary>
         internal ObbetecEnlistment Enlistment {
-            get { ObbetecEnlistment result = enlistment; return result; }
+            get { return enlistment; }
             set { enlistment = value; }
         }
 
