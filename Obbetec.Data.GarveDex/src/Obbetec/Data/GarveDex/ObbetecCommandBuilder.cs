@@ -484,7 +484,7 @@ namespace Obbetec.Data.GarveDex
 				
 				// Each row describes one column. Index 3 is its id, 4 its name, 5 nullable, 6
 				// isdefault and 7 isauto.
-				fld = ((ObbetecDbField)columns[(short)reader.GetInt16(3)]); 
+				fld = ((ObbetecDbField)columns[reader.GetInt16(3)]); 
 				if(fld!=null)
 				{
 					fld.BaseName = reader.GetString(4);
@@ -543,7 +543,7 @@ namespace Obbetec.Data.GarveDex
 			ObbetecDbField[] columnSchema;
 			TABLE_SCHEMA	 table=null;
 
-			ObbetecDataReader reader = (ObbetecDataReader)command.ActiveReader;
+			ObbetecDataReader reader = command.ActiveReader;
 			ObbetecConnection conn = command.Connection;
 			if (reader == null)
 				throw new InvalidOperationException("There is no open DataReader associated with this Command.");

@@ -74,7 +74,7 @@ namespace Obbetec.Data.GarveDex
 		{
 			// The flag becomes true only after every assignment and AddRef succeed; if anything
 			// throws first, the finally block disposes the base before the exception propagates.
-			bool dispose = false;
+			bool constructed = false;
 			try
 			{
 				recordset = rs;
@@ -85,11 +85,11 @@ namespace Obbetec.Data.GarveDex
 				fieldCount = 0;
 				visibleFieldCount = 0;
 				recordsRead = 0;
-				dispose = true;
+				constructed = true;
 			}
 			finally
 			{
-				if (!dispose)
+				if (!constructed)
 					base.Dispose(true);
 			}
 		}
@@ -147,9 +147,9 @@ namespace Obbetec.Data.GarveDex
 					dr[SchemaTableColumn.DataType] = df.FieldType;
 					// A column counts as aliased when its result name differs from its base column
 					// name, as with SELECT qty AS amount.
-					dr[SchemaTableColumn.IsAliased] = (df.BaseName != df.FieldName ? true.ToString() : false.ToString());
+					dr[SchemaTableColumn.IsAliased] = (df.BaseName != df.FieldName).ToString();
 					dr[SchemaTableColumn.IsKey] = df.IsPrimaryKey.ToString();
-					dr[SchemaTableColumn.IsLong] = (df.FieldObbetecType == ObbetecDbType.Blob ? true.ToString() : false.ToString());
+					dr[SchemaTableColumn.IsLong] = (df.FieldObbetecType == ObbetecDbType.Blob).ToString();
 					// Uniqueness is reported from the same primary-key flag as IsKey.
 					dr[SchemaTableColumn.IsUnique] = df.IsPrimaryKey.ToString();
 					dr[SchemaTableColumn.NonVersionedProviderType] = df.FieldObbetecType;
@@ -507,8 +507,7 @@ namespace Obbetec.Data.GarveDex
 
 		public virtual IDataReader GetData(int i)
 		{
-			IDataReader reader = null;
-			return reader;
+			return null;
 		}
 
 		/// <summary>
@@ -552,8 +551,7 @@ namespace Obbetec.Data.GarveDex
 		[return: MarshalAs(UnmanagedType.U1)]
 		public override bool NextResult()
 		{
-			bool result = false;
-			return result;
+			return false;
 		}
 
 		/// <summary>
@@ -587,8 +585,7 @@ namespace Obbetec.Data.GarveDex
 
 		public override System.Collections.IEnumerator GetEnumerator()
 		{
-			System.Collections.IEnumerator enu = null;
-			return enu;
+			return null;
 		}
 
 		/// <summary>
@@ -649,8 +646,7 @@ namespace Obbetec.Data.GarveDex
 					{
 						// Date columns arrive as a double in OLE Automation date form and are
 						// converted with DateTime.FromOADate.
-						DateTime value = DateTime.FromOADate((double)Marshal.PtrToStructure(ptr, typeof(double)));
-						fields[i].Value = value;
+						fields[i].Value = DateTime.FromOADate((double)Marshal.PtrToStructure(ptr, typeof(double)));
 					}
 					else if (fields[i].FieldType == typeof(string) && (fields[i].FieldObbetecType == ObbetecDbType.Char || fields[i].FieldObbetecType == ObbetecDbType.Text))
 					{
@@ -668,8 +664,7 @@ namespace Obbetec.Data.GarveDex
 					}
 					else if (fields[i].FieldType == typeof(Guid))
 					{
-						Guid uid = ReadGuidField(ptr, fields[i].FieldSize);
-						fields[i].Value = uid;
+						fields[i].Value = ReadGuidField(ptr, fields[i].FieldSize);
 					}
 					else if (fields[i].FieldType == typeof(bool))
 					{
@@ -696,8 +691,7 @@ namespace Obbetec.Data.GarveDex
 							negative = true;
 							num = -num;
 						}
-						decimal d = new decimal((int)num, (int)(num >> 32), 0, negative, (byte)fields[i].Scale);
-						fields[i].Value = d;
+						fields[i].Value = new decimal((int)num, (int)(num >> 32), 0, negative, (byte)fields[i].Scale);
 					}
 
 
@@ -713,10 +707,10 @@ namespace Obbetec.Data.GarveDex
 		/// </summary>
 		private byte[] ReadArrayField(IntPtr data, int size)
 		{
-			Array val = Array.CreateInstance(typeof(byte), size);
-			Marshal.Copy(data, (byte[])val, 0, (int)size);
+			byte[] val = new byte[size];
+			Marshal.Copy(data, val, 0, size);
 
-			return (byte[])val;
+			return val;
 		}
 		/// <summary>
 		/// The Guid byte-array constructor needs exactly 16 bytes, so a column of any other size
@@ -724,20 +718,17 @@ namespace Obbetec.Data.GarveDex
 		/// </summary>
 		private Guid ReadGuidField(IntPtr data, int size)
 		{
-			byte[] b = ReadArrayField(data, size);
-			Guid g = new Guid(b);
-			return g;
+			return new Guid(ReadArrayField(data, size));
 		}
 		/// <summary>
 		/// The flag goes to String.Compare as its ignoreCase argument, so true ignores case; -1
 		/// means no match.
 		/// </summary>
-		private int LookupFieldByName(string name, bool sensitive)
+		private int LookupFieldByName(string name, bool ignoreCase)
 		{
 			for (int i = 0; i < FieldCount; i++)
 			{
-				string fieldName = (string)fields[i].FieldName;
-				if (String.Compare(fieldName, name, sensitive) == 0)
+				if (String.Compare(fields[i].FieldName, name, ignoreCase) == 0)
 					return i;
 			}
 			return -1;
@@ -767,7 +758,7 @@ namespace Obbetec.Data.GarveDex
 			allowEdit = edit != 0;
 			allowDelete = del != 0;
 
-			fields = (ObbetecDbField[])Array.CreateInstance(typeof(ObbetecDbField), fieldCount);
+			fields = new ObbetecDbField[fieldCount];
 			for (int i = 0; i < fieldCount; i++)
 			{
 				scdriverNative.FIELD_INFO fi = recordset.GetFieldInfo(i);

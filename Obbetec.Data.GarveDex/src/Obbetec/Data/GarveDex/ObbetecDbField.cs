@@ -396,8 +396,7 @@ namespace Obbetec.Data.GarveDex
                     // Any value not listed above ends here, for example an integer cast to
                     // ObbetecDbType that matches no case, and its numeric code goes into the
                     // exception message.
-                    UnsupportedDataType _unsupp = new UnsupportedDataType((int)_obbetecDataType);
-                    throw _unsupp;
+                    throw new UnsupportedDataType((int)_obbetecDataType);
             }
 
             return _type;

@@ -145,9 +145,8 @@ namespace Obbetec.Data.GarveDex
 
 			// The limits are passed in the order locks, memory pages, connections. The last
 			// argument is passed as it stands.
-			int[] vals = { maxLocks, memPages, maxConnections };
-			sdkEmbedded.OpenShared(embeddedDB, vals[0], vals[1],
-									vals[2], 60);
+			sdkEmbedded.OpenShared(embeddedDB, maxLocks, memPages,
+									maxConnections, 60);
 			isDbOpen = true;
 		}
 
@@ -159,9 +158,8 @@ namespace Obbetec.Data.GarveDex
 		{
 			if (isDbOpen) return;
 
-			int[] vals = { maxLocks, memPages, maxConnections };
-			sdkEmbedded.OpenInProcess(embeddedDB, vals[0], vals[1],
-										vals[2]);
+			sdkEmbedded.OpenInProcess(embeddedDB, maxLocks, memPages,
+										maxConnections);
 			isDbOpen = true;
 		}		
 

@@ -43,7 +43,7 @@ namespace Obbetec.Data.GarveDex
 			{
 				// An index outside 0..Count-1 throws ArgumentOutOfRangeException from the list
 				// itself.
-				return (ObbetecParameter)(parameters[index]);
+				return parameters[index];
 			}
 
 			set
@@ -62,7 +62,7 @@ namespace Obbetec.Data.GarveDex
 			{
 				// An unknown name makes IndexOf return -1, so this getter throws
 				// ArgumentOutOfRangeException instead of returning null.
-				return (ObbetecParameter)(parameters[IndexOf(parameterName)]);
+				return parameters[IndexOf(parameterName)];
 			}
 			set
 			{
@@ -195,17 +195,14 @@ namespace Obbetec.Data.GarveDex
 				name = name.Substring(1);
 			}
 
-			// count always equals i, so the returned value is the list position.
-			int count=0;
 			for(int i=0; i < parameters.Count; i++)
 			{
 				// String == is an ordinal, case-sensitive comparison. With duplicate names, the
 				// first match wins.
 				if(parameters[i].ParameterName == name)
 				{
-					return count;
+					return i;
 				}
-				count++;
 			}
 			return -1;
 		}
@@ -270,7 +267,7 @@ namespace Obbetec.Data.GarveDex
 		{
 			// Enumerates in list order. Changing the collection during enumeration makes the
 			// list's enumerator throw InvalidOperationException.
-			return (IEnumerator)(((IEnumerable)parameters).GetEnumerator());
+			return ((IEnumerable)parameters).GetEnumerator();
 		}
 
 		/// <summary>
@@ -278,7 +275,7 @@ namespace Obbetec.Data.GarveDex
 		/// </summary>
 		protected override DbParameter GetParameter(int index)
 		{
-			return (DbParameter)this[index];
+			return this[index];
 		}
 
 		/// <summary>
@@ -291,7 +288,7 @@ namespace Obbetec.Data.GarveDex
 			if (parameterName.Length > 0 && parameterName[0] == '@')
 				parameterName = parameterName.Substring(1);
 
-			return (DbParameter)this[parameterName];
+			return this[parameterName];
 		}
 
 		/// <summary>

@@ -43,9 +43,8 @@ namespace Obbetec.Data.GarveDex
     /// Disposes the native object only when it implements IDisposable.
     /// </summary>
     private void DisposeSDKRes() {
-      IDisposable disposable = sdkSynchronize;
-      if (disposable != null) {
-        disposable.Dispose();
+      if (sdkSynchronize != null) {
+        sdkSynchronize.Dispose();
       }
     }
 
