@@ -1,6 +1,6 @@
 /*
  * Binds a native engine entry point, reports the directory this assembly was loaded from, and
- * marks embedded mode by storing a value in m and printing a console notice.
+ * marks embedded mode by storing a value in mode and printing a console notice.
  */
 using System;
 using System.Reflection;
@@ -11,7 +11,7 @@ namespace Obbetec.Data
 {
     public class SynoBex
     {
-        internal int m;
+        internal int mode;
 
         [DllImport("Obbetec.Data.SynoBex.dll")]
         internal static extern IntPtr Start(IntPtr stmt, out int len);
@@ -31,7 +31,7 @@ namespace Obbetec.Data
 
         internal void UseEmbeddedDatabase()
         {
-            m = 100;
+            mode = 100;
 
             Console.WriteLine("using obbetecdb embedded");
         }

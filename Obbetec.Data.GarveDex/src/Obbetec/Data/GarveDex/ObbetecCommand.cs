@@ -269,7 +269,7 @@ namespace scdriverNative
 		public unsafe CMergeConflict ReadNextConflict() 
 		{
 			_node_exception currentException = null;  
-			CMergeConflict _node = null;
+			CMergeConflict conflict = null;
 			try
 			{
 				currentException = new _node_exception();
@@ -277,10 +277,10 @@ namespace scdriverNative
 				IntPtr nativeConflict = CTableSynchronize_ReadNextConflict(context);
 				if (nativeConflict.ToPointer() != null)
 				{
-					_node = new CMergeConflict(nativeConflict);
+					conflict = new CMergeConflict(nativeConflict);
 				}
 				currentException.end_handler();
-				return _node;
+				return conflict;
 			}
 			finally
 			{
