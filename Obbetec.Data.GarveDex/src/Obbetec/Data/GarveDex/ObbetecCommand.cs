@@ -192,18 +192,7 @@ namespace scdriverNative
 		/// </summary>
 		public CTableSynchronize()
 		{
-			ScdriverDLLDependency initSdkDependency = null; 
-			try
-			{
-				initSdkDependency = new ScdriverDLLDependency();
-			}
-			finally 
-			{
-				if (null != initSdkDependency)
-				{
-					initSdkDependency.Dispose();
-				}
-			}
+			using (new ScdriverDLLDependency()) { }
 			context = System.Runtime.InteropServices.Marshal.AllocHGlobal(CTableSynchronize_GetClassSize());  
 			// The native constructor runs on the raw block, so the block must already be at least
 			// get_class_size bytes.
@@ -547,8 +536,7 @@ namespace Obbetec.Data.GarveDex
 	
 	public ConnectionWrapper(ObbetecCommand _command)
 	{
-	  GCHandle tmp = GCHandle.Alloc(_command);
-	  this.command = tmp;      
+	  this.command = GCHandle.Alloc(_command);
 	}
 
   }

@@ -509,10 +509,8 @@ namespace Obbetec.Data.GarveDex
                     // down. Example: count 0 becomes 1, Connect fails, Close makes it 0 and
                     // disposes the native object.
                     ++ref_count;
-                    int port = this.Port;
-                    int instance = this.Instance;
                     try {
-                        sdkConnection.Connect(host, port, instance);
+                        sdkConnection.Connect(host, Port, Instance);
                         // State becomes Open before enlisting. An ambient transaction joined here
                         // adds a second reference.
                         state = System.Data.ConnectionState.Open;

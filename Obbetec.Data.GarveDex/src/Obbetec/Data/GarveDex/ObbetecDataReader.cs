@@ -95,8 +95,8 @@ namespace Obbetec.Data.GarveDex
 		}
 
 		/// <summary>
-		/// Releases the connection reference and disposes the recordset if it implements
-		/// IDisposable; each is set to null, so a second call does nothing.
+		/// Releases the connection reference and disposes the recordset; each is set to null, so a
+		/// second call does nothing.
 		/// </summary>
 		private void ReleaseResources()
 		{
@@ -107,9 +107,7 @@ namespace Obbetec.Data.GarveDex
 			}
 			if (null != recordset)
 			{
-				System.IDisposable dispose = recordset as System.IDisposable;
-				if (dispose != null)
-					dispose.Dispose();
+				recordset.Dispose();
 
 				recordset = null;
 			}
@@ -539,9 +537,7 @@ namespace Obbetec.Data.GarveDex
 				}
 				if (null != recordset)
 				{
-					System.IDisposable dispose = recordset as System.IDisposable;
-					if (dispose != null)
-						dispose.Dispose();
+					recordset.Dispose();
 
 					recordset = null;
 				}
@@ -573,8 +569,7 @@ namespace Obbetec.Data.GarveDex
 				if (recordsRead > 0)
 					recordset.Next();
 
-				bool isEof = recordset.IsEOF();
-				if (!isEof)
+				if (!recordset.IsEOF())
 				{
 					ReadValues();
 				}

@@ -21,8 +21,7 @@ namespace Obbetec.Data.GarveDex
 		IDisposable
     {
 		/// <summary>
-		/// Created in the constructor and used by every method. Dispose releases it only if it
-		/// implements IDisposable.
+		/// Created in the constructor and used by every method, and released by Dispose.
 		/// </summary>
 		private scdriverNative.CEmbeddedDB sdkEmbedded = null;
 
@@ -50,9 +49,9 @@ namespace Obbetec.Data.GarveDex
 		{	
 			if (disposing)
 			{
-				if (sdkEmbedded is IDisposable)
+				if (sdkEmbedded != null)
 				{
-					((IDisposable)sdkEmbedded).Dispose();
+					sdkEmbedded.Dispose();
 				}
 			}
 		}
